@@ -334,6 +334,23 @@ namespace AcademicPaperAssistant.Services
             _ => "Normal"
         };
 
+        /// <summary>
+        /// ResolveWordStyleId 的逆映射：段落样式 Heading1…Heading5 → heading1…heading5，其余为正文
+        /// </summary>
+        public static string? ResolveStyleKeyFromParagraph(Paragraph para)
+        {
+            var styleId = para.ParagraphProperties?.ParagraphStyleId?.Val?.Value;
+            return styleId switch
+            {
+                "Heading1" => StyleKeys.Heading1,
+                "Heading2" => StyleKeys.Heading2,
+                "Heading3" => StyleKeys.Heading3,
+                "Heading4" => StyleKeys.Heading4,
+                "Heading5" => StyleKeys.Heading5,
+                _ => StyleKeys.BodyText
+            };
+        }
+
         private static void AddSectionBreakNextPage(Paragraph para)
         {
             var paraProps = para.ParagraphProperties ?? new ParagraphProperties();

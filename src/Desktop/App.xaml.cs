@@ -142,7 +142,7 @@ namespace AcademicPaperAssistant
             DispatcherUnhandledException += App_DispatcherUnhandledException;
 
             Services.LoggerService.Log("app_start", "应用程序启动", Services.LogLevel.Info);
-            Services.LoggerService.CleanOldLogs(retentionDays: 30);
+            Services.LoggerService.CleanOldLogs(daysToKeep: 30);
 
             _ = Task.Run(async () =>
             {

@@ -122,7 +122,7 @@ public class CitationVerifyService
             // 区分：可能是数据库盲区还是真的编造
             if (IsPossibleCoverageGap(parsed))
             {
-                vr.Status = VerifyStatus.NotFoundPossibleGap;
+                vr.Status = VerifyStatus.CoverageGap;
                 vr.NotFoundReason = BuildCoverageGapReason(parsed, vr.SearchedSources);
             }
             else
@@ -158,7 +158,7 @@ public class CitationVerifyService
             // 区分可能的盲区
             if (IsPossibleCoverageGap(parsed))
             {
-                vr.Status = VerifyStatus.NotFoundPossibleGap;
+                vr.Status = VerifyStatus.CoverageGap;
                 vr.NotFoundReason = BuildCoverageGapReason(parsed, vr.SearchedSources);
             }
             else

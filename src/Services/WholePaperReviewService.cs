@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.Prompt;
-using AcademicPaperAssistant.Services.Report;
 
 namespace AcademicPaperAssistant.Services
 {

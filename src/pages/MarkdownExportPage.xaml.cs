@@ -244,7 +244,7 @@ namespace AcademicPaperAssistant
             try
             {
                 string markdown = MarkdownEditor.Text ?? "";
-                string html = MarkdownPreviewRenderer.ConvertToHtml(markdown, offline: true);
+                string html = MarkdownPreviewRenderer.ConvertToHtml(markdown, includeMathJax: false);
                 PreviewBrowser.NavigateToString(html);
             }
             catch (Exception ex)

@@ -403,17 +403,17 @@ public partial class ApiSettingsPage : UserControl
                 if (string.IsNullOrWhiteSpace(key)) return;
 
                 if (_settings.DefaultProvider == "DeepSeek")
-                    AiProviderFactory.Register(new DeepSeekProvider(key), setDefault: true);
+                    AiProviderFactory.Register(new DeepSeekProvider(key), isDefault: true);
                 else if (_settings.DefaultProvider == "OpenAI")
-                    AiProviderFactory.Register(new OpenAiProvider(key), setDefault: true);
+                    AiProviderFactory.Register(new OpenAiProvider(key), isDefault: true);
                 else if (_settings.DefaultProvider == "AzureOpenAI")
                     AiProviderFactory.Register(new AzureOpenAiProvider(
                         AzureEndpointBox.Text, key, AzureDeploymentBox.Text, AzureVersionBox.Text),
-                        setDefault: true);
+                        isDefault: true);
                 else if (_settings.DefaultProvider == "CustomOpenAI")
                     AiProviderFactory.Register(new CustomOpenAiProvider(
                         CustomApiUrlBox.Text, key, CustomModelBox.Text),
-                        setDefault: true);
+                        isDefault: true);
             }
             // 平台 Key 模式：此处不修改 Provider
         }

@@ -393,7 +393,7 @@ namespace AcademicPaperAssistant
                 if (string.IsNullOrEmpty(token))
                     return;
 
-                var result = await HttpClientManager.GetAsync("http://203.0.113.10:88/api/user/verify", token, TimeSpan.FromSeconds(5));
+                var result = await HttpClientManager.GetAsync(BackendApiClient.ApiBaseUrl + "user/verify", token, TimeSpan.FromSeconds(5));
 
                 if (result.IsSuccessStatusCode)
                 {

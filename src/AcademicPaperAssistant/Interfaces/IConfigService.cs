@@ -12,7 +12,7 @@ namespace AcademicPaperAssistant.Services
             ConfigService.GetConfigValueAsync(key, defaultValue);
         public Task<string> GetDeepSeekApiKeyAsync() => ConfigService.GetDeepSeekApiKeyAsync();
         public Task<string> GetOpenAiApiKeyAsync() => ConfigService.GetOpenAiApiKeyAsync();
-        public Task<(string apiKey, string endpoint, string deploymentName, string apiVersion)> GetAzureOpenAiConfigAsync() =>
+        public Task<(string? apiKey, string? endpoint, string? deployment, string? version)> GetAzureOpenAiConfigAsync() =>
             ConfigService.GetAzureOpenAiConfigAsync();
         public Task<string> GetPromptAsync(string promptType) => ConfigService.GetPromptAsync(promptType);
         public Task<Dictionary<string, object>> GetPaperTemplateAsync(string templateType) =>

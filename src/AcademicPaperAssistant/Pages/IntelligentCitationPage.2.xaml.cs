@@ -180,7 +180,7 @@ public partial class IntelligentCitationPage : UserControl
     }
 
     // ── 小标签
-    private static Wpf.Controls.Border MakeBadge(string text, string bg, string fg)
+    private static Wpf.Controls.Border MakeBadge(string text, string bg, string foreground)
     {
         var badge = new Wpf.Controls.Border
         {
@@ -193,7 +193,7 @@ public partial class IntelligentCitationPage : UserControl
         {
             Text = text,
             FontSize = 11,
-            Foreground = fg == "White" ? Brushes.White : new SolidColorBrush(HexColor(fg))
+            Foreground = foreground == "White" ? Brushes.White : new SolidColorBrush(HexColor(foreground))
         };
         return badge;
     }

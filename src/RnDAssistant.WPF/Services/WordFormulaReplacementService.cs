@@ -702,7 +702,7 @@ public class WordFormulaReplacementService
             if (root != null)
             {
                 // 使用 OfficeMath（DocumentFormat.OpenXml.Math）直接包装原始 OMML
-                return new OfficeMath(root.OuterXml);
+                return new DocumentFormat.OpenXml.Math.OfficeMath(root.OuterXml);
             }
         }
         catch

@@ -7,7 +7,7 @@ namespace AcademicPaperAssistant
 {
     public static class WebBrowserHelper
     {
-        private static readonly string BASE_URL = "http://203.0.113.10:88";
+        private static readonly string BASE_URL = BackendApiClient.BaseUrl.TrimEnd('/');
 
         public static void OpenUserCenter()
         {

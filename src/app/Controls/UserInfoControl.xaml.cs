@@ -236,7 +236,7 @@ namespace AcademicPaperAssistant
             {
                 var psi = new System.Diagnostics.ProcessStartInfo
                 {
-                    FileName = "http://203.0.113.10:88/index/user/register.html",
+                    FileName = BackendApiClient.BaseUrl + "index/user/register.html",
                     UseShellExecute = true
                 };
                 System.Diagnostics.Process.Start(psi);
@@ -277,7 +277,7 @@ namespace AcademicPaperAssistant
 
             // 打开API设置窗口
             var parentWindow = Window.GetWindow(this);
-            WindowManager.OpenToolWindow<ApiSettingsWindow>("ApiSettings", "API设置");
+            WindowManager.OpenToolWindow("ApiSettings", "API 设置");
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace AcademicPaperAssistant
                 var (needsUpdate, versionInfo) = await UpdateService.CheckForUpdatesAsync();
                 if (needsUpdate && versionInfo != null)
                 {
-                    var updateWindow = new UpdateWindow(versionInfo, mandatory: versionInfo.ForceUpdate);
+                    var updateWindow = new UpdateWindow(versionInfo, isForceUpdate: versionInfo.ForceUpdate);
                     updateWindow.ShowDialog();
                 }
                 else

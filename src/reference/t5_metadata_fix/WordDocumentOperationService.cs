@@ -161,8 +161,8 @@ namespace AcademicPaperAssistant.Services
         public static void SetPageSize(SectionProperties secProps, string paperSize,
             float? widthMm = null, float? heightMm = null, string? orientation = null)
         {
-            var pageSize = secProps.GetFirstChild<PageSize>()
-                ?? secProps.PrependChild(new PageSize());
+            var pageSize = secProps.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.PageSize>()
+                ?? secProps.PrependChild(new DocumentFormat.OpenXml.Wordprocessing.PageSize());
 
             if (widthMm.HasValue)
                 pageSize.Width = (uint)(widthMm.Value * MmToTwips);

@@ -149,14 +149,14 @@ namespace AcademicPaperAssistant
 
         private async Task<LoginResult> PerformLogin(string account, string password)
         {
-            const string loginUrl = "http://203.0.113.10:88/api/user/login";
+            string loginUrl = BackendApiClient.ApiBaseUrl + "user/login";
 
             var requestBody = new { username = account, password = password };
             var json = System.Text.Json.JsonSerializer.Serialize(new { username = account, password = "***" });
 
             await AcademicPaperAssistant.Services.LoggerService.LogAsync(
                 "login_request",
-                "请求URL: http://203.0.113.10:88/api/user/login", LogLevel.Info);
+                "请求URL: " + loginUrl, LogLevel.Info);
             await AcademicPaperAssistant.Services.LoggerService.LogAsync(
                 "login_request",
                 "请求体: " + json, LogLevel.Info);
@@ -191,7 +191,7 @@ namespace AcademicPaperAssistant
                     {
                         Success = false,
                         Message = $"服务器错误（{response.StatusCode}）：API 返回了 HTML 页面而非 JSON 数据。\n" +
-                                  $"请检查：\n1. 后端服务是否正常运行\n2. API 地址是否正确：http://203.0.113.10:88/api\n3. 查看日志文件获取详细信息"
+                                  $"请检查：\n1. 后端服务是否正常运行\n2. API 地址是否正确：{BackendApiClient.ApiBaseUrl}\n3. 查看日志文件获取详细信息"
                     };
                 }
 
@@ -236,7 +236,7 @@ namespace AcademicPaperAssistant
                 return new LoginResult
                 {
                     Success = false,
-                    Message = $"网络请求失败：{ex.Message}\n\n请检查：\n1. 后端服务是否启动（http://203.0.113.10:88/api）\n2. 网络连接是否正常\n3. 防火墙设置"
+                    Message = $"网络请求失败：{ex.Message}\n\n请检查：\n1. 后端服务是否启动（{BackendApiClient.ApiBaseUrl}）\n2. 网络连接是否正常\n3. 防火墙设置"
                 };
             }
             catch (System.Text.Json.JsonException ex)

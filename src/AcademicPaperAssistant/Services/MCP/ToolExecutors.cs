@@ -1,26 +1,11 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-namespace AcademicPaperAssistant.Services.MCP
-{
-    public interface IToolExecutor
-    {
-        Task<ToolCallResult> ExecuteAsync(Dictionary<string, object> parameters);
-    }
-
-    public class ToolCallResult
-    {
-        public bool Success { get; set; }
-        public string Message { get; set; } = "";
-        public object? Data { get; set; }
-    }
-}
-
 namespace AcademicPaperAssistant.Services.MCP.Tools
 {
     public static class FeatureServiceFactory
     {
-        public static Features.IFeatureService? CreateService(string featureId)
+        public static IFeatureService? CreateService(string featureId)
         {
             return featureId switch
             {

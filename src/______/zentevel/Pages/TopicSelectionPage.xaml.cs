@@ -16,7 +16,6 @@ using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.Prompt;
-using AcademicPaperAssistant.Services.Utils;
 
 namespace AcademicPaperAssistant
 {
@@ -452,36 +451,9 @@ namespace AcademicPaperAssistant
                     firstNewTopic.Difficulty);
             }
 
-            // 查找父级项目工作区并自动保存
-            var workspace = FindParentWorkspace();
-            if (workspace != null)
-            {
-                await workspace.AutoSaveFromTopicSelection();
-                MessageBox.Show($"成功保存 {newCount} 个新选题！\n" +
-                               $"项目名称已更新为《{CurrentTopic?.Title}》", 
-                               "保存成功", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-            else
-            {
-                MessageBox.Show($"成功保存 {newCount} 个新选题！\n" +
-                               $"总计已保存 {SavedTopics.Count} 个选题。", 
-                               "保存成功", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-        }
-
-        /// <summary>
-        /// 向上查找可视化树中的项目工作区页面
-        /// </summary>
-        private ProjectWorkspacePage? FindParentWorkspace()
-        {
-            DependencyObject? parent = this;
-            while (parent != null)
-            {
-                if (parent is ProjectWorkspacePage workspace)
-                    return workspace;
-                parent = System.Windows.Media.VisualTreeHelper.GetParent(parent);
-            }
-            return null;
+            MessageBox.Show($"成功保存 {newCount} 个新选题！\n" +
+                           $"总计已保存 {SavedTopics.Count} 个选题。", 
+                           "保存成功", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using AcademicPaperAssistant.Services;
-using AcademicPaperAssistant.Pages;
+using Markdig;
 
 namespace AcademicPaperAssistant
 {

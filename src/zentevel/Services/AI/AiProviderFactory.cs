@@ -24,14 +24,14 @@ namespace AcademicPaperAssistant.Services.AI
         /// <summary>
         /// 注册 Provider
         /// </summary>
-        public static void Register(IAiProvider provider, bool asDefault = false)
+        public static void Register(IAiProvider provider, bool isDefault = false)
         {
             if (provider == null)
                 throw new ArgumentNullException(nameof(provider), "Provider 不能为空");
 
             _providers[provider.Name] = provider;
             
-            if (asDefault || _defaultProvider == null)
+            if (isDefault || _defaultProvider == null)
                 _defaultProvider = provider;
         }
 

@@ -2,7 +2,7 @@ using System.IO;
 using System.Text;
 using AcademicPaperAssistant.Services;
 using AcademicPaperAssistant.Services.AI.Models;
-using AcademicPaperAssistant.Services.AI.Providers;
+using DocumentFormat.OpenXml;
 using AcademicPaperAssistant.Services.Prompt;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using AcademicPaperAssistant.Services.ChartService;
-using AcademicPaperAssistant.Views.Dialogs;
 
 namespace AcademicPaperAssistant.Services.Features
 {

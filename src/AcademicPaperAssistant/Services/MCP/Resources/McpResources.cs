@@ -3,7 +3,6 @@ using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
 using AcademicPaperAssistant.Services;
-using AcademicPaperAssistant.Services.Login;
 
 namespace AcademicPaperAssistant.Services.MCP.Resources
 {
@@ -98,10 +97,10 @@ namespace AcademicPaperAssistant.Services.MCP.Resources
         /// </summary>
         public static ServiceStatusResource GetServiceStatus()
         {
-            var server = Services.McpServerService.Instance;
+            var server = MCP.McpServerService.Instance;
             return new ServiceStatusResource
             {
-                ServerRunning = server.Status == Services.ServerStatus.Running,
+                ServerRunning = server.Status == MCP.ServerStatus.Running,
                 ServerUrl = server.ServerUrl,
                 Port = 8765,
                 Version = UpdateService.CurrentVersion,

@@ -421,9 +421,9 @@ namespace AcademicPaperAssistant.Services
                     {
                         foreach (var cell in row.Elements<TableCell>())
                         {
-                            foreach (var para in cell.Elements<Paragraph>())
+                            foreach (var cellPara in cell.Elements<Paragraph>())
                             {
-                                var analysis = AnalyzeParagraphElement(para, globalIndex, insideTable: true, numberingPrefixMap);
+                                var analysis = AnalyzeParagraphElement(cellPara, globalIndex, insideTable: true, numberingPrefixMap);
                                 analysis.SectionContext = currentContext;
                                 analysis.IsInsideTable = true;
 

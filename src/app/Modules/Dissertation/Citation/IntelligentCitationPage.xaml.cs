@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using AcademicPaperAssistant.Services;
 using AcademicPaperAssistant.Services.Features;
-using AcademicPaperAssistant.Services.Core;
 
 namespace AcademicPaperAssistant
 {
@@ -110,6 +109,7 @@ namespace AcademicPaperAssistant
                 refBorder.MouseLeftButtonUp += (s2, e2) =>
                 {
                     ms.IsCustom = false;
+                    ms.SelectedRefIndex = refIdx;
                     foreach (var b in refBorders)
                     { b.Cursor = System.Windows.Input.Cursors.Hand; b.Background = new SolidColorBrush(Color.FromRgb(248,250,252)); b.BorderBrush = new SolidColorBrush(Color.FromRgb(229,231,235)); }
                     refBorder.Background = new SolidColorBrush(Color.FromRgb(255, 240, 255));
