@@ -10,6 +10,9 @@ public static class StandinHost
         var app = builder.Build();
         app.MapPlatform();
         app.MapLlm();
+        app.MapFormatTemplates();
+        app.MapSources();
+        app.MapChart();
         return app;
     }
 }
