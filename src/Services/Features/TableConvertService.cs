@@ -60,6 +60,7 @@ public class TableConvertService : IFeatureService
                 RowCount = parseResult.Rows.Count,
                 ColCount = parseResult.Headers.Length,
                 Style = style.Name,
+                OutputPath = outputPath,
                 Warning = warning,
                 HasInconsistency = parseResult.InconsistentRowCount > 0
             });

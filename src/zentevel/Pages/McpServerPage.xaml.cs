@@ -11,7 +11,7 @@ namespace AcademicPaperAssistant
     public partial class McpServerPage : UserControl
     {
         private readonly DispatcherTimer _updateTimer;
-        private McpServerService _mcpService;
+        private McpServerService _mcpService = McpServerService.Instance;
         private readonly System.Text.StringBuilder _logBuilder = new();
 
         public McpServerPage()
@@ -118,6 +118,7 @@ namespace AcademicPaperAssistant
                             (Color)ColorConverter.ConvertFromString("#4CAF50"));
                         StartButton.IsEnabled = false;
                         StopButton.IsEnabled = true;
+                        _updateTimer.Start();
                         break;
                     case ServerStatus.Stopped:
                         StatusText.Text = "已停止";
@@ -148,15 +149,7 @@ namespace AcademicPaperAssistant
         private void AddLog(string level, string message)
         {
             var timestamp = DateTime.Now.ToString("HH:mm:ss");
-            var color = level switch
-            {
-                "error" => "#F44336",
-                "warn" => "#FFA000",
-                "info" => "#2196F3",
-                _ => "#4CAF50"
-            };
-
-            _logBuilder.AppendLine($"<span style='color:{color}'>[{timestamp}] [{level.ToUpper()}] {message}</span>");
+            _logBuilder.AppendLine($"[{timestamp}] [{level.ToUpper()}] {message}");
             LogText.Text = _logBuilder.ToString();
             LogScrollViewer.ScrollToEnd();
         }
@@ -177,6 +170,7 @@ namespace AcademicPaperAssistant
                         (Color)ColorConverter.ConvertFromString("#4CAF50"));
                     StartButton.IsEnabled = false;
                     StopButton.IsEnabled = true;
+                    _updateTimer.Start();
                     break;
                 case ServerStatus.Stopped:
                     StatusText.Text = "已停止";
