@@ -139,7 +139,7 @@ namespace AcademicPaperAssistant.Services.Features
                 PythonCode = pythonCode,
                 TokensUsed = response.TotalTokens,
                 ChartType = "scientific",
-                Success = true
+                Success = renderResult.Success
             };
         }
 
