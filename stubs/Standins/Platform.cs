@@ -11,7 +11,8 @@ public static class Platform
 {
     private static readonly object Gate = new();
     private static int _points;
-    private static readonly List<object> History = new();
+    private static readonly List<JsonNode> History = new();
+    private static readonly ConcurrentQueue<JsonNode?> UsageLogs = new();
     private static readonly ConcurrentDictionary<string, JsonNode?> Config = new();
 
     public static void MapPlatform(this WebApplication app)
@@ -70,15 +71,16 @@ public static class Platform
             {
                 if (_points < consumed) return Fail(0, "积分不足");
                 _points -= consumed;
-                History.Add(new
+                // 程序按 PascalCase 读取记录，CreateTime 为 Unix 秒
+                History.Add(JsonSerializer.SerializeToNode(new
                 {
                     Id = History.Count + 1,
                     Amount = -consumed,
                     TokenCount = tokens,
                     ActionType = body?["action_type"]?.GetValue<string>() ?? "",
                     ActionDetail = body?["action_detail"]?.GetValue<string>() ?? "",
-                    CreateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
-                });
+                    CreateTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                })!);
                 return Ok(new { points_consumed = consumed, remaining_points = _points });
             }
         });
@@ -91,13 +93,19 @@ public static class Platform
                 return Ok(new { total = History.Count, page = p, limit = l, list = History.Skip((p - 1) * l).Take(l).ToList() });
         });
 
-        api.MapPost("/logs/usage", (HttpRequest r) => Authorized(r) ? Ok(null) : Unauthorized());
+        api.MapPost("/logs/usage", async (HttpRequest r) =>
+        {
+            UsageLogs.Enqueue(await ReadJson(r));
+            return Authorized(r) ? Ok(null) : Unauthorized();
+        });
 
         api.MapGet("/app/checkUpdate", () => Ok(new { has_update = false }));
 
         api.MapGet("/config/list", () => Ok(Config.ToDictionary(kv => kv.Key, kv => kv.Value?.DeepClone())));
 
-        // ── 仅供测试设置状态 ──
+        // ── 仅供测试设置与查看状态 ──
+        app.MapGet("/_test/usage_logs", () => UsageLogs.ToArray());
+
         app.MapPost("/_test/points", async (HttpRequest r) =>
         {
             var body = await ReadJson(r);
