@@ -115,14 +115,16 @@ namespace AcademicPaperAssistant.Services
             var sb = new StringBuilder();
             string? currentSection = null;
             int maxTotalLength = 60000; // 控制总长度在模型上下文内
+            // 章节上下文按 Word 正文段落计（含空段落、不含表格内段落），用 WordDocumentIndex 对应
+            var bodyAnalyses = enhancedAnalyses?.Where(a => !a.IsInsideTable).ToList();
 
             for (int i = 0; i < paragraphs.Count; i++)
             {
                 var para = paragraphs[i];
 
                 // 获取章节信息
-                var section = enhancedAnalyses != null && i < enhancedAnalyses.Count
-                    ? enhancedAnalyses[i].SectionContext.ToString()
+                var section = bodyAnalyses != null && para.WordDocumentIndex < bodyAnalyses.Count
+                    ? bodyAnalyses[para.WordDocumentIndex].SectionContext.ToString()
                     : "";
 
                 // 章节切换标记
@@ -133,7 +135,7 @@ namespace AcademicPaperAssistant.Services
                 }
 
                 // 对标题加特殊标记
-                if (para.ParagraphType == "Heading1" || para.ParagraphType == "Heading2" || para.ParagraphType == "Heading3")
+                if (para.IsHeading || para.IsHeadingByContent)
                 {
                     sb.AppendLine($"[P{i}] 【标题】{para.Text}");
                 }

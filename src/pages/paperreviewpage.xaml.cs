@@ -1103,13 +1103,18 @@ namespace AcademicPaperAssistant
                 {
                     UpdateDebug("正在导出...");
 
-                    System.IO.File.Copy(uploadedFilePath, saveFileDialog.FileName, true);
-
                     string teacherName = TeacherNameBox.Text.Trim();
                     if (string.IsNullOrEmpty(teacherName))
                         teacherName = "评审老师";
 
-                    _exporter!.AddCommentsToWord(saveFileDialog.FileName, reviewResults, paragraphs, teacherName);
+                    // PDF 没有可复制的 Word 原文：按解析出的段落新建 Word 再加批注
+                    if (System.IO.Path.GetExtension(uploadedFilePath).ToLower() == ".pdf")
+                        _exporter!.CreateNewWordWithComments(saveFileDialog.FileName, reviewResults, paragraphs, teacherName);
+                    else
+                    {
+                        System.IO.File.Copy(uploadedFilePath, saveFileDialog.FileName, true);
+                        _exporter!.AddCommentsToWord(saveFileDialog.FileName, reviewResults, paragraphs, teacherName);
+                    }
 
                     UpdateDebug("导出完成");
 
