@@ -201,7 +201,7 @@ public partial class AiHumanizerPage : UserControl
             _issueItems.Clear();
             var altBrush = new[] { new SolidColorBrush(Colors.White), new SolidColorBrush(Color.FromRgb(250, 251, 252)) };
             ProgressTitle.Text = "正在分析文档AI痕迹...";
-            SectionHumanizerService.AnalyzeSections(bodySections);
+            var sectionResults = SectionHumanizerService.AnalyzeSections(bodySections);
 
             int pIdx = 1;
             foreach (var sec in _sections)
@@ -253,7 +253,7 @@ public partial class AiHumanizerPage : UserControl
                     });
                 }
             }
-            UpdateDocumentScoreSummary(bodySections.Select(s => new AiAnalysisResult { Score = s.AiScore }).ToList());
+            UpdateDocumentScoreSummary(sectionResults);
 
             ParseEmptyHint.Visibility = Visibility.Collapsed;
             IssuesEmptyHint.Visibility = _issueItems.Count > 0 ? Visibility.Collapsed : Visibility.Visible;
@@ -621,8 +621,9 @@ public partial class AiHumanizerPage : UserControl
             item.TranslatedText = section.FullText;
             item.StatusText = "已恢复";
         }
-        // 也清除 HumanizedFullText
+        // 也清除 HumanizedFullText，并清除导出用段落的改写文本（导出时保留原文）
         section.HumanizedFullText = "";
+        SyncSectionParagraphs(section, section.Paragraphs.Select(_ => "").ToList());
     }
 
     private void SetProgress(int value, string detail)

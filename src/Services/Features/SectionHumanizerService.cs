@@ -345,8 +345,8 @@ public static class SectionHumanizerService
         int lineIdx = 0;
         for (int i = 0; i < originalParagraphs.Count; i++)
         {
-            // 标题段落保持原样
-            if (GetHeadingLevel(originalParagraphs[i]) >= 1)
+            // 标题段落、空段落（组装全文时已跳过）保持原样
+            if (GetHeadingLevel(originalParagraphs[i]) >= 1 || string.IsNullOrWhiteSpace(originalParagraphs[i].Text))
             {
                 result.Add(originalParagraphs[i].Text);
             }
