@@ -23,7 +23,7 @@ public class PaperFormatSpecification
     public Dictionary<string, ResolvedParagraphStyle> Styles { get; set; } = new();
 
     /// <summary>
-    /// 展开为 StyleKeys 全部样式键 → 段落样式；未规定字体的样式 Font.FontName 为空
+    /// 展开为 StyleKeys 样式键 → 段落样式；只含规范规定了的样式（Styles 中的键，或 Fonts 中设置了中文字体的元素）
     /// </summary>
     public Dictionary<string, ResolvedParagraphStyle> BuildStyleMap()
     {
@@ -31,6 +31,7 @@ public class PaperFormatSpecification
         foreach (var (key, displayName, _) in StyleKeys.AllEntries)
         {
             var style = Styles.TryGetValue(key, out var custom) ? Copy(custom) : DefaultStyle(key);
+            if (style == null) continue;
             style.StyleKey = key;
             style.DisplayName = displayName;
             map[key] = style;
@@ -38,7 +39,7 @@ public class PaperFormatSpecification
         return map;
     }
 
-    private ResolvedParagraphStyle DefaultStyle(string key)
+    private ResolvedParagraphStyle? DefaultStyle(string key)
     {
         var p = Paragraphs;
         return key switch
@@ -52,11 +53,11 @@ public class PaperFormatSpecification
             StyleKeys.KeywordContent => Make(Fonts.KeywordContent, 0, 0, 0),
             StyleKeys.KeywordLabelEn => Make(Fonts.KeywordLabelEn, 0, 0, 0),
             StyleKeys.KeywordContentEn => Make(Fonts.KeywordContentEn, 0, 0, 0),
-            _ => new ResolvedParagraphStyle { Font = new FontSpec() }
+            _ => null
         };
     }
 
-    private ResolvedParagraphStyle Make(FontSpec font, double before, double after, double indentChars) => new()
+    private ResolvedParagraphStyle? Make(FontSpec font, double before, double after, double indentChars) => string.IsNullOrEmpty(font.FontName) ? null : new()
     {
         Font = Copy(font),
         LineSpacingType = Paragraphs.BodyLineSpacingType,

@@ -116,20 +116,7 @@ namespace AcademicPaperAssistant.Services.Features
         private static PaperFormatSpecification? DeserializeSpec(string json)
         {
             // 同时支持 FormatTemplateExport 格式和裸 PaperFormatSpecification
-            try
-            {
-                var export = JsonSerializer.Deserialize<FormatTemplateExport>(json);
-                if (export?.Specification != null) return export.Specification;
-            }
-            catch { }
-
-            try
-            {
-                return JsonSerializer.Deserialize<PaperFormatSpecification>(json);
-            }
-            catch { }
-
-            return null;
+            return SpecificationParseService.DeserializeTemplateFromJson(json)?.Specification;
         }
 
         // ══════════════════════════════════════════════════════
