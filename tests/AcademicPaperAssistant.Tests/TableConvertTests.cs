@@ -6,19 +6,44 @@ namespace AcademicPaperAssistant.Tests;
 
 public class TableConvertTests
 {
+    private const string Markdown = "| 指标 | 数值 |\n| --- | --- |\n| 样本量 | 120 |\n| 准确率 | 0.93 |";
+    private const string Csv = "指标,数值\n样本量,120\n准确率,0.93";
+
     [Fact]
-    public async Task MarkdownTable_IsExportedAsWordTable()
+    public void MarkdownAndCsvTables_ParseToTheSameCells()
+    {
+        var markdown = TableConvertService.ParseMarkdownTableWithMeta(Markdown);
+        var csv = TableConvertService.ParseMarkdownTableWithMeta(Csv);
+
+        Assert.Equal(new[] { "指标", "数值" }, markdown.Headers);
+        Assert.Equal(new[] { "准确率", "0.93" }, markdown.Rows[1]);
+        Assert.Equal(markdown.Headers, csv.Headers);
+        Assert.Equal(markdown.Rows, csv.Rows);
+    }
+
+    [Fact]
+    public async Task Table_IsExportedAsThreeLineWordTable()
     {
         var output = Path.Combine(Standin.NewDir(), "table.docx");
-        var markdown = "| 指标 | 数值 |\n| --- | --- |\n| 样本量 | 120 |\n| 准确率 | 0.93 |";
 
-        var result = await new TableConvertService().ExecuteAsync(markdown, output, 0);
+        var result = await new TableConvertService().ExecuteAsync(Csv, output, 1);   // 02 三线表（学术）
 
         Assert.True(result.Success, result.Message);
         using var doc = WordprocessingDocument.Open(output, false);
         var table = Assert.Single(doc.MainDocumentPart!.Document.Body!.Elements<W.Table>());
-        var rows = table.Elements<W.TableRow>().Select(r => r.Elements<W.TableCell>().Select(c => c.InnerText).ToArray()).ToList();
-        Assert.Equal(new[] { "指标", "数值" }, rows[0]);
-        Assert.Equal(new[] { "准确率", "0.93" }, rows[2]);
+        var rows = table.Elements<W.TableRow>().ToList();
+        Assert.Equal(new[] { "指标", "数值" }, rows[0].Elements<W.TableCell>().Select(c => c.InnerText));
+        Assert.Equal(new[] { "准确率", "0.93" }, rows[2].Elements<W.TableCell>().Select(c => c.InnerText));
+
+        // 三线表：表格上下边线 + 表头下边线，没有竖线和内部横线
+        var borders = table.GetFirstChild<W.TableProperties>()!.GetFirstChild<W.TableBorders>()!;
+        Assert.Equal(W.BorderValues.Single, borders.TopBorder!.Val!.Value);
+        Assert.Equal(W.BorderValues.Single, borders.BottomBorder!.Val!.Value);
+        Assert.All(new W.BorderType[] { borders.LeftBorder!, borders.RightBorder!, borders.InsideHorizontalBorder!, borders.InsideVerticalBorder! },
+            b => Assert.Equal(W.BorderValues.None, b.Val!.Value));
+        W.BorderValues? CellBottom(W.TableRow row) => row.Elements<W.TableCell>().First().TableCellProperties?.TableCellBorders?.BottomBorder?.Val?.Value;
+        Assert.Equal(W.BorderValues.Single, CellBottom(rows[0]));
+        Assert.Null(CellBottom(rows[1]));
+        Assert.Equal(W.BorderValues.Single, CellBottom(rows[2]));
     }
 }

@@ -250,8 +250,8 @@ namespace AcademicPaperAssistant
                 }
 
                 dynamic data = result.Data!;
-                _currentHeaders = data.headers;
-                _currentTableData = data.rows;
+                _currentHeaders = data.Headers;
+                _currentTableData = data.Rows;
 
                 var style = GetSelectedTableStyle();
                 var serviceStyle = ConvertToServiceStyle(style);
@@ -265,9 +265,9 @@ namespace AcademicPaperAssistant
                 CopyBtn.IsEnabled = true;
                 ExportWordBtn.IsEnabled = true;
 
-                if (data.hasInconsistency == true)
+                if (data.HasInconsistency == true)
                 {
-                    string warning = data.warning;
+                    string warning = data.Warning;
                     SetStatus($"美化完成 - 有列数不一致");
                     MessageBox.Show(
                         $"{warning}\n\n请删除表头中的多余空格后重新输入，以获得正确的美化效果。",
@@ -275,7 +275,7 @@ namespace AcademicPaperAssistant
                 }
                 else
                 {
-                    SetStatus($"美化成功 ({data.colCount} 列 × {data.rowCount} 行)");
+                    SetStatus($"美化成功 ({data.ColCount} 列 × {data.RowCount} 行)");
                 }
             }
             catch (Exception ex)
@@ -343,7 +343,8 @@ namespace AcademicPaperAssistant
                 var result = await _tableConvertService.ExecuteAsync(
                     TableInput.Text.Trim(),
                     dlg.FileName,
-                    styleIndex);
+                    styleIndex,
+                    ConvertToServiceStyle(GetSelectedTableStyle()));
 
                 if (!result.Success)
                 {

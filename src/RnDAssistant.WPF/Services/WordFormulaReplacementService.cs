@@ -642,8 +642,8 @@ public class WordFormulaReplacementService
             }
         }
 
-        // 插入前段文字
-        OpenXmlElement? insertAfter = null;
+        // 插入前段文字（段首公式插在段落属性之后）
+        OpenXmlElement? insertAfter = para.ParagraphProperties;
         if (startRunIdx > 0)
         {
             insertAfter = runOffsets[startRunIdx - 1].run;
@@ -662,10 +662,8 @@ public class WordFormulaReplacementService
             insertAfter = beforeRun;
         }
 
-        // 插入公式元素
-        var ommlElement = CreateOmmlElement(omml, formula.LatexContent);
-        var formulaRun = new W.Run();
-        formulaRun.AppendChild(ommlElement);
+        // 插入公式元素（m:oMath 直接位于段落中，不能放在 w:r 内）
+        var formulaRun = CreateOmmlElement(omml, formula.LatexContent);
         if (insertAfter != null)
             para.InsertAfter(formulaRun, insertAfter);
         else

@@ -38,7 +38,8 @@ public class TableConvertService : IFeatureService
             var styles = TableConvertStyleHelper.GetAllStyles();
             if (styleIndex < 0 || styleIndex >= styles.Count)
                 styleIndex = 0;
-            var style = styles[styleIndex];
+            // 界面可传入当前选中的样式（含自定义样式）
+            var style = parameters.Length > 3 && parameters[3] is TableStyle selected ? selected : styles[styleIndex];
 
             // 构建警告信息
             var warning = "";

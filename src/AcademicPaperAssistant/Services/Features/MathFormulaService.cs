@@ -126,9 +126,8 @@ public class MathFormulaService : IFeatureService
         // Inject OMML directly - Word renders OMML natively
         try
         {
-            var mathElement = new DocumentFormat.OpenXml.Math.OfficeMath();
-            mathElement.InnerXml = omml;
-            eqPara.AppendChild(new Run(mathElement));
+            var mathElement = new DocumentFormat.OpenXml.Math.OfficeMath(omml);
+            eqPara.AppendChild(mathElement);
         }
         catch
         {
