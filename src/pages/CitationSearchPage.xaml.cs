@@ -127,9 +127,9 @@ public partial class CitationSearchPage : UserControl
             "OpenAlex"        => ("#EEF2FF", "#4F46E5", "OpenAlex"),
             "arXiv"           => ("#FFF7ED", "#EA580C", "arXiv"),
             "CrossRef"        => ("#F0FDF4", "#16A34A", "CrossRef"),
-            "SemanticScholar" => ("#F5F3FF", "#7C3AED", "Semantic Scholar"),
+            "Semantic Scholar" => ("#F5F3FF", "#7C3AED", "Semantic Scholar"),
             "CORE"            => ("#FFF1F2", "#E11D48", "CORE"),
-            "EuropePMC"       => ("#F0FDFA", "#0D9488", "Europe PMC"),
+            "Europe PMC"      => ("#F0FDFA", "#0D9488", "Europe PMC"),
             "PubMed"          => ("#FEF9C3", "#A16207", "PubMed"),
             "DBLP"            => ("#EFF6FF", "#2563EB", "DBLP"),
             _                  => ("#F9FAFB", "#6B7280", item.Source)

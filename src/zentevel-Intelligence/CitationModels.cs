@@ -48,6 +48,21 @@ public class CitationFixSuggestion
     public string FinalText => string.IsNullOrWhiteSpace(UserEditedText)
         ? (SuggestedFormatted ?? RefItem.RawText)
         : UserEditedText;
+
+    /// <summary>用户手动编辑时采用的操作</summary>
+    public CitationAction UserEditedAction { get; set; }
+
+    /// <summary>卡片上的接受状态（即 UserAccepted）</summary>
+    public bool IsAccepted { get => UserAccepted; set => UserAccepted = value; }
+
+    /// <summary>原文档中的编号</summary>
+    public int OldNum => RefItem.Number;
+
+    /// <summary>确定删除的条目（导出时从正文标注与参考文献表中去掉）</summary>
+    public bool IsOrphanFix => RecommendedAction == CitationAction.Remove && UserAccepted;
+
+    /// <summary>被删除条目的原编号</summary>
+    public int OrphanOldNum => RefItem.Number;
 }
 
 /// <summary>
@@ -78,6 +93,12 @@ public class MissingCitationSuggestion
 
     /// <summary>用户最终采纳</summary>
     public bool UserAccepted { get; set; }
+
+    /// <summary>同 UserAccepted（导出时读取）</summary>
+    public bool Accepted { get => UserAccepted; set => UserAccepted = value; }
+
+    /// <summary>用户手动输入了文献（而非选用推荐结果）</summary>
+    public bool IsCustom { get; set; }
 
     /// <summary>当前选中的候选参考文献（索引无效时为 null）</summary>
     public CitationResult? SelectedRef =>

@@ -285,5 +285,38 @@ public partial class IntelligentCitationPage : UserControl
         bodyPara.AppendChild(createMarkRun());
         return false;
     }
+
+    // ── 导出时插入补充引用标注（同 InsertMarkAfterText）
+    private static bool InsertCitationRun(TextPara para, string insertAfterText, string insertPosition, Func<TextRun> createRun)
+        => InsertMarkAfterText(para, insertAfterText, insertPosition, createRun);
+
+    // ── 在段落文字偏移 offset 处插入引用 run：拆分该位置所在的 run（沿用其 RunProperties）
+    private static bool InsertMarkAtOffset(TextPara para, string fullText,
+        System.Collections.Generic.List<(TextRun Run, int Start, int Len)> runOffsets, int offset, Func<TextRun> createMarkRun)
+    {
+        offset = Math.Clamp(offset, 0, fullText.Length);
+        var hit = runOffsets.FirstOrDefault(r => r.Len > 0 && offset > r.Start && offset <= r.Start + r.Len);
+        if (hit.Run == null)
+        {
+            // 偏移为 0：插在第一个有文字的 run 之前
+            var first = runOffsets.FirstOrDefault(r => r.Len > 0).Run;
+            if (first == null) return false;
+            first.InsertBeforeSelf(createMarkRun());
+            return true;
+        }
+        var mark = hit.Run.InsertAfterSelf(createMarkRun());
+        int cut = offset - hit.Start;
+        if (cut < hit.Len)
+        {
+            var text = string.Concat(hit.Run.Elements<Text>().Select(t => t.Text));
+            foreach (var t in hit.Run.Elements<Text>().ToList()) t.Remove();
+            hit.Run.AppendChild(new Text(text[..cut]) { Space = SpaceProcessingModeValues.Preserve });
+            var tail = new TextRun();
+            if (hit.Run.RunProperties != null) tail.AppendChild(hit.Run.RunProperties.CloneNode(true));
+            tail.AppendChild(new Text(text[cut..]) { Space = SpaceProcessingModeValues.Preserve });
+            mark.InsertAfterSelf(tail);
+        }
+        return true;
+    }
 }
 }

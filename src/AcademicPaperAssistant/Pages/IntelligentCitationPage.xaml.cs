@@ -539,6 +539,14 @@ namespace AcademicPaperAssistant
                 acceptBtn.Click += (_, _) => { s.IsAccepted = true; s.RecommendedAction = CitationAction.Replace; UpdateButtonState(); };
                 rejectBtn.Click += (_, _) => { s.RecommendedAction = CitationAction.Keep; s.IsAccepted = false; UpdateButtonState(); };
 
+                // 按接受状态高亮按钮；接受后才可手动编辑
+                void UpdateButtonState()
+                {
+                    acceptBtn.Style = (Style)Resources[s.IsAccepted ? "ActiveToggleBtn" : "ToggleActionBtn"];
+                    rejectBtn.Style = (Style)Resources[s.IsAccepted ? "ToggleActionBtn" : "ActiveToggleBtn"];
+                    editBtn.Visibility = s.IsAccepted ? Visibility.Visible : Visibility.Collapsed;
+                }
+
                 actionBtns.Children.Add(acceptBtn);
                 actionBtns.Children.Add(rejectBtn);
                 actionBtns.Children.Add(editBtn);

@@ -495,5 +495,74 @@ namespace AcademicPaperAssistant
                 throw;
             }
         }
+
+        // 旧编号的最终文本：接受且非保留 → 修正后文本；否则原文；无此编号 → 空
+        private static string GetFixedText(Dictionary<int, CitationFixSuggestion> numToFix, int oldNum)
+        {
+            if (!numToFix.TryGetValue(oldNum, out var fix)) return "";
+            return fix.UserAccepted && fix.RecommendedAction != CitationAction.Keep ? fix.FinalText : fix.RefItem.RawText;
+        }
+
+        // 分析段落序号 → body 直接子段落序号（解析器按 body.Elements<Paragraph>() 计数）
+        private static int MapAnalysisParaIndex(List<Paragraph> allParasDesc, Dictionary<Paragraph, int> descToElemIdx, int idx)
+        {
+            if (idx >= 0 && idx < descToElemIdx.Count) return idx;
+            if (idx >= 0 && idx < allParasDesc.Count && descToElemIdx.TryGetValue(allParasDesc[idx], out var elemIdx)) return elemIdx;
+            return -1;
+        }
+
+        private static readonly Regex _bracketMarkRx = new(@"\[\d[\d,，、\-–~～\s]*\]", RegexOptions.Compiled);
+
+        // 正文中被拆到多个 run 的 [n] / [n,m] 标注合并为一个独立 run（上标时与正文文字分开，只让标注上标）
+        private static void NormalizeCitationRuns(List<Paragraph> liveParas, int bodyParaCount, bool superscript, StringBuilder log)
+        {
+            int count = 0;
+            foreach (var para in liveParas.Take(bodyParaCount))
+            {
+                var full = string.Concat(para.Descendants<Text>().Select(t => t.Text));
+                foreach (Match m in _bracketMarkRx.Matches(full))
+                {
+                    // 段落全文不变，每次按当前 Text 划分重新定位
+                    var parts = new List<(Text T, int Start)>();
+                    int pos = 0;
+                    foreach (var t in para.Descendants<Text>().ToList())
+                    {
+                        if (t.Text.Length > 0 && pos < m.Index + m.Length && pos + t.Text.Length > m.Index) parts.Add((t, pos));
+                        pos += t.Text.Length;
+                    }
+                    var (first, firstStart) = parts[0];
+                    var (last, lastStart) = parts[^1];
+                    string prefix = first.Text[..(m.Index - firstStart)];
+                    string suffix = last.Text[(m.Index + m.Length - lastStart)..];
+                    if (parts.Count == 1 && (!superscript || prefix.Length + suffix.Length == 0)) continue;
+                    if (first.Parent is not Run anchor) continue;
+
+                    foreach (var (t, _) in parts) t.Text = "";
+                    first.Text = prefix;
+                    first.Space = SpaceProcessingModeValues.Preserve;
+                    Run NewRun(string text)
+                    {
+                        var run = new Run();
+                        if (anchor.RunProperties != null) run.AppendChild(anchor.RunProperties.CloneNode(true));
+                        run.AppendChild(new Text(text) { Space = SpaceProcessingModeValues.Preserve });
+                        return run;
+                    }
+                    var markRun = anchor.InsertAfterSelf(NewRun(m.Value));
+                    if (parts.Count == 1) markRun.InsertAfterSelf(NewRun(suffix));
+                    else { last.Text = suffix; last.Space = SpaceProcessingModeValues.Preserve; }
+                    count++;
+                }
+            }
+            log.AppendLine($"NormalizeCitationRuns: 整理 {count} 处引用标注 (superscript={superscript})");
+        }
+
+        // 参考文献标题：居中、加粗
+        private static void FormatReferenceHeading(Paragraph heading)
+        {
+            var pPr = heading.ParagraphProperties ?? heading.PrependChild(new ParagraphProperties());
+            pPr.Justification = new Justification { Val = JustificationValues.Center };
+            foreach (var run in heading.Descendants<Run>())
+                (run.RunProperties ?? run.PrependChild(new RunProperties())).Bold = new Bold();
+        }
     }
 }

@@ -13,6 +13,8 @@ namespace AcademicPaperAssistant
         public int RefNumber { get; set; }
         public string RefAuthorYear { get; set; } = string.Empty;
         public string Context { get; set; } = string.Empty;
+        /// <summary>数字编号引用的编号文本（作者-年份引用为 null）</summary>
+        public string? ExistingRefNum => RefNumber > 0 ? RefNumber.ToString() : null;
     }
 
     public class RefListItem

@@ -121,6 +121,44 @@ namespace AcademicPaperAssistant
                 log.AppendLine($"ClearOldRefEntries: 从第{refEntryStart}段共删除 {deleted} 个段落");
             }
         }
+        // RenumberScope 的字段（上面的方法读取）
+        private sealed partial class RenumberScope
+        {
+            public HashSet<int> removedOldNums; public Dictionary<int, int> oldToNew; public Dictionary<int, string> newNumToText;
+            public Body body; public List<Paragraph> liveParas;
+            public Func<int, bool>? bpt; public Func<int, int>? bpu;
+        }
+
+        // ── 导出用的静态入口（方法体由上面的嵌套辅助类完成）
+        private static Run CreateEndnoteReferenceRun(int endnoteId) => new EndnoteRunFactory { localEid = endnoteId }.CreateEndnoteRun();
+
+        private static Run CreateCitationRun(int number, bool superscript)
+            => new NumberRunFactory { localNum = number, applySuperLocal = superscript }.CreateNumberRun();
+
+        private static string RenumberCitation(RegexMatch m, Dictionary<int, int> oldToNew, HashSet<int> removedOldNums)
+            => new RenumberScope { oldToNew = oldToNew, removedOldNums = removedOldNums }.RenumberCitation(m);
+
+        private static string ReplaceWithEndnoteIds(RegexMatch m, Dictionary<int, int> oldToNew, HashSet<int> removedOldNums,
+            Dictionary<int, int> endnoteIdMap, List<int> insertIds)
+            => new EndnoteCollector
+            {
+                insertIds = insertIds,
+                mapScope = new EndnoteMapScope { endnoteIdMap = endnoteIdMap, renumber = new RenumberScope { oldToNew = oldToNew, removedOldNums = removedOldNums } }
+            }.CollectEndnoteIds(m);
+
+        private static void AppendReferenceSection(Body body, Dictionary<int, string> newNumToText)
+            => new RenumberScope { body = body, newNumToText = newNumToText }.AppendReferenceSection();
+
+        // 清除旧参考文献条目后写入新表；尾注模式连标题一起删除（条目已在尾注中）
+        private static void RebuildReferenceSection(Body body, List<Paragraph> liveParas, Dictionary<int, string> newNumToText,
+            int refStart, bool useEndnote, System.Text.StringBuilder log)
+        {
+            var scope = new RenumberScope { body = body, liveParas = liveParas, newNumToText = newNumToText };
+            var logScope = new LogScope { log = log };
+            scope.ClearOldReferenceEntries(refStart, useEndnote, ref logScope);
+            if (!useEndnote) scope.InsertReferenceEntries(liveParas[refStart]);
+        }
+
         private sealed class EndnoteCollector
         {
             public List<int> insertIds; public EndnoteMapScope mapScope;

@@ -231,6 +231,31 @@ namespace AcademicPaperAssistant
 
             border.Child = sp;
             return border;
+
+            // 按当前采纳状态设置按钮初始样式
+            void UpdateMissingButtons(MissingCitationSuggestion m)
+            {
+                acceptBtn!.Style = (Style)Resources[m.UserAccepted ? "ActiveToggleBtn" : "ToggleActionBtn"];
+                cancelBtn!.Style = (Style)Resources["ToggleActionBtn"];
+            }
+        }
+
+        private void UpdateMissingKept(MissingCitationSuggestion ms, Border statusBadge, Border card)
+            => SetMissingDecision(ms, statusBadge, card, true);
+
+        private void UpdateMissingSkipped(MissingCitationSuggestion ms, Border statusBadge, Border card)
+            => SetMissingDecision(ms, statusBadge, card, false);
+
+        // 确定补充 / 取消：记录决定，更新状态徽章、卡片边框与按钮样式（按钮行是卡片内容的最后一行）
+        private void SetMissingDecision(MissingCitationSuggestion ms, Border statusBadge, Border card, bool kept)
+        {
+            ms.UserAccepted = kept;
+            ((TextBlock)statusBadge.Child).Text = kept ? "✔ 已确定补充" : "✕ 已跳过";
+            statusBadge.Background = new SolidColorBrush(HexColor(kept ? "#059669" : "#6B7280"));
+            card.BorderBrush = new SolidColorBrush(HexColor(kept ? "#059669" : "#D1D5DB")) { Opacity = kept ? 1 : 0.6 };
+            card.BorderThickness = new Thickness(kept ? 2 : 1);
+            foreach (var b in ((Panel)((Panel)card.Child).Children[^1]).Children.OfType<Button>())
+                b.Style = (Style)Resources[(b.Tag as string == "accept") == kept ? "ActiveToggleBtn" : "ToggleActionBtn"];
         }
 
         // ────────────────────────────────────────────
