@@ -46,7 +46,7 @@ public partial class CitationSearchPage : UserControl
     private void SearchBox_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter)
-            DoSearchAsync();
+            SearchButton_Click(sender, e);
     }
 
     /// <summary>
