@@ -55,6 +55,21 @@ public class MarkdownTests
     }
 
     [Fact]
+    public async Task InlineFormulas_DollarAndParenthesis_BothBecomeOmml()
+    {
+        var path = Path.Combine(Standin.NewDir(), "inline.docx");
+        new MarkdownToWordService().ConvertMarkdownToWord("已知 $a^2$ 成立，设 \\(b_1\\) 为变量。", path, new MarkdownToWordService.ExportOptions());
+        await new WordFormulaReplacementService(new Dictionary<string, string> { ["a^2"] = Omml("a2"), ["b_1"] = Omml("b1") })
+            .ReplaceFormulasInWordAsync(path);
+
+        using var doc = WordprocessingDocument.Open(path, false);
+        var body = doc.MainDocumentPart!.Document.Body!;
+        Assert.Equal(new[] { "a2", "b1" }, body.Descendants<M.OfficeMath>().Select(m => m.InnerText));
+        Assert.DoesNotContain("\\(", body.InnerText);
+        Assert.DoesNotContain("(b_1)", body.InnerText);
+    }
+
+    [Fact]
     public void MermaidBlocks_UseCachedImage_ElseStayCode_AndBlankLinesFollowTheOption()
     {
         var png = new byte[40];
