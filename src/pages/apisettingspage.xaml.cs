@@ -16,6 +16,7 @@ public partial class ApiSettingsPage : UserControl
     {
         InitializeComponent();
         Loaded += (s, e) => LoadSettings();
+        ApiKeyBox.PasswordChanged += (s, e) => UpdateTestButton();
     }
 
     #region 初始化
@@ -121,8 +122,8 @@ public partial class ApiSettingsPage : UserControl
         AzureFields.Visibility = isAz ? Visibility.Visible : Visibility.Collapsed;
         CustomFields.Visibility = isCu ? Visibility.Visible : Visibility.Collapsed;
 
-        // 自有 Key 输入区：当选择自有Key 且 Provider 不是 Azure/Custom 时显示 API Key 输入框
-        UserKeyFields.Visibility = (isAz || isCu) ? Visibility.Collapsed :
+        // 自有 Key 输入区：当选择自有Key 且 Provider 不是 Custom 时显示 API Key 输入框
+        UserKeyFields.Visibility = isCu ? Visibility.Collapsed :
             UserKeyRadio.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
 
         // API Key 输入框标签
@@ -243,7 +244,7 @@ public partial class ApiSettingsPage : UserControl
         PlatformKeyInfo.Visibility = isUser ? Visibility.Collapsed : Visibility.Visible;
         bool isAz = AzProviderRadio.IsChecked == true;
         bool isCu = CuProviderRadio.IsChecked == true;
-        UserKeyFields.Visibility = !isUser || isAz || isCu ? Visibility.Collapsed : Visibility.Visible;
+        UserKeyFields.Visibility = !isUser || isCu ? Visibility.Collapsed : Visibility.Visible;
 
         if (isUser)
             ApiKeyBox.Password = GetCurrentKeyFromSettings();
@@ -256,7 +257,8 @@ public partial class ApiSettingsPage : UserControl
         // 根据当前状态判断是否可以测试
         if (UserKeyRadio.IsChecked == true)
         {
-            TestBtn.IsEnabled = !string.IsNullOrWhiteSpace(ApiKeyBox.Password);
+            // 自定义接口的 Key 可为空
+            TestBtn.IsEnabled = CuProviderRadio.IsChecked == true || !string.IsNullOrWhiteSpace(ApiKeyBox.Password);
         }
         else if (DsProviderRadio.IsChecked == true)
         {
@@ -284,8 +286,9 @@ public partial class ApiSettingsPage : UserControl
 
             if (UserKeyRadio.IsChecked == true)
             {
-                string testKey = ApiKeyBox.Password;
-                if (string.IsNullOrWhiteSpace(testKey))
+                bool isCu = CuProviderRadio.IsChecked == true;
+                string testKey = isCu ? CustomApiKeyBox.Password : ApiKeyBox.Password;
+                if (string.IsNullOrWhiteSpace(testKey) && !isCu)
                 { ShowStatus("warn", "请先输入 API Key"); return; }
 
                 testProvider = DsProviderRadio.IsChecked == true
@@ -399,8 +402,10 @@ public partial class ApiSettingsPage : UserControl
             if (_settings.IsUserKey)
             {
                 AiProviderFactory.Clear();
-                string key = ApiKeyBox.Password;
-                if (string.IsNullOrWhiteSpace(key)) return;
+                // 自定义接口的 Key 在 CustomApiKeyBox 中，可为空（与启动时的注册一致）
+                bool isCu = _settings.DefaultProvider == "CustomOpenAI";
+                string key = isCu ? CustomApiKeyBox.Password : ApiKeyBox.Password;
+                if (string.IsNullOrWhiteSpace(key) && !isCu) return;
 
                 if (_settings.DefaultProvider == "DeepSeek")
                     AiProviderFactory.Register(new DeepSeekProvider(key), isDefault: true);
