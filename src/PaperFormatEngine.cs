@@ -1126,8 +1126,9 @@ namespace AcademicPaperAssistant.Services
             var body = doc.MainDocumentPart?.Document?.Body;
             if (body == null) return violations;
 
-            var paragraphs = body.Descendants<Paragraph>().ToList();
-            var analysisMap = mapping.ToDictionary(a => a.ParagraphIndex);
+            // 导出时会删除空行：按先后顺序把分析中的非空段落与文档中的非空段落配对
+            var paragraphs = body.Descendants<Paragraph>().Where(p => !string.IsNullOrWhiteSpace(string.Concat(p.Descendants<Text>().Select(t => t.Text)))).ToList();
+            var analysisMap = mapping.Where(a => !string.IsNullOrWhiteSpace(a.Text)).Select((a, i) => (a, i)).ToDictionary(x => x.i, x => x.a);
 
             int coverSkipped = 0;
             foreach (var kv in analysisMap)
@@ -1145,13 +1146,16 @@ namespace AcademicPaperAssistant.Services
                 var font = style.Font;
 
                 var para = paragraphs[kv.Key];
+                // 关键词段落的首个 Run 是标签（如"关键词："），内容格式看最后一个 Run
+                var run = analysis.MappedStyleKey is "keyword_content" or "keyword_content_en"
+                    ? para.Descendants<Run>().LastOrDefault() : para.Descendants<Run>().FirstOrDefault();
                 var snippet = analysis.Text.Length > 30
                     ? analysis.Text.Substring(0, 30) + "..."
                     : analysis.Text;
 
                 if (font.FontSize > 0)
                 {
-                    var actualSizeHalf = para.Descendants<Run>().FirstOrDefault()?.RunProperties?.FontSize?.Val?.Value
+                    var actualSizeHalf = run?.RunProperties?.FontSize?.Val?.Value
                         ?? para.ParagraphProperties?.ParagraphMarkRunProperties?.GetFirstChild<FontSize>()?.Val?.Value;
                     if (actualSizeHalf != null)
                     {
@@ -1160,7 +1164,7 @@ namespace AcademicPaperAssistant.Services
                         {
                             violations.Add(new FormatViolation
                             {
-                                ParagraphIndex = kv.Key,
+                                ParagraphIndex = analysis.ParagraphIndex,
                                 Text = snippet,
                                 RuleName = style.DisplayName,
                                 Field = "字号",
@@ -1173,13 +1177,13 @@ namespace AcademicPaperAssistant.Services
 
                 if (!string.IsNullOrEmpty(font.FontName))
                 {
-                    var actualFont = para.Descendants<Run>().FirstOrDefault()?.RunProperties?.RunFonts?.EastAsia?.Value
+                    var actualFont = run?.RunProperties?.RunFonts?.EastAsia?.Value
                         ?? para.ParagraphProperties?.ParagraphMarkRunProperties?.GetFirstChild<RunFonts>()?.EastAsia?.Value;
                     if (actualFont != null && actualFont != font.FontName)
                     {
                         violations.Add(new FormatViolation
                         {
-                            ParagraphIndex = kv.Key,
+                            ParagraphIndex = analysis.ParagraphIndex,
                             Text = snippet,
                             RuleName = style.DisplayName,
                             Field = "中文字体",
@@ -1204,7 +1208,7 @@ namespace AcademicPaperAssistant.Services
                     {
                         violations.Add(new FormatViolation
                         {
-                            ParagraphIndex = kv.Key,
+                            ParagraphIndex = analysis.ParagraphIndex,
                             Text = snippet,
                             RuleName = style.DisplayName,
                             Field = "对齐方式",

@@ -50,29 +50,30 @@ public class WordFormatTests
         try
         {
             var src = BuildDoc((null, "本科毕业论文"), (null, "摘要"), (null, "本文研究学位论文的自动排版方法。"),
-                ("Heading1", "第1章 绪论"), ("Heading2", "1.1 研究背景"), (null, "排版规范要求正文使用宋体小四。"));
+                (null, ""), (null, "关键词：自动排版；学位论文"), ("Heading1", "第1章 绪论"), ("Heading2", "1.1 研究背景"), (null, "排版规范要求正文使用宋体小四。"));
             var spec = DefaultSpec();
 
             var (analyses, tokens) = await PaperAnalysisService.AnalyzeParagraphsAsync(src, spec);
             Assert.Equal(MappingSource.AI, analyses[0].Source);
             Assert.True(tokens > 0);
-            Assert.Equal(new[] { "abstract_title_cn", "abstract_body_cn", "heading1", "heading2", "body_text" },
+            Assert.Equal(new[] { "abstract_title_cn", "abstract_body_cn", "body_text", "keyword_content", "heading1", "heading2", "body_text" },
                 analyses.Skip(1).Select(a => a.MappedStyleKey));
 
             var mapping = analyses.Cast<ParagraphAnalysis>().ToList();
             var before = PaperFormatEngine.ValidateFormat(src, spec, mapping);
-            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, before.Select(v => v.ParagraphIndex).Distinct().Order());
+            Assert.Equal(new[] { 1, 2, 4, 5, 6, 7 }, before.Select(v => v.ParagraphIndex).Distinct().Order());
 
             var output = Path.Combine(Path.GetDirectoryName(src)!, "formatted.docx");
             await PaperFormatEngine.ApplyFormatAsync(src, output, spec, mapping);
             Assert.Empty(PaperFormatEngine.ValidateFormat(output, spec, mapping));
 
             var paras = Paragraphs(output);
-            Assert.Equal(("黑体", "Times New Roman", "32"), RunFormat(paras[3]));
-            Assert.Equal(("480", "360"), (paras[3].ParagraphProperties!.SpacingBetweenLines!.Before?.Value, paras[3].ParagraphProperties!.SpacingBetweenLines!.Line?.Value));
-            Assert.Equal(("黑体", "Times New Roman", "28"), RunFormat(paras[4]));
-            Assert.Equal(("宋体", "Times New Roman", "24"), RunFormat(paras[5]));
-            Assert.Equal(("360", "480"), (paras[5].ParagraphProperties!.SpacingBetweenLines!.Line?.Value, paras[5].ParagraphProperties!.Indentation!.FirstLine?.Value));
+            Assert.Equal(7, paras.Count);   // 空行已被删除
+            Assert.Equal(("黑体", "Times New Roman", "32"), RunFormat(paras[4]));
+            Assert.Equal(("480", "360"), (paras[4].ParagraphProperties!.SpacingBetweenLines!.Before?.Value, paras[4].ParagraphProperties!.SpacingBetweenLines!.Line?.Value));
+            Assert.Equal(("黑体", "Times New Roman", "28"), RunFormat(paras[5]));
+            Assert.Equal(("宋体", "Times New Roman", "24"), RunFormat(paras[6]));
+            Assert.Equal(("360", "480"), (paras[6].ParagraphProperties!.SpacingBetweenLines!.Line?.Value, paras[6].ParagraphProperties!.Indentation!.FirstLine?.Value));
             Assert.Equal(W.JustificationValues.Center, paras[1].ParagraphProperties!.Justification!.Val!.Value);
         }
         finally

@@ -598,7 +598,7 @@ namespace AcademicPaperAssistant
                 ExportBtn.IsEnabled = true;
                 ValidateBtn.IsEnabled = false;
                 _analysisCompleted = true;
-                int matchedCount = analyses.Count(a => a.Source != MappingSource.Unmatched);
+                int matchedCount = analyses.Count(a => a.Source != MappingSource.Unmatched && !string.IsNullOrWhiteSpace(a.Text));
                 int totalCount = analyses.Count(a => !string.IsNullOrWhiteSpace(a.Text));
                 SetStatus($"分析完成: 匹配 {matchedCount}/{totalCount} 个段落");
                 RightTabs.SelectedIndex = 2;
