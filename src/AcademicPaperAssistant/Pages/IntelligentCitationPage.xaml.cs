@@ -536,7 +536,9 @@ namespace AcademicPaperAssistant
                 UpdateButtonState();
 
 
-                acceptBtn.Click += (_, _) => { s.IsAccepted = true; s.RecommendedAction = CitationAction.Replace; UpdateButtonState(); };
+                // 分析建议删除的条目，接受后仍按删除处理
+                var analyzedAction = s.RecommendedAction;
+                acceptBtn.Click += (_, _) => { s.IsAccepted = true; s.RecommendedAction = analyzedAction == CitationAction.Remove ? CitationAction.Remove : CitationAction.Replace; UpdateButtonState(); };
                 rejectBtn.Click += (_, _) => { s.RecommendedAction = CitationAction.Keep; s.IsAccepted = false; UpdateButtonState(); };
 
                 // 按接受状态高亮按钮；接受后才可手动编辑

@@ -64,6 +64,7 @@ namespace AcademicPaperAssistant
                                   isFixOnly: false,
                                   oldNum: int.Parse(m.ExistingRefNum!),
                                   missing: (MissingCitationSuggestion?)null))
+                    .Where(x => !removedOldNums.Contains(x.oldNum)) // 删除的条目不分配新编号
                     .ToList();
                 var missingInserts = acceptedMissing
                     .Select(m => (paraIdx: m.ParagraphIndex,
@@ -332,7 +333,8 @@ namespace AcademicPaperAssistant
                     }
                     log.AppendLine($"创建了 {endnoteIdMap.Count} 个 Word Endnote");
 
-                    // 正文中的 [N] 替换为尾注引用
+                    // 正文中的 [N] 替换为尾注引用（先把每个 [N] 整理为独立 run，尾注引用插在原位置）
+                    NormalizeCitationRuns(liveParas, bodyParaCount, true, log);
                     for (int idx = 0; idx < bodyParaCount; idx++)
                     {
                         foreach (var run in liveParas[idx].Descendants<Run>().ToList())
@@ -340,10 +342,10 @@ namespace AcademicPaperAssistant
                             foreach (var textElem in run.Elements<Text>().ToList())
                             {
                                 var original = textElem.Text;
-                                if (string.IsNullOrEmpty(original) || !citationRegex.IsMatch(original)) continue;
+                                if (string.IsNullOrEmpty(original) || !_bracketMarkRx.IsMatch(original)) continue;
 
                                 var insertIds = new List<int>();
-                                textElem.Text = citationRegex.Replace(original,
+                                textElem.Text = _bracketMarkRx.Replace(original,
                                     match => ReplaceWithEndnoteIds(match, oldToNew, removedOldNums, endnoteIdMap, insertIds));
 
                                 Run anchor = run;
@@ -416,7 +418,7 @@ namespace AcademicPaperAssistant
                                 if (replaced != original)
                                     textElem.Text = replaced;
 
-                                if (!string.IsNullOrEmpty(replaced) && citationRegex.IsMatch(replaced))
+                                if (!string.IsNullOrEmpty(replaced) && _bracketMarkRx.IsMatch(replaced))
                                 {
                                     var runPr = run.GetFirstChild<RunProperties>() ?? run.PrependChild(new RunProperties());
                                     var vertAlign = runPr.GetFirstChild<VerticalTextAlignment>();
@@ -511,7 +513,7 @@ namespace AcademicPaperAssistant
             return -1;
         }
 
-        private static readonly Regex _bracketMarkRx = new(@"\[\d[\d,，、\-–~～\s]*\]", RegexOptions.Compiled);
+        private static readonly Regex _bracketMarkRx = new(@"\[(\d[\d,，、\-–~～\s]*)\]", RegexOptions.Compiled);
 
         // 正文中被拆到多个 run 的 [n] / [n,m] 标注合并为一个独立 run（上标时与正文文字分开，只让标注上标）
         private static void NormalizeCitationRuns(List<Paragraph> liveParas, int bodyParaCount, bool superscript, StringBuilder log)
