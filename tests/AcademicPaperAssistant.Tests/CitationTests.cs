@@ -19,6 +19,8 @@ public class CitationTests
     {
         var merged = await CitationSearchService.MultiSourceSearchAsync("graph networks", topK: 5);
         Assert.Equal(new[] { "Graph Attention Networks", Gcn }, merged.Select(r => r.Title).Order());
+        // 合并保留的记录带有其他来源给出的期刊（OpenAlex 的记录没有期刊）
+        Assert.All(merged, r => Assert.Equal("International Conference on Learning Representations", r.Journal));
 
         // 每个源按自己的格式解析（arXiv 无 DOI，给出链接；CORE 用平台配置的 Key）
         Func<string, int, Task<List<CitationResult>>>[] sources =
@@ -46,6 +48,7 @@ public class CitationTests
             Real, NearTitle, Invented,
             "[4] Hochreiter S, Schmidhuber J. Long short-term memory[J]. Neural Computation, 1998, 9(8): 1735-1780. DOI: 10.1162/neco.1997.9.8.1735",
             "[5] 张伟, 李明. 基于深度学习的城市交通流量预测研究[J]. 计算机学报, 2020, 43(5): 1-10.",
+            Real.Replace("2016:", "2015:"),
         });
 
         Assert.Equal(VerifyStatus.Verified, results[0].Status);
@@ -61,6 +64,9 @@ public class CitationTests
         // 中文文献查不到：数据库未覆盖，而非编造
         Assert.Equal(VerifyStatus.CoverageGap, results[4].Status);
         Assert.Contains("中文文献", results[4].NotFoundReason);
+        // 会议论文年份写在冒号前（2015: 770-778）：年份不符
+        Assert.Equal(VerifyStatus.Suspicious, results[5].Status);
+        Assert.Contains("年份不符", Assert.Single(results[5].Mismatches));
     }
 
     [Fact]

@@ -50,7 +50,7 @@ namespace AcademicPaperAssistant.Services
     public static class CitationParser
     {
         private static readonly Regex _doiRe = new(@"(?:doi[:\s/]+|https?://doi\.org/)([\w.\-/()]+)", RegexOptions.IgnoreCase);
-        private static readonly Regex _yearRe = new(@"(?:^|[\s,\(\[])((19|20)\d{2})(?:[\s,\.\)\]]|$)");
+        private static readonly Regex _yearRe = new(@"(?:^|[\s,\(\[])((19|20)\d{2})(?:[\s,\.\)\]:：]|$)");
 
         public static ParsedCitation Parse(string line)
         {
