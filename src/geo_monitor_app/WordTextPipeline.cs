@@ -205,14 +205,15 @@ namespace AcademicPaperAssistant
         {
             if (numFmt == null) return number.ToString();
 
-            string val = numFmt.ToString();
-            if (val == "decimal") return number.ToString();
-            if (val == "chineseCounting" || val == "chineseCountingThousand")
+            // OpenXml 3.x 中 NumberFormatValues 为结构体，ToString() 不是 XML 取值，直接比较值
+            var val = numFmt.Value;
+            if (val == NumberFormatValues.Decimal) return number.ToString();
+            if (val == NumberFormatValues.ChineseCounting || val == NumberFormatValues.ChineseCountingThousand)
                 return NumberToChinese(number);
-            if (val == "upperLetter") return NumberToLetter(number, 'A');
-            if (val == "lowerLetter") return NumberToLetter(number, 'a');
-            if (val == "upperRoman") return NumberToRoman(number, true);
-            if (val == "lowerRoman") return NumberToRoman(number, false);
+            if (val == NumberFormatValues.UpperLetter) return NumberToLetter(number, 'A');
+            if (val == NumberFormatValues.LowerLetter) return NumberToLetter(number, 'a');
+            if (val == NumberFormatValues.UpperRoman) return NumberToRoman(number, true);
+            if (val == NumberFormatValues.LowerRoman) return NumberToRoman(number, false);
             return number.ToString();
         }
 

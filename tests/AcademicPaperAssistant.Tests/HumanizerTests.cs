@@ -33,27 +33,43 @@ public class HumanizerTests
     }
 
     [Fact]
-    public async Task DocumentMode_RewritesHighScoreSection_AndExportsIt()
+    public async Task DocumentMode_RewritesHighScoreSection_AndExportsIt_TocAndNumberedHeadingsUnchanged()
     {
         Standin.UseLlm();
         await Standin.ClearRepliesAsync();
         var dir = Standin.NewDir();
+        // 章标题由 Word 编号（lvlText "第%1章"，chineseCounting），Run 文本只有"绪论"
+        static W.Paragraph Chapter(string text)
+        {
+            var p = TestDocx.Para(text, "Heading1");
+            p.ParagraphProperties!.Append(new W.NumberingProperties(new W.NumberingLevelReference { Val = 0 }, new W.NumberingId { Val = 1 }));
+            return p;
+        }
         var src = TestDocx.Build(Path.Combine(dir, "paper.docx"),
             TestDocx.Para("摘要"), TestDocx.Para("本文研究小样本图像识别。"),
-            TestDocx.Para("第一章 绪论", "Heading1"), TestDocx.Para(AiPart1), TestDocx.Para(""), TestDocx.Para(AiPart2),
-            TestDocx.Para("第二章 数据", "Heading1"), TestDocx.Para(PlainText),
+            Chapter("绪论"), TestDocx.Para(AiPart1), TestDocx.Para(""), TestDocx.Para(AiPart2),
+            Chapter("数据"), TestDocx.Para(PlainText),
             TestDocx.Para("参考文献"), TestDocx.Para("[1] 张三. 图像识别[J]. 2020."));
+        using (var doc = WordprocessingDocument.Open(src, true))
+        {
+            // 目录内容控件（w:sdt）放在摘要之后
+            doc.MainDocumentPart!.Document!.Body!.InsertAt(new W.SdtBlock(new W.SdtContentBlock(
+                TestDocx.Para("目录"), TestDocx.Para("第一章 绪论 1"), TestDocx.Para("第二章 数据 2"))), 2);
+            doc.MainDocumentPart.AddNewPart<NumberingDefinitionsPart>().Numbering = new W.Numbering(
+                new W.AbstractNum(new W.Level(new W.NumberingFormat { Val = W.NumberFormatValues.ChineseCounting }, new W.LevelText { Val = "第%1章" }) { LevelIndex = 0 }) { AbstractNumberId = 0 },
+                new W.NumberingInstance(new W.AbstractNumId { Val = 0 }) { NumberID = 1 });
+        }
 
         // 与 AiHumanizerPage 相同的流程：解析 → 分节 → 评分 → 高分节改写 → 映射回段落 → 复评 → 导出
         var parsed = AiHumanizerService.ExtractParagraphsOnly(src);
         var sections = await SectionHumanizerService.ExtractSectionsAsync(src, parsed);
         var body = sections.Where(s => s.IsBodyContent).ToList();
-        Assert.Equal(new[] { "第一章 绪论", "第二章 数据" }, body.Select(s => s.Heading));
+        Assert.Equal(new[] { "第一章绪论", "第二章数据" }, body.Select(s => s.Heading));
         SectionHumanizerService.AnalyzeSections(body);
         var section = Assert.Single(body, s => s.AiScore >= 40);
-        Assert.Equal("第一章 绪论", section.Heading);
+        Assert.Equal("第一章绪论", section.Heading);
 
-        await Standin.QueueReplyAsync("【第一章 绪论】\n深度学习已是图像识别的常用方法，卷积网络负责提取特征。\n迁移学习让小样本任务也能训练出可用的模型。");
+        await Standin.QueueReplyAsync("【第一章绪论】\n深度学习已是图像识别的常用方法，卷积网络负责提取特征。\n迁移学习让小样本任务也能训练出可用的模型。");
         var result = await SectionHumanizerService.HumanizeSectionAsync(section, HumanizeIntensity.Medium, HumanizeStyle.Academic);
         Assert.True(result.Success, result.ErrorMessage);
         var mapped = SectionHumanizerService.MapSectionToParagraphs(result.HumanizedText, section.Paragraphs);
@@ -63,12 +79,9 @@ public class HumanizerTests
 
         var dst = Path.Combine(dir, "out.docx");
         await AiHumanizerService.ExportHumanizedDocumentAsync(src, dst, parsed);
-        var texts = TestDocx.Texts(dst);
-        Assert.Equal("第一章 绪论", texts[2]);
-        Assert.Equal("深度学习已是图像识别的常用方法，卷积网络负责提取特征。", texts[3]);
-        Assert.Equal("", texts[4]);
-        Assert.Equal("迁移学习让小样本任务也能训练出可用的模型。", texts[5]);
-        Assert.Equal(PlainText, texts[7]);
+        Assert.Equal(new[] { "摘要", "本文研究小样本图像识别。", "目录", "第一章 绪论 1", "第二章 数据 2", "绪论",
+                "深度学习已是图像识别的常用方法，卷积网络负责提取特征。", "", "迁移学习让小样本任务也能训练出可用的模型。", "数据", PlainText,
+                "参考文献", "[1] 张三. 图像识别[J]. 2020." }, TestDocx.Texts(dst));
     }
 
     [Fact]
@@ -118,7 +131,12 @@ internal static class TestDocx
         return path;
     }
 
-    public static List<string> Texts(string path) => Paragraphs(path).Select(p => p.InnerText).ToList();
+    /// <summary>全部段落文本（含内容控件内的段落）</summary>
+    public static List<string> Texts(string path)
+    {
+        using var doc = WordprocessingDocument.Open(path, false);
+        return doc.MainDocumentPart!.Document!.Body!.Descendants<W.Paragraph>().Select(p => p.InnerText).ToList();
+    }
 
     public static List<W.Paragraph> Paragraphs(string path)
     {

@@ -1,3 +1,6 @@
+using AcademicPaperAssistant.Models;
+using AcademicPaperAssistant.Services.AI;
+using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.Features;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
@@ -41,5 +44,40 @@ public class TranslationTests
         Assert.Equal("24", props[1]!.FontSize!.Val!.Value);
         Assert.NotNull(props[3]!.Italic);
         Assert.Equal("21", props[3]!.FontSize!.Val!.Value);
+    }
+
+    [Fact]
+    public async Task Translation_SendsModelSelectedInApiSettings_NotTemplateModel()
+    {
+        Standin.UseLlm();
+        try
+        {
+            // API 设置：选择 OpenAI 与其模型（Provider 指向 LLM 替身，记录送出的 model）
+            var settings = ApiSettings.Load();
+            settings.DefaultProvider = "OpenAI";
+            settings.OpenAiModel = "gpt-5.4-mini";
+            settings.Save();
+            var openAi = new ModelRecorder(new OpenAiProvider("sk-test", Standin.Url + "/v1/chat/completions"));
+            AiProviderFactory.Register(openAi, isDefault: true);
+            await Standin.ClearRepliesAsync();
+
+            var r = await WordTranslationService.TranslateSingleParagraphAsync("研究背景", "英语");
+            Assert.True(r.Success, r.ErrorMessage);
+            Assert.Equal("gpt-5.4-mini", Assert.Single(openAi.Models));
+        }
+        finally
+        {
+            Standin.UseLlm();
+        }
+    }
+
+    private sealed class ModelRecorder(IAiProvider inner) : IAiProvider
+    {
+        public List<string> Models { get; } = new();
+        public string Name => inner.Name;
+        public IReadOnlyList<string> SupportedModels => inner.SupportedModels;
+        public bool SupportVision => inner.SupportVision;
+        public Task<AiResponse> SendAsync(AiRequest request, CancellationToken ct = default) { Models.Add(request.Model); return inner.SendAsync(request, ct); }
+        public Task<AiResponse> SendStreamingAsync(AiRequest request, Action<string> onChunk, CancellationToken ct = default) => inner.SendStreamingAsync(request, onChunk, ct);
     }
 }

@@ -345,10 +345,11 @@ public static class SectionHumanizerService
         int lineIdx = 0;
         for (int i = 0; i < originalParagraphs.Count; i++)
         {
-            // 标题段落、空段落（组装全文时已跳过）保持原样
+            // 标题段落、空段落（组装全文时已跳过）保持原样：返回空串，导出时不改写
+            //（分析文本含 Word 列表编号，如"第一章绪论"，与段落 Run 文本不同，不能写回）
             if (GetHeadingLevel(originalParagraphs[i]) >= 1 || string.IsNullOrWhiteSpace(originalParagraphs[i].Text))
             {
-                result.Add(originalParagraphs[i].Text);
+                result.Add("");
             }
             // 根据改写结果中的段标记映射
             else if (lineIdx < lines.Count && !lines[lineIdx].StartsWith("【"))

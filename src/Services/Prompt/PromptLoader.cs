@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services.AI.Models;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
@@ -139,7 +140,8 @@ namespace AcademicPaperAssistant.Services.Prompt
                                        string? overrideModel = null)
         {
             var template = LoadTemplate(templateName);
-            return Render(template, variables, overrideModel);
+            // 【统一配置】未指定时使用 API 设置中选定的模型（与 PromptService、计费一致），忽略模板中的 model
+            return Render(template, variables, overrideModel ?? ApiSettings.Load().GetSelectedModel());
         }
 
         /// <summary>

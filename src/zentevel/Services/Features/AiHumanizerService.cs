@@ -63,7 +63,7 @@ public class AiHumanizerService : IFeatureService
         var body = doc.MainDocumentPart?.Document?.Body;
         if (body == null) return paragraphs;
 
-        foreach (var para in body.Descendants<Paragraph>())
+        foreach (var para in AnalysisParagraphs(body))
         {
             var paraInfo = new ParagraphFormatInfo();
 
@@ -141,6 +141,10 @@ public class AiHumanizerService : IFeatureService
 
         return paragraphs;
     }
+
+    /// <summary>与 PaperAnalysisService 编号相同的段落：正文直属段落和正文表格单元格内的段落（不含目录等内容控件内的段落）</summary>
+    private static IEnumerable<Paragraph> AnalysisParagraphs(Body body) =>
+        body.Descendants<Paragraph>().Where(p => p.Parent is Body || (p.Parent is TableCell && p.Parent.Parent?.Parent?.Parent is Body));
 
     public static AiAnalysisResult AnalyzeParagraph(string text) => AiPatternAnalyzer.Analyze(text);
 
@@ -329,7 +333,7 @@ public class AiHumanizerService : IFeatureService
             var body = doc.MainDocumentPart?.Document?.Body;
             if (body == null) return;
 
-            var origParagraphs = body.Descendants<Paragraph>().ToList();
+            var origParagraphs = AnalysisParagraphs(body).ToList();
             var total = Math.Min(origParagraphs.Count, paragraphs.Count);
 
             for (int i = 0; i < total; i++)
