@@ -12,7 +12,7 @@ public class ChartTests
     private static readonly PythonChartService Service = PythonChartService.Instance;
 
     /// <summary>LLM 回复的绘图代码：只用标准库写出 output.png，宽 = 行数，高 = 最大得分</summary>
-    private static string PythonReply(string readRows) => $$"""
+    internal static string PythonReply(string readRows) => $$"""
         ```python
         import csv, io, struct, zlib
         {{readRows}}
@@ -25,14 +25,14 @@ public class ChartTests
 
     private const string Raising = "```python\nraise ValueError('列 score 不存在')\n```";
 
-    private static async Task UseChartStandinAsync()
+    internal static async Task UseChartStandinAsync()
     {
         Standin.UseLlm();
         await Standin.ClearRepliesAsync();
         Service.ServiceUrl = Standin.Url;
     }
 
-    private static (int Width, int Height) PngSize(string path)
+    internal static (int Width, int Height) PngSize(string path)
     {
         var png = File.ReadAllBytes(path);
         return (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
@@ -60,6 +60,11 @@ public class ChartTests
         Assert.True(result.Success);
         Assert.Equal("scientific", result.ChartType);
         Assert.Equal((3, 42), PngSize(result.ImagePath));
+
+        // 服务不是本程序启动的：停止时告知用户，状态仍为运行中
+        var stop = await Assert.ThrowsAsync<InvalidOperationException>(Service.StopAsync);
+        Assert.Contains("不是由本程序启动", stop.Message);
+        Assert.True(Service.IsRunning);
     }
 
     [Fact]

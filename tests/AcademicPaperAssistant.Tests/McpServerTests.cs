@@ -115,4 +115,39 @@ public class McpServerTests
         probe.Start();
         probe.Stop();
     }
+
+    [Fact]
+    public async Task Server_ToolsWriteToOutputPath()
+    {
+        ToolRegistry.Initialize();
+        await ChartTests.UseChartStandinAsync();
+        await Standin.QueueReplyAsync(ChartTests.PythonReply("rows = [{'score': 7}, {'score': 5}]"));
+        var dir = Standin.NewDir();
+        var server = McpServerService.Instance;
+        try
+        {
+            await server.StartServiceAsync();
+
+            // diagram_generation：图片复制到 outputPath，并返回该路径
+            var png = Path.Combine(dir, "diagram.png");
+            var (isError, call) = await CallToolAsync("diagram_generation", new { description = "各组得分柱状图", type = "bar", outputPath = png });
+            Assert.False(isError, call.ToString());
+            Assert.Equal(png, call.GetProperty("Data").GetProperty("imageUrl").GetString());
+            Assert.Equal((2, 7), ChartTests.PngSize(png));
+
+            // citation_intelligent：返回的报告写入 outputPath
+            var report = Path.Combine(dir, "report.json");
+            (isError, call) = await CallToolAsync("citation_intelligent", new
+            {
+                content = "[1] Kipf T N, Welling M. Semi-Supervised Classification with Graph Convolutional Networks[C]//ICLR. 2017.",
+                outputPath = report
+            });
+            Assert.False(isError, call.ToString());
+            Assert.Equal(call.GetProperty("Data").GetRawText(), File.ReadAllText(report));
+        }
+        finally
+        {
+            await server.StopServiceAsync();
+        }
+    }
 }

@@ -102,13 +102,20 @@ public class PythonChartService
     /// <summary>停止由本程序启动的图表服务</summary>
     public async Task StopAsync()
     {
-        if (_process != null && !_process.HasExited)
+        var own = _process != null && !_process.HasExited;
+        if (own)
         {
-            _process.Kill(entireProcessTree: true);
+            _process!.Kill(entireProcessTree: true);
             await _process.WaitForExitAsync();
         }
         _process?.Dispose();
         _process = null;
+        // 不是本程序启动的服务：状态以健康检查为准，并告知用户
+        if (!own && await IsHealthyAsync())
+        {
+            SetStatus(PythonServiceStatus.Running);
+            throw new InvalidOperationException($"图表服务（{ServiceUrl}）不是由本程序启动的，请在启动它的地方停止");
+        }
         SetStatus(PythonServiceStatus.Stopped);
     }
 

@@ -4,6 +4,8 @@ namespace AcademicPaperAssistant.Services.Features
     using System.Threading.Tasks;
     using System.IO;
     using System.Linq;
+    using System.Text.Encodings.Web;
+    using System.Text.Json;
     using System.Text.RegularExpressions;
     using AcademicPaperAssistant.Services;
 
@@ -52,7 +54,7 @@ namespace AcademicPaperAssistant.Services.Features
                         issues.Add($"「{raw}」疑似篡改 — {string.Join("；", r.Mismatches)}");
                 }
 
-                return ServiceResult.Ok("引用验真完成", new
+                var report = new
                 {
                     totalCount = lines.Count,
                     verified,
@@ -71,7 +73,13 @@ namespace AcademicPaperAssistant.Services.Features
                         searchedSources = r.SearchedSources
                     }),
                     issues
-                });
+                };
+                // 指定了输出路径时，把返回的报告写入该文件
+                var outputPath = parameters.Length > 2 ? parameters[2]?.ToString() : null;
+                if (!string.IsNullOrWhiteSpace(outputPath))
+                    await File.WriteAllTextAsync(outputPath, JsonSerializer.Serialize(report, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+
+                return ServiceResult.Ok("引用验真完成", report);
             }
             catch (Exception ex)
             {

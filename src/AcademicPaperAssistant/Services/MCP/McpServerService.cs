@@ -34,6 +34,8 @@ namespace AcademicPaperAssistant.Services.MCP
 
         private HttpListener? _listener;
         private DateTime _startTime;
+        // 启动服务时的 UI 线程上下文（WebView2 只在该线程响应）；没有时用线程池
+        private TaskScheduler _toolScheduler = TaskScheduler.Default;
 
         public ServerStatus Status { get; private set; } = ServerStatus.Stopped;
 
@@ -59,6 +61,7 @@ namespace AcademicPaperAssistant.Services.MCP
                 throw;
             }
             _listener = listener;
+            _toolScheduler = SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default;
             _startTime = DateTime.Now;
             SetStatus(ServerStatus.Running);
             Log("info", $"MCP 服务监听于 {ServerUrl}");
@@ -241,11 +244,11 @@ namespace AcademicPaperAssistant.Services.MCP
                 ToolCallResult? toolResult = null;
                 try
                 {
-                    var result = await McpPointsMiddleware.ExecuteAsync(name, async () =>
+                    var result = await Task.Factory.StartNew(() => McpPointsMiddleware.ExecuteAsync(name, async () =>
                     {
                         toolResult = await ToolRegistry.CallAsync(name, parameters);
                         return new McpResult { Success = toolResult.Success, Content = toolResult.Message, Data = toolResult.Data };
-                    });
+                    }), CancellationToken.None, TaskCreationOptions.HideScheduler, _toolScheduler).Unwrap();
                     call = toolResult ?? new ToolCallResult { Success = false, Message = result.ErrorMessage ?? "" };
                 }
                 catch (Exception ex)

@@ -16,6 +16,7 @@ namespace AcademicPaperAssistant.Services.Features
                 var description = parameters.Length > 0 ? parameters[0]?.ToString() ?? "" : "";
                 // parameters[1] = 图表类型(type)
                 var type = parameters.Length > 1 ? parameters[1]?.ToString() ?? "scientific" : "scientific";
+                var outputPath = parameters.Length > 2 ? parameters[2]?.ToString() : null;
 
                 if (string.IsNullOrWhiteSpace(description))
                     return ServiceResult.Fail("图表描述不能为空");
@@ -28,6 +29,12 @@ namespace AcademicPaperAssistant.Services.Features
 
                 if (result.Success)
                 {
+                    // 指定了输出路径时，把图片从图表服务的临时目录复制过去
+                    if (!string.IsNullOrWhiteSpace(outputPath))
+                    {
+                        File.Copy(result.ImagePath, outputPath, overwrite: true);
+                        result.ImagePath = outputPath;
+                    }
                     return ServiceResult.Ok("图表生成成功", new
                     {
                         diagramType = type,
