@@ -242,7 +242,6 @@ public partial class ApiSettingsPage : UserControl
 
         // 显示/隐藏对应区域
         PlatformKeyInfo.Visibility = isUser ? Visibility.Collapsed : Visibility.Visible;
-        bool isAz = AzProviderRadio.IsChecked == true;
         bool isCu = CuProviderRadio.IsChecked == true;
         UserKeyFields.Visibility = !isUser || isCu ? Visibility.Collapsed : Visibility.Visible;
 
