@@ -71,7 +71,9 @@ public class ReviewTests
         var output = Path.Combine(Standin.NewDir(), "reviewed.docx");
         File.Copy(path, output);
         new PaperReviewExporter().AddCommentsToWord(output, result.ReviewItems, paras, "王老师");
-        Assert.Equal(new[] { ("[严重] 缺少研究问题\n\n修改建议：补充研究目标", Body1), ("[细节] 未说明数据集", Body2) }, ReadComments(output));
+        Assert.Equal(new[] { ("[严重] 缺少研究问题\n\n修改建议：补充研究目标", Body1), ("[细节] 未说明数据集", Body2) }, ReadComments(output));        // 批注起点写在段落属性之后（架构顺序）
+        using (var doc = WordprocessingDocument.Open(output, false))
+            Assert.All(doc.MainDocumentPart!.Document!.Body!.Descendants<W.CommentRangeStart>(), s => Assert.IsType<W.ParagraphProperties>(s.PreviousSibling()));
     }
 
     [Fact]
@@ -96,7 +98,7 @@ public class ReviewTests
         Assert.Equal(new[] { 1, 1, 2, 2 }, paras.Select(p => p.PageNumber));
         Assert.Equal(new[] { true, false, true, false }, paras.Select(p => p.IsHeading));
 
-        await Standin.QueueReplyAsync("{\"issues\":[{\"severity\":\"major\",\"comment\":\"缺少超参数\",\"paragraphIndices\":[3]}],\"overall\":\"\"}");
+        await Standin.QueueReplyAsync("{\"issues\":[{\"severity\":\"major\",\"comment\":\"缺少超参数\",\"paragraphIndices\":[3]},{\"severity\":\"minor\",\"comment\":\"位置不明\",\"paragraphIndices\":[-1]}],\"overall\":\"\"}");
         var result = await ReviewAsync(paras, null, ReviewStage.FinalDraft);
         var output = Path.Combine(Standin.NewDir(), "reviewed.docx");
         new PaperReviewExporter().CreateNewWordWithComments(output, result.ReviewItems, paras, "王老师");

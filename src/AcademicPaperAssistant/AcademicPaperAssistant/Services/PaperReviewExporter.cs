@@ -100,7 +100,7 @@ namespace AcademicPaperAssistant.Services
                 }
 
                 int removedCount = 0;
-                foreach (var para in body.Elements<Paragraph>())
+                foreach (var para in body.Descendants<Paragraph>().ToList())
                 {
                     var rangeStarts = para.Elements<CommentRangeStart>().ToList();
                     foreach (var rs in rangeStarts)
@@ -225,7 +225,10 @@ namespace AcademicPaperAssistant.Services
                 new CommentReference { Id = commentId.ToString() }
             });
 
-            para.InsertBefore(commentRangeStart, para.FirstChild!);
+            if (para.ParagraphProperties != null)
+                para.InsertAfter(commentRangeStart, para.ParagraphProperties);
+            else
+                para.InsertBefore(commentRangeStart, para.FirstChild!);
             para.Append(commentRangeEnd);
             para.Append(commentRef);
         }
@@ -236,7 +239,7 @@ namespace AcademicPaperAssistant.Services
         private string ExtractParagraphTextWithoutComments(Paragraph para)
         {
             var sb = new StringBuilder();
-            var runs = para.Elements<Run>();
+            var runs = para.Descendants<Run>();
 
             foreach (var run in runs)
             {
@@ -282,7 +285,7 @@ namespace AcademicPaperAssistant.Services
 
                     foreach (var result in reviewResults.Where(r => r.HasIssues))
                     {
-                        if (result.ParagraphIndex < paraList.Count)
+                        if (result.ParagraphIndex >= 0 && result.ParagraphIndex < paraList.Count)
                         {
                             var comment = new Comment
                             {
