@@ -182,6 +182,9 @@ namespace AcademicPaperAssistant
                     vr.MatchedRecord = byDoi;
                     vr.TitleSimilarity = TitleSimilarity(parsed.Title, byDoi.Title);
                     vr.Mismatches = CompareFields(parsed, byDoi);
+                    if (!string.IsNullOrEmpty(parsed.Title) && !string.IsNullOrEmpty(byDoi.Title) &&
+                        vr.TitleSimilarity < VerifiedThreshold && !Normalize(parsed.Raw).Contains(Normalize(byDoi.Title)))
+                        vr.Mismatches.Add($"标题相似度仅 {vr.TitleSimilarity:P0}，疑似标题被篡改");
                     vr.Status = vr.Mismatches.Count == 0 ? VerifyStatus.Verified : VerifyStatus.Suspicious;
                     return vr;
                 }
