@@ -53,6 +53,11 @@ namespace AcademicPaperAssistant
 
                 var responseText = await response.Content.ReadAsStringAsync();
 
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new Exception($"API 调用失败：{response.StatusCode}, {responseText}");
+                }
+
                 // 6. 记录日志
                 await LoggerService.LogAsync("topic_generated", $"选题生成成功，使用模型：{aiConfig.Model}", LogLevel.Info);
 
