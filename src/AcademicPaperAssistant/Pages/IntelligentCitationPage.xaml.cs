@@ -206,7 +206,7 @@ namespace AcademicPaperAssistant
             }
             finally
             {
-                if (!ct.IsCancellationRequested)
+                if (_cts != null && _cts.Token == ct)
                     SetLoadingState(false);
             }
         }
@@ -312,7 +312,7 @@ namespace AcademicPaperAssistant
             }
             finally
             {
-                if (!ct.IsCancellationRequested)
+                if (_cts != null && _cts.Token == ct)
                 {
                     SetLoadingState(false);
                     StartMissingBtn.IsEnabled = false;
