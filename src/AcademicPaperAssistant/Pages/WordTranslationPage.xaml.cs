@@ -215,8 +215,12 @@ namespace AcademicPaperAssistant
 			var ct = _cts.Token;
 
 			string filePath = FilePathBox.Text;
-			_outputDirectory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filePath), "TranslatedDocuments");
-			System.IO.Directory.CreateDirectory(_outputDirectory);
+			try
+			{
+				_outputDirectory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filePath), "TranslatedDocuments");
+				System.IO.Directory.CreateDirectory(_outputDirectory);
+			}
+			catch (Exception) { _outputDirectory = null; }
 
 			_pairItems.Clear();
 			var brushes = new SolidColorBrush[] { new(Colors.White), new(Color.FromRgb(250, 251, 252)) };
