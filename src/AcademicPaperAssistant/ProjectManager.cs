@@ -216,8 +216,10 @@ public class ProjectManager
         var command = connection.CreateCommand();
         command.CommandText =
         @"
-            INSERT OR REPLACE INTO Checkpoints (ProjectId, SectionTitle, Content, Status, OrderIndex)
-            VALUES ($pid, $title, $content, $status, $idx)";
+            UPDATE Checkpoints SET Content = $content, Status = $status, OrderIndex = $idx
+            WHERE ProjectId = $pid AND SectionTitle = $title;
+            INSERT INTO Checkpoints (ProjectId, SectionTitle, Content, Status, OrderIndex)
+            SELECT $pid, $title, $content, $status, $idx WHERE changes() = 0";
         
         command.Parameters.AddWithValue("$pid", cp.ProjectId);
         command.Parameters.AddWithValue("$title", cp.SectionTitle);
