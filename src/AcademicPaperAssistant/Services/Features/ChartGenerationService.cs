@@ -79,7 +79,7 @@ namespace AcademicPaperAssistant.Services.Features
                 XmlContent = xml, // 保存XML以便后续编辑
                 TokensUsed = response.TotalTokens,
                 ChartType = "diagram",
-                Success = true
+                Success = renderResult.Success
             };
         }
 
