@@ -155,7 +155,7 @@ namespace AcademicPaperAssistant.Services.Features
         private static string FormatAPAAuthor(string name)
         {
             // 简化处理
-            var parts = name.Trim().Split(' ');
+            var parts = name.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 2) return name;
 
             var lastName = parts.Last();
