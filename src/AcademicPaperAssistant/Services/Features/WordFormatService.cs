@@ -172,7 +172,7 @@ namespace AcademicPaperAssistant.Services.Features
 
             // 强制居中
             pPr.RemoveAllChildren<Justification>();
-            pPr.AppendChild(new Justification { Val = JustificationValues.Center });
+            pPr.Justification = new Justification { Val = JustificationValues.Center };
 
             // 清除段落级首行缩进 — 图片段落不应该有"首行缩进2字符"
             if (pPr.Indentation != null)
