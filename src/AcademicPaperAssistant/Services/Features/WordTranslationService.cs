@@ -379,9 +379,9 @@ public class WordTranslationService : IFeatureService
                 var runProps = run.RunProperties;
                 if (runProps != null)
                 {
-                    runInfo.IsBold = runProps.Bold?.Val ?? false;
-                    runInfo.IsItalic = runProps.Italic?.Val ?? false;
-                    runInfo.IsStrike = runProps.Strike?.Val ?? false;
+                    runInfo.IsBold = runProps.Bold != null && (runProps.Bold.Val?.Value ?? true);
+                    runInfo.IsItalic = runProps.Italic != null && (runProps.Italic.Val?.Value ?? true);
+                    runInfo.IsStrike = runProps.Strike != null && (runProps.Strike.Val?.Value ?? true);
                     
                     if (runProps.Underline != null)
                     {
@@ -493,6 +493,8 @@ public class WordTranslationService : IFeatureService
 
         if (paraInfo.Runs.Count > 0)
         {
+            bool useParaText = paraInfo.Text != string.Join("", paraInfo.Runs.Select(r => r.Text));
+            int runIndex = 0;
             foreach (var runInfo in paraInfo.Runs)
             {
                 var run = new Run();
@@ -555,7 +557,8 @@ public class WordTranslationService : IFeatureService
                     run.AppendChild(runProps);
                 }
 
-                run.AppendChild(new Text(runInfo.Text));
+                run.AppendChild(new Text(useParaText ? (runIndex == 0 ? paraInfo.Text : "") : runInfo.Text));
+                runIndex++;
                 para.AppendChild(run);
             }
         }
