@@ -104,6 +104,11 @@ namespace AcademicPaperAssistant.Services.MCP
             {
                 if (context.Request.Url?.AbsolutePath.TrimEnd('/') != "/mcp") { response.StatusCode = 404; return; }
                 if (context.Request.HttpMethod != "POST") { response.StatusCode = 405; return; }
+                var origin = context.Request.Headers["Origin"];
+                if (!string.IsNullOrEmpty(origin) && !(Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && (originUri.Host == "localhost" || originUri.Host == "127.0.0.1")))
+                {
+                    response.StatusCode = 403; return;
+                }
 
                 using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
                 var reply = await HandleMessageAsync(await reader.ReadToEndAsync());
