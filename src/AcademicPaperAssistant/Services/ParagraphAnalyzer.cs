@@ -244,7 +244,7 @@ namespace AcademicPaperAssistant.Services
             }
 
             // 2. 基于内容推断段落类型
-            if (string.IsNullOrEmpty(info.ParagraphType) || info.ParagraphType == "Normal")
+            if (string.IsNullOrEmpty(para.ParagraphType) || para.ParagraphType == "Normal")
             {
                 info.ParagraphType = DetectParagraphType(para.Text);
             }
