@@ -25,7 +25,7 @@ namespace AcademicPaperAssistant
         // 计算节点总字数
         public int GetTotalWordTarget()
         {
-            int total = WordTarget;
+            int total = Children.Count > 0 ? 0 : WordTarget;
             foreach (var child in Children)
             {
                 total += child.GetTotalWordTarget();
@@ -267,6 +267,18 @@ namespace AcademicPaperAssistant
             catch (Exception ex)
             {
                 Console.WriteLine($"加载项目失败：{ex.Message}");
+                try
+                {
+                    var failedPath = Path.Combine(ProjectsDirectory, "projects.json");
+                    if (File.Exists(failedPath))
+                    {
+                        File.Copy(failedPath, failedPath + ".bak", true);
+                    }
+                }
+                catch (Exception backupEx)
+                {
+                    Console.WriteLine($"备份项目文件失败：{backupEx.Message}");
+                }
                 Projects = new List<OutlineProject>();
             }
         }
