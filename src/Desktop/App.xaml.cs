@@ -57,12 +57,13 @@ namespace AcademicPaperAssistant
             {
                 TraceStartup($"FATAL (early): {args.ExceptionObject}");
             };
-            DispatcherUnhandledException += (s, args) =>
+            System.Windows.Threading.DispatcherUnhandledExceptionEventHandler earlyDispatcherHandler = (s, args) =>
             {
                 TraceStartup($"UNHANDLED (early): {args.Exception.Message}");
                 args.Handled = true;
                 Shutdown();
             };
+            DispatcherUnhandledException += earlyDispatcherHandler;
 
             TraceStartup("before single-instance check");
             var currentProc = Process.GetCurrentProcess();
@@ -139,6 +140,7 @@ namespace AcademicPaperAssistant
 
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
+            DispatcherUnhandledException -= earlyDispatcherHandler;
             DispatcherUnhandledException += App_DispatcherUnhandledException;
 
             Services.LoggerService.Log("app_start", "应用程序启动", Services.LogLevel.Info);
