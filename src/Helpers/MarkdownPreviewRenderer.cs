@@ -117,6 +117,7 @@ for (var i = 0; i < cdns.length; i++) {
             // 去掉引用块中公式行首的 > 标记
             var latex = Regex.Replace(pair.Value, @"^\s*>+\s*", "", RegexOptions.Multiline);
             html = html.Replace(pair.Key, WebUtility.HtmlEncode(latex));
+            html = html.Replace(WebUtility.HtmlEncode(pair.Key), WebUtility.HtmlEncode(pair.Value));
         }
         return html;
     }

@@ -95,6 +95,13 @@ public class MarkdownTests
     }
 
     [Fact]
+    public void Preview_KeepsDollarSignsInsideCode()
+    {
+        var html = AcademicPaperAssistant.Helpers.MarkdownPreviewRenderer.ConvertToHtml("```bash\necho $HOME and $PATH\n```", includeMathJax: false);
+        Assert.Contains("echo $HOME and $PATH", html);
+    }
+
+    [Fact]
     public async Task ExecuteAsync_ReadsInputPath_AddsTitle_AndRejectsMissingInput()
     {
         var dir = Standin.NewDir();
