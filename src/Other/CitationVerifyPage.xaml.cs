@@ -443,8 +443,15 @@ namespace AcademicPaperAssistant
                 sb.AppendLine(new string('─', 60));
             }
 
-            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
-            StatusText.Text = "报告已导出：" + dlg.FileName;
+            try
+            {
+                File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+                StatusText.Text = "报告已导出：" + dlg.FileName;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                MessageBox.Show("导出失败：" + ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         // ── 工具 ──
