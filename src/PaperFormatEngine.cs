@@ -249,6 +249,8 @@ namespace AcademicPaperAssistant.Services
 
                 var existingStyle = stylesPart.Styles.Elements<Style>()
                     .FirstOrDefault(s => s.StyleId?.Value == styleId);
+                var oldNumPr = existingStyle?.StyleParagraphProperties?.NumberingProperties?.CloneNode(true) as NumberingProperties;
+                var oldOutline = existingStyle?.StyleParagraphProperties?.OutlineLevel?.CloneNode(true) as OutlineLevel;
                 existingStyle?.Remove();
 
                 var styleInfo = styleMap.TryGetValue(key, out var si) ? si : null;
@@ -316,6 +318,13 @@ namespace AcademicPaperAssistant.Services
                     if (!string.IsNullOrEmpty(fontInfo.Color) && fontInfo.Color != "000000")
                         spRPr.Color = new Color { Val = fontInfo.Color.TrimStart('#') };
                     style.AppendChild(spRPr);
+                }
+
+                if (oldNumPr != null || oldOutline != null)
+                {
+                    style.StyleParagraphProperties ??= new StyleParagraphProperties();
+                    if (oldNumPr != null) style.StyleParagraphProperties.NumberingProperties = oldNumPr;
+                    if (oldOutline != null) style.StyleParagraphProperties.OutlineLevel = oldOutline;
                 }
 
                 stylesPart.Styles.AppendChild(style);
@@ -543,7 +552,7 @@ namespace AcademicPaperAssistant.Services
             var pPr = para.ParagraphProperties;
             if (pPr == null) return;
             pPr.RemoveAllChildren<Justification>();
-            pPr.AppendChild(new Justification { Val = JustificationValues.Center });
+            pPr.Justification = new Justification { Val = JustificationValues.Center };
             if (pPr.Indentation != null)
             {
                 pPr.Indentation.FirstLine = null;
@@ -590,7 +599,8 @@ namespace AcademicPaperAssistant.Services
                 var children = para.ChildElements.ToList();
                 var mathElements = children.Where(c => c is DocumentFormat.OpenXml.Math.OfficeMath ||
                                                        c is DocumentFormat.OpenXml.Math.Paragraph).ToList();
-                var tagRuns = children.OfType<Run>().Where(r => HasTagText(r, tagText)).ToList();
+                var tagRuns = children.Where(c => c is not ParagraphProperties && !mathElements.Contains(c)
+                                                  && !(c is Run r && !r.Descendants<Text>().Any())).ToList();
 
                 foreach (var c in children) c.Remove();
                 para.AppendChild(pPr);
@@ -836,6 +846,7 @@ namespace AcademicPaperAssistant.Services
             bool IsBlankPara(Paragraph ct) =>
                 string.IsNullOrEmpty(string.Concat(ct.Descendants<Text>().Select(t => t.Text)).Trim())
                 && !HasAnyImage(ct)
+                && !ct.Descendants<DocumentFormat.OpenXml.Math.OfficeMath>().Any()
                 && !ct.Descendants<Break>().Any(b => b.Type?.Value == BreakValues.Page);
 
             var pageBreakRuns = body.ChildElements.ToList();
@@ -848,7 +859,7 @@ namespace AcademicPaperAssistant.Services
                     bool hasImage = HasAnyImage(p);
                     bool hasPageBreak = p.Descendants<Break>().ToList().Any(b => b.Type?.Value == BreakValues.Page || b.Type?.Value == BreakValues.Column);
 
-                    if (hasText || hasImage) continue;
+                    if (hasText || hasImage || p.Descendants<DocumentFormat.OpenXml.Math.OfficeMath>().Any()) continue;
                     if (!hasPageBreak) continue;
 
                     bool allContentEmpty = p.Descendants<Run>().All(r =>

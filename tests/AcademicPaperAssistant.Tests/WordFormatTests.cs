@@ -4,6 +4,7 @@ using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services;
 using AcademicPaperAssistant.Services.MCP.Tools;
 using DocumentFormat.OpenXml.Packaging;
+using M = DocumentFormat.OpenXml.Math;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace AcademicPaperAssistant.Tests;
@@ -82,6 +83,30 @@ public class WordFormatTests
             ConfigService.ClearCache();
             await Standin.ClearRepliesAsync();
         }
+    }
+
+    [Fact]
+    public async Task Equations_KeepTheirParagraphAndSplitNumber()
+    {
+        var src = BuildDoc((null, "正文一。"), (null, ""), (null, "正文二。"), (null, "(3."));
+        using (var doc = WordprocessingDocument.Open(src, true))
+        {
+            var ps = doc.MainDocumentPart!.Document.Body!.Elements<W.Paragraph>().ToList();
+            ps[1].AppendChild(new M.OfficeMath(new M.Run(new M.Text("x=1"))));   // 无编号的公式
+            ps[3].InsertAfter(new M.OfficeMath(new M.Run(new M.Text("y=2"))), ps[3].ParagraphProperties);
+            ps[3].AppendChild(new W.Run(new W.Text("1)")));                       // 编号拆在两个 run 中
+        }
+        var mapping = new[] { "body_text", "equation", "body_text", "equation" }
+            .Select((key, i) => new ParagraphAnalysis { ParagraphIndex = i, MappedStyleKey = key }).ToList();
+        var output = Path.Combine(Path.GetDirectoryName(src)!, "formatted.docx");
+
+        await PaperFormatEngine.ApplyFormatAsync(src, output, DefaultSpec(), mapping);
+
+        var paras = Paragraphs(output);
+        Assert.Equal(4, paras.Count);
+        Assert.Single(paras[1].Descendants<M.OfficeMath>());
+        Assert.Single(paras[3].Descendants<M.OfficeMath>());
+        Assert.EndsWith("(3.1)", string.Concat(paras[3].Descendants<W.Text>().Select(t => t.Text)));
     }
 
     [Fact]
