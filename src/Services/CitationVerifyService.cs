@@ -82,6 +82,9 @@ public class CitationVerifyService
                 vr.MatchedRecord = byDoi;
                 vr.TitleSimilarity = TitleSimilarity(parsed.Title, byDoi.Title);
                 vr.Mismatches = CompareFields(parsed, byDoi);
+                if (!string.IsNullOrEmpty(parsed.Title) && !string.IsNullOrEmpty(byDoi.Title) &&
+                    vr.TitleSimilarity < VerifiedThreshold && !Normalize(parsed.Raw).Contains(Normalize(byDoi.Title)))
+                    vr.Mismatches.Add($"标题相似度仅 {vr.TitleSimilarity:P0}，疑似标题被篡改");
                 vr.SearchedSourceCount = 1; // 单源 CrossRef-DOI
                 vr.Status = vr.Mismatches.Count == 0 ? VerifyStatus.Verified : VerifyStatus.Suspicious;
                 return vr;
@@ -103,7 +106,7 @@ public class CitationVerifyService
         catch { }
 
         // Round 2: 扩展源 (如果第一轮找到较少结果或相似度过低)
-        if (candidates.Count == 0 || BestSimilarity(candidates, parsed.Title) < SuspiciousThreshold)
+        if (candidates.Count == 0 || BestSimilarity(candidates, queryTitle) < SuspiciousThreshold)
         {
             var round2Sources = new[] { "arXiv", "CORE", "EuropePMC", "PubMed", "DBLP" };
             try
@@ -135,7 +138,7 @@ public class CitationVerifyService
 
         // 取标题相似度最高的候选
         var best = candidates
-            .Select(c => (Candidate: c, Sim: TitleSimilarity(parsed.Title, c.Title)))
+            .Select(c => (Candidate: c, Sim: TitleSimilarity(queryTitle, c.Title)))
             .OrderByDescending(x => x.Sim)
             .First();
 

@@ -49,6 +49,7 @@ public class CitationTests
             "[4] Hochreiter S, Schmidhuber J. Long short-term memory[J]. Neural Computation, 1998, 9(8): 1735-1780. DOI: 10.1162/neco.1997.9.8.1735",
             "[5] 张伟, 李明. 基于深度学习的城市交通流量预测研究[J]. 计算机学报, 2020, 43(5): 1-10.",
             Real.Replace("2016:", "2015:"),
+            "[7] Hochreiter S, Schmidhuber J. Long-range memory networks for speech[J]. Neural Computation, 1997, 9(8): 1735-1780. DOI: 10.1162/neco.1997.9.8.1735",
         });
 
         Assert.Equal(VerifyStatus.Verified, results[0].Status);
@@ -67,6 +68,9 @@ public class CitationTests
         // 会议论文年份写在冒号前（2015: 770-778）：年份不符
         Assert.Equal(VerifyStatus.Suspicious, results[5].Status);
         Assert.Contains("年份不符", Assert.Single(results[5].Mismatches));
+        // DOI 真实但标题被改写：不能判为已验证
+        Assert.Equal(VerifyStatus.Suspicious, results[6].Status);
+        Assert.Contains("疑似标题被篡改", Assert.Single(results[6].Mismatches));
     }
 
     [Fact]
