@@ -85,6 +85,32 @@ public class HumanizerTests
     }
 
     [Fact]
+    public async Task DocumentMode_BodyWithoutHeadingStyles_IsBodyContent_AndSubNumberingRestartsPerChapter()
+    {
+        // 正文章标题没有标题样式，紧跟在摘要之后；节号由 Word 多级编号（%1 / %1.%2）给出
+        static W.Paragraph Numbered(string text, int level)
+        {
+            var p = TestDocx.Para(text, level == 0 ? "Heading1" : "Heading2");
+            p.ParagraphProperties!.Append(new W.NumberingProperties(new W.NumberingLevelReference { Val = level }, new W.NumberingId { Val = 1 }));
+            return p;
+        }
+        var src = TestDocx.Build(Path.Combine(Standin.NewDir(), "paper.docx"),
+            TestDocx.Para("摘要"), TestDocx.Para("本文研究小样本图像识别。"), TestDocx.Para("第一章 绪论"), TestDocx.Para(AiPart1),
+            Numbered("方法", 0), Numbered("模型", 1), Numbered("实验", 0), Numbered("数据集", 1));
+        using (var doc = WordprocessingDocument.Open(src, true))
+            doc.MainDocumentPart!.AddNewPart<NumberingDefinitionsPart>().Numbering = new W.Numbering(
+                new W.AbstractNum(
+                    new W.Level(new W.NumberingFormat { Val = W.NumberFormatValues.Decimal }, new W.LevelText { Val = "%1" }) { LevelIndex = 0 },
+                    new W.Level(new W.NumberingFormat { Val = W.NumberFormatValues.Decimal }, new W.LevelText { Val = "%1.%2" }) { LevelIndex = 1 }) { AbstractNumberId = 0 },
+                new W.NumberingInstance(new W.AbstractNumId { Val = 0 }) { NumberID = 1 });
+
+        var sections = await SectionHumanizerService.ExtractSectionsAsync(src, AiHumanizerService.ExtractParagraphsOnly(src));
+
+        Assert.Contains(sections, s => s.IsBodyContent && s.Paragraphs.Any(p => p.Text == AiPart1));
+        Assert.Equal("2.1数据集", sections.Last().Heading);
+    }
+
+    [Fact]
     public async Task TextMode_UsesTemplateWithAutoFixAndHints_HeadingFallsBackWhenTooLong()
     {
         Standin.UseLlm();

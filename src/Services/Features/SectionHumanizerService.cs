@@ -96,8 +96,10 @@ public static class SectionHumanizerService
                     IsBodyContent = true
                 };
             }
-            else if (current == null)
+            else if (current == null || !current.IsBodyContent)
             {
+                if (current != null && current.Paragraphs.Count > 0)
+                    sections.Add(current);
                 current = new HumanizeSection
                 {
                     Heading = "正文",
