@@ -19,6 +19,11 @@ public class TableConvertTests
         Assert.Equal(new[] { "准确率", "0.93" }, markdown.Rows[1]);
         Assert.Equal(markdown.Headers, csv.Headers);
         Assert.Equal(markdown.Rows, csv.Rows);
+        // 逗号后带空格的 CSV 仍按逗号分列；空格分隔的数值里可有千分位逗号
+        var spacedCsv = TableConvertService.ParseMarkdownTableWithMeta("指标, 数值\n样本 量, 120");
+        Assert.Equal(new[] { "样本 量", "120" }, spacedCsv.Rows[0]);
+        var spaced = TableConvertService.ParseMarkdownTableWithMeta("指标 数值\n样本量 1,200");
+        Assert.Equal(new[] { "样本量", "1,200" }, spaced.Rows[0]);
     }
 
     [Fact]
@@ -45,5 +50,7 @@ public class TableConvertTests
         Assert.Equal(W.BorderValues.Single, CellBottom(rows[0]));
         Assert.Null(CellBottom(rows[1]));
         Assert.Equal(W.BorderValues.Single, CellBottom(rows[2]));
+        // 单元格边框按架构顺序写在底纹、边距之前
+        Assert.All(new[] { rows[0], rows[2] }, r => Assert.IsType<W.TableCellBorders>(r.Elements<W.TableCell>().First().TableCellProperties!.FirstChild));
     }
 }

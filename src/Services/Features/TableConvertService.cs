@@ -155,12 +155,12 @@ public class TableConvertService : IFeatureService
         if (tabCount > 0) return '\t';
         
         // 检查是否有连续多空格（来自Excel带格式的文本）
-        bool hasMultiSpace = lines.Any(l => Regex.IsMatch(l, @"\s{2,}"));
+        bool hasMultiSpace = commaCount < lines.Count && lines.Any(l => Regex.IsMatch(l, @"\s{2,}"));
         if (hasMultiSpace) return ' ';
         
         // 检查一致性：单空格用作分隔符时，各行的列数应该相似（不超过1的差异）
         // 如果各行差异较大，很可能是Excel原始数据中的空格
-        if (lines.Any(l => l.Contains(' ')))
+        if (commaCount < lines.Count && lines.Any(l => l.Contains(' ')))
         {
             // 统计每行的列数
             var colCounts = lines.Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length).ToList();
@@ -318,7 +318,7 @@ public class TableConvertService : IFeatureService
                     {
                         var tableCellBorders = new TableCellBorders();
                         tableCellBorders.Append(new BottomBorder { Val = BorderValues.Single, Size = 8, Color = style.BorderColor });
-                        tcPr.Append(tableCellBorders);
+                        tcPr.InsertAt(tableCellBorders, 0);
                     }
                     trow.Append(firstCell);
                 }
@@ -397,7 +397,7 @@ public class TableConvertService : IFeatureService
                 borders.Append(new BottomBorder { Val = BorderValues.Single, Size = 4, Color = style.BorderColor });
                 borders.Append(new LeftBorder { Val = BorderValues.None });
                 borders.Append(new RightBorder { Val = BorderValues.None });
-                tcPr.Append(borders);
+                tcPr.InsertAt(borders, 0);
             }
         }
         
@@ -412,7 +412,7 @@ public class TableConvertService : IFeatureService
         cell.Append(tcPr);
         
         // 表头格式化：加粗、字号
-        var runProps = new W.RunProperties(new FontSize { Val = "22" });
+        var runProps = new W.RunProperties();
         
         if (isHeader && style.HeaderBold)
         {
@@ -437,6 +437,7 @@ public class TableConvertService : IFeatureService
             }
         }
         
+        runProps.Append(new FontSize { Val = "22" });
         cell.Append(new W.Paragraph(
             new W.Run(runProps, new W.Text(text))
         ));
