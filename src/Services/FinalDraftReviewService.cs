@@ -140,7 +140,7 @@ namespace AcademicPaperAssistant.Services
             // === 输出要求 ===
             sb.AppendLine("【输出要求】");
             sb.AppendLine("- 如果发现具体问题，请指出问题所在，并给出修改建议。");
-            sb.AppendLine("- 如果没有明显问题，可以简单鼓励，如'继续完善'。");
+            sb.AppendLine("- 如果没有明显问题，请只回复'无问题'三个字，不要添加其他内容。");
             sb.AppendLine("- 每条批注控制在100字以内。");
             sb.AppendLine("注意：直接使用纯文本，不要使用markdown格式（不要用#、##、**、*、-等符号）。");
 
