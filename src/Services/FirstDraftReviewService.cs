@@ -259,7 +259,16 @@ namespace AcademicPaperAssistant.Services
             for (int i = 0; i < headings.Count; i++)
             {
                 var heading = headings[i];
-                int nextIndex = i < headings.Count - 1 ? headings[i + 1].Index : paragraphs.Count;
+                // 章节范围延伸到下一个非小节标题（跳过 1.1、（一）等小节标题）
+                int nextIndex = paragraphs.Count;
+                for (int k = i + 1; k < headings.Count; k++)
+                {
+                    if (!Regex.IsMatch(headings[k].Text.Trim(), @"^(\d+(\.\d+)+|[（(][一二三四五六七八九十\d]+[)）])"))
+                    {
+                        nextIndex = headings[k].Index;
+                        break;
+                    }
+                }
                 int wordCount = 0;
                 for (int j = heading.Index; j < nextIndex && j < paragraphs.Count; j++)
                 {
