@@ -272,7 +272,7 @@ function renderFormula(formula) {
   var newOut = document.createElement('div');
   newOut.id = 'output';
   if (oldOut) oldOut.parentNode.replaceChild(newOut, oldOut);
-  newOut.innerHTML = '\\[' + formula + '\\]';
+  newOut.textContent = '\\[' + formula + '\\]';
   if (window.MathJax && MathJax.typesetPromise) {
     MathJax.typesetPromise([newOut]).then(function() {
       window._renderDone = true;
