@@ -62,7 +62,7 @@ namespace AcademicPaperAssistant.Services.Prompt
                     {
                         // 将当前项注入变量字典
                         variables[itemVar] = item;
-                        sb.Append(ProcessVariables(body, variables));
+                        sb.Append(ProcessVariables(ProcessIfBlocks(body, variables), variables));
                         // 移除临时变量
                         variables.Remove(itemVar);
                     }
