@@ -359,7 +359,7 @@ namespace AcademicPaperAssistant.Services
                 int lastBrace = json.LastIndexOf('}');
                 int lastBracket = json.LastIndexOf(']');
                 int lastClosing = Math.Max(lastBrace, lastBracket);
-                if (lastClosing > start + 10)
+                if (lastClosing > 10)
                     json = json.Substring(0, lastClosing + 1) + "\n  ]\n}";
                 else
                     json = "{}";

@@ -126,6 +126,10 @@ public class ReviewTests
         await Standin.QueueReplyAsync("{\"issues\":[{\"severity\":\"major\",\"comment\":\"论证不足\",\"paragraphIndices\":[6]},{\"severity\":\"minor\",\"comment\":\"截");
         item = Assert.Single((await ReviewAsync(paras, null)).ReviewItems);
         Assert.Equal((6, "重要", "论证不足"), (item.ParagraphIndex, item.IssueType, item.Comment));
+        // JSON 前有较长的说明文字时同样补齐
+        await Standin.QueueReplyAsync(new string('好', 80) + "\n{\"issues\":[{\"severity\":\"major\",\"comment\":\"论证不足\",\"paragraphIndices\":[6]},{\"severity\":\"minor\",\"comment\":\"截");
+        item = Assert.Single((await ReviewAsync(paras, null)).ReviewItems);
+        Assert.Equal((6, "重要", "论证不足"), (item.ParagraphIndex, item.IssueType, item.Comment));
     }
 
     [Fact]
