@@ -73,6 +73,8 @@ namespace AcademicPaperAssistant
                     pattern = @"\$\$\s*" + escaped + @"\s*\$\$";
                 else if (placeholder.Contains("BRACKET"))
                     pattern = @"\\\[\s*" + escaped + @"\s*\\\]";
+                else if (placeholder.Contains("PAREN"))
+                    pattern = @"\\\(\s*" + escaped + @"\s*\\\)";
                 else
                     continue;
 
@@ -109,6 +111,8 @@ namespace AcademicPaperAssistant
 
             // 先提取公式
             ExtractFormulasFromWord(body);
+            foreach (var t in body.Elements<Paragraph>().SelectMany(p => p.Elements<Run>()).SelectMany(r => r.Elements<Text>()))
+                if (t.Text != null) t.Text = ReplaceFormulasWithPlaceholders(t.Text);
 
             // 再替换为OMML
             foreach (var (placeholder, latex, isDisplay) in _formulas)
@@ -167,20 +171,19 @@ namespace AcademicPaperAssistant
         /// </summary>
         private void ReplaceFormulaInWord(Body body, string placeholder, string latex, bool isDisplay)
         {
-            // Find runs containing the placeholder
+            if (string.IsNullOrEmpty(placeholder))
+                return;
+
+            // Find runs containing the placeholder (the same formula may occur more than once)
             foreach (var para in body.Elements<Paragraph>())
             {
-                foreach (var run in para.Elements<Run>().ToList())
+                Text? textNode;
+                while ((textNode = para.Elements<Run>().SelectMany(r => r.Elements<Text>())
+                           .FirstOrDefault(t => t.Text != null && t.Text.Contains(placeholder))) != null)
                 {
-                    foreach (var textNode in run.Elements<Text>().ToList())
-                    {
-                        if (textNode.Text != null && textNode.Text.Contains(placeholder))
-                        {
-                            // Convert LaTeX to OMML
-                            string omml = ConvertLatexToOmml(latex);
-                            ReplaceTextWithOmml(run, textNode, placeholder, omml, isDisplay);
-                        }
-                    }
+                    // Convert LaTeX to OMML
+                    string omml = ConvertLatexToOmml(latex);
+                    ReplaceTextWithOmml((Run)textNode.Parent!, textNode, placeholder, omml, isDisplay);
                 }
             }
         }
@@ -201,7 +204,7 @@ namespace AcademicPaperAssistant
             catch (Exception)
             {
                 // 转换失败时返回原始文本包装为OMML
-                return "<m:oMath xmlns:m=\"http://schemas.openxmlformats.org/officeDocument/2006/math\"><m:r><m:t>" + latex + "</m:t></m:r></m:oMath>";
+                return "<m:oMath xmlns:m=\"http://schemas.openxmlformats.org/officeDocument/2006/math\"><m:r><m:t>" + System.Security.SecurityElement.Escape(latex) + "</m:t></m:r></m:oMath>";
             }
         }
 
@@ -218,7 +221,7 @@ namespace AcademicPaperAssistant
             }
             catch (Exception)
             {
-                return "<m:oMath xmlns:m=\"http://schemas.openxmlformats.org/officeDocument/2006/math\"><m:r><m:t>" + latex + "</m:t></m:r></m:oMath>";
+                return "<m:oMath xmlns:m=\"http://schemas.openxmlformats.org/officeDocument/2006/math\"><m:r><m:t>" + System.Security.SecurityElement.Escape(latex) + "</m:t></m:r></m:oMath>";
             }
         }
 
@@ -253,12 +256,19 @@ namespace AcademicPaperAssistant
             string before = textNode.Text.Substring(0, placeholderIndex);
             string after = textNode.Text.Substring(placeholderIndex + placeholder.Length);
 
-            // Clear the run and keep the text before
-            run.RemoveAllChildren();
-
-            if (!string.IsNullOrEmpty(before))
+            // Keep the text before in the run and move the content after the placeholder into a new run
+            textNode.Text = before;
+            var afterRun = new Run();
+            if (run.RunProperties != null)
+                afterRun.AppendChild(run.RunProperties.CloneNode(true));
+            if (!string.IsNullOrEmpty(after))
             {
-                run.AppendChild(new Text(before));
+                afterRun.AppendChild(new Text(after) { Space = SpaceProcessingModeValues.Preserve });
+            }
+            foreach (var sibling in textNode.ElementsAfter().ToList())
+            {
+                sibling.Remove();
+                afterRun.AppendChild(sibling);
             }
 
             // Insert OMML
@@ -271,21 +281,18 @@ namespace AcademicPaperAssistant
                 if (parentPara != null)
                 {
                     // Set paragraph alignment to center for display formula
-                    var alignment = parentPara.InsertAt(new ParagraphProperties(), 0);
-                    alignment.AppendChild(new Justification
+                    var alignment = parentPara.ParagraphProperties ?? parentPara.InsertAt(new ParagraphProperties(), 0);
+                    alignment.Justification = new Justification
                     {
                         Val = JustificationValues.Center
-                    });
+                    };
                 }
             }
 
-            run.AppendChild(ommlElement);
+            run.InsertAfterSelf(ommlElement);
 
-            // Append text after
-            if (!string.IsNullOrEmpty(after))
-            {
-                run.AppendChild(new Text(after));
-            }
+            // Append the content after the formula
+            ommlElement.InsertAfterSelf(afterRun);
         }
 
         /// <summary>
