@@ -156,7 +156,7 @@ public class ThesisReviewService
 
         sb.AppendLine("【输出要求】");
         sb.AppendLine("- 如果发现具体问题，请指出问题所在，并给出修改建议。");
-        sb.AppendLine("- 如果没有明显问题，可以简单鼓励，如“继续完善”。");
+        sb.AppendLine("- 如果没有明显问题，请只回复“无问题”三个字，不要添加其他内容。");
         sb.AppendLine("- 每条批注控制在50字以内。");
         sb.AppendLine($"- 评审严格度：{strictness}");
 
@@ -518,7 +518,9 @@ public class ThesisReviewService
         for (int i = 0; i < headings.Count; i++)
         {
             var heading = headings[i];
-            var nextHeadingIndex = i < headings.Count - 1 ? headings[i + 1].Index : paragraphs.Count;
+            var level = GetHeadingLevel(heading.Text);
+            var nextSameLevel = headings.Skip(i + 1).FirstOrDefault(h => GetHeadingLevel(h.Text) <= level);
+            var nextHeadingIndex = nextSameLevel != null ? nextSameLevel.Index : paragraphs.Count;
             var wordCount = 0;
             for (int idx = heading.Index; idx < nextHeadingIndex && idx < paragraphs.Count; idx++)
             {
@@ -666,6 +668,10 @@ public class ThesisReviewService
                 ? $"\n【AI发现的跨章节问题】\n{string.Join("\n", globalContext.CrossParagraphIssues.Select(i => "- " + i))}"
                 : "";
             
+            var hasAbstract = paragraphs.Any(p => p.ParagraphType == "Abstract" || p.Text.Contains("摘要") && p.Text.Length < 50);
+            var hasConclusion = headings.Any(h => h.Text.Contains("结论") || h.Text.Contains("结语"));
+            var hasReferences = paragraphs.Any(p => p.ParagraphType == "References" || p.Text.Contains("参考文献"));
+            
             var prompt = $@"你是一位毕业论文评审老师，请根据以下信息检查论文的目录结构。
 
 【AI预分析结果】
@@ -679,9 +685,9 @@ public class ThesisReviewService
 {string.Join("\n", headings.Select(h => h.Text))}
 
 【必要章节检查】
-- 摘要: ✓ 存在
-- 结论: ✓ 存在
-- 参考文献: ✓ 存在
+- 摘要: {(hasAbstract ? "✓ 存在" : "✗ 缺失")}
+- 结论: {(hasConclusion ? "✓ 存在" : "✗ 缺失")}
+- 参考文献: {(hasReferences ? "✓ 存在" : "✗ 缺失")}
 
 请检查：
 1. AI识别的章节是否完整
@@ -726,7 +732,9 @@ public class ThesisReviewService
             for (int i = 0; i < headings.Count; i++)
             {
                 var heading = headings[i];
-                var nextHeadingIndex = i < headings.Count - 1 ? headings[i + 1].Index : paragraphs.Count;
+                var level = GetHeadingLevel(heading.Text);
+                var nextSameLevel = headings.Skip(i + 1).FirstOrDefault(h => GetHeadingLevel(h.Text) <= level);
+                var nextHeadingIndex = nextSameLevel != null ? nextSameLevel.Index : paragraphs.Count;
                 var wordCount = 0;
                 for (int idx = heading.Index; idx < nextHeadingIndex && idx < paragraphs.Count; idx++)
                 {
@@ -794,6 +802,14 @@ public class ThesisReviewService
         
         // 如果没有AI预分析结果，回退到原来的方法
         return await ReviewFirstDraftChapters(paragraphs, teacherName);
+    }
+
+    private static int GetHeadingLevel(string text)
+    {
+        // （一）、(1) 等括号小节标题不结束任何上级章节
+        if (System.Text.RegularExpressions.Regex.IsMatch(text.Trim(), @"^[（(][一二三四五六七八九十\d]+[)）]")) return 9;
+        var m = System.Text.RegularExpressions.Regex.Match(text.Trim(), @"^\d+(\.\d+)*");
+        return m.Success ? m.Value.Split('.').Length : 1;
     }
 
     public List<SectionInfo> GroupParagraphsByHeading2(List<ParagraphInfo> paragraphs)
@@ -1009,7 +1025,7 @@ public class ThesisReviewService
 
         sb.AppendLine("【输出要求】");
         sb.AppendLine("- 如果发现具体问题，请指出问题所在，并给出修改建议。");
-        sb.AppendLine("- 如果没有明显问题，可以简单鼓励，如'继续完善'。");
+        sb.AppendLine("- 如果没有明显问题，请只回复'无问题'三个字，不要添加其他内容。");
         sb.AppendLine("- 每条批注控制在100字以内。");
         sb.AppendLine("注意：直接使用纯文本，不要使用markdown格式（不要用#、##、**、*、-等符号）。");
 
