@@ -492,11 +492,15 @@ namespace AcademicPaperAssistant
         /// </summary>
         public static List<SavedTopicItem> SavedTopics { get; private set; } = new();
 
+        // 选题文件读取失败且未能备份时为 true，此时不写入文件以免覆盖原有数据
+        private static bool _savedTopicsLoadFailed;
+
         /// <summary>
         /// 从文件加载已保存的选题
         /// </summary>
         private static void LoadSavedTopics()
         {
+            _savedTopicsLoadFailed = false;
             try
             {
                 if (File.Exists(SavedTopicsFilePath))
@@ -511,6 +515,9 @@ namespace AcademicPaperAssistant
             }
             catch (Exception)
             {
+                // 文件无法读取：先备份原文件，备份失败才禁止写入
+                try { File.Copy(SavedTopicsFilePath, SavedTopicsFilePath + ".bak", overwrite: true); }
+                catch { _savedTopicsLoadFailed = true; }
             }
         }
         /// <summary>
@@ -526,6 +533,12 @@ namespace AcademicPaperAssistant
         /// </summary>
         private static void SaveTopicsToFile()
         {
+            if (_savedTopicsLoadFailed)
+            {
+                MessageBox.Show("已保存的选题文件无法读取，为避免覆盖原有数据，本次未写入文件。", "错误",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             try
             {
                 var dir = Path.GetDirectoryName(SavedTopicsFilePath);
