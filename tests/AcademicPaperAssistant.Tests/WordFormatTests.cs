@@ -86,6 +86,19 @@ public class WordFormatTests
     }
 
     [Fact]
+    public async Task TypedContentsEntries_WithChapterPrefix_StayInContents()
+    {
+        var src = BuildDoc((null, "摘要"), (null, "本文研究学位论文的自动排版方法。"), (null, "目录"),
+            (null, "第1章 绪论......1"), (null, "参考文献......9"), ("Heading1", "第1章 绪论"), (null, "排版规范要求正文使用宋体小四。"));
+
+        var contexts = (await PaperAnalysisService.GetSectionContextsAsync(src)).Select(a => a.SectionContext).ToList();
+
+        Assert.Equal(PaperSectionContext.TableOfContents, contexts[3]);
+        Assert.Equal(PaperSectionContext.Body, contexts[5]);
+        Assert.Equal(PaperSectionContext.Body, contexts[6]);
+    }
+
+    [Fact]
     public async Task Equations_KeepTheirParagraphAndSplitNumber()
     {
         var src = BuildDoc((null, "正文一。"), (null, ""), (null, "正文二。"), (null, "(3."));

@@ -294,6 +294,14 @@ namespace AcademicPaperAssistant.Services
             int paraIdxScan = 0;
             foreach (var e in body.ChildElements)
             {
+                if (e is Table scanTable)
+                {
+                    paraIdxScan += scanTable.Elements<TableRow>()
+                        .SelectMany(row => row.Elements<TableCell>())
+                        .SelectMany(cell => cell.Elements<Paragraph>())
+                        .Count();
+                    continue;
+                }
                 if (e is not Paragraph pzzz) continue;
                 // 段落级字段
                 foreach (var fldChar in pzzz.Descendants<DocumentFormat.OpenXml.Wordprocessing.FieldChar>())
@@ -366,7 +374,11 @@ namespace AcademicPaperAssistant.Services
                         || currentContext == PaperSectionContext.TableOfContents)
                     {
                         // Phase 0 增强：检测"第N章"等正文章首标记
-                        if (IsFirstBodyChapter(analysis.Text))
+                        if (IsFirstBodyChapter(analysis.Text)
+                            && !(currentContext == PaperSectionContext.TableOfContents
+                                 && (analysis.IsTocEntry
+                                     || para.Descendants<Hyperlink>().Any(h => h.Anchor?.Value?.StartsWith("_Toc", StringComparison.Ordinal) == true)
+                                     || Regex.IsMatch(analysis.Text.Trim(), @"(\.{3,}|…+)\s*\d+$"))))
                         {
                             currentContext = PaperSectionContext.Body;
                             analysis.SectionContext = currentContext;
