@@ -50,7 +50,7 @@ namespace AcademicPaperAssistant.Services
                     _log($"预分析完成: {abstractPreview}...");
                     return result;
                 }
-                catch (Exception ex) when (attempt < retryCount)
+                catch (Exception ex)
                 {
                     _log($"预分析失败，重试 {attempt + 1}/{retryCount}: {ex.Message}");
                     _log($"异常堆栈: {ex.StackTrace}");
@@ -58,7 +58,7 @@ namespace AcademicPaperAssistant.Services
                     {
                         _log($"内部异常: {ex.InnerException.Message}");
                     }
-                    await System.Threading.Tasks.Task.Delay(1000 * (attempt + 1));
+                    if (attempt < retryCount) await System.Threading.Tasks.Task.Delay(1000 * (attempt + 1));
                 }
                 attempt++;
             }
