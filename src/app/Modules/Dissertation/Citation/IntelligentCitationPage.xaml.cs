@@ -308,8 +308,16 @@ namespace AcademicPaperAssistant
                 }
             }
 
-            System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
-            StatusText.Text = $"报告已导出：{dlg.FileName}";
+            try
+            {
+                System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
+                StatusText.Text = $"报告已导出：{dlg.FileName}";
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"导出失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                StatusText.Text = $"导出失败：{ex.Message}";
+            }
         }
 
         // ────────────────────────────────────────────
