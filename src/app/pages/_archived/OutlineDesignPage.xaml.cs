@@ -1741,6 +1741,8 @@ namespace AcademicPaperAssistant
                         return topic.Id;
                 }
             }
+            if (dbProject != null && !string.IsNullOrEmpty(dbProject.Id) && dbProject.Title == GetTopicTitle())
+                return dbProject.Id;
             return $"proj_{DateTime.Now.Ticks}";
         }
 
