@@ -270,12 +270,14 @@ namespace AcademicPaperAssistant
                         log.AppendLine("已删除旧 EndnotesPart");
                     }
 
+                    var staleEndnoteRefs = new List<(Run Run, EndnoteReference Ref)>();
                     for (int idx = 0; idx < bodyParaCount; idx++)
                     {
                         foreach (var run in liveParas[idx].Descendants<Run>().ToList())
                         {
-                            if (run.Descendants<EndnoteReference>().Any())
-                                run.Remove();
+                            var enRef = run.Descendants<EndnoteReference>().FirstOrDefault();
+                            if (enRef != null)
+                                staleEndnoteRefs.Add((run, enRef));
                         }
                     }
 
@@ -332,6 +334,16 @@ namespace AcademicPaperAssistant
                         endnotesPart.Endnotes.AppendChild(endnote);
                     }
                     log.AppendLine($"创建了 {endnoteIdMap.Count} 个 Word Endnote");
+
+                    // 原文档尾注引用改指向新尾注；无对应编号的引用移除
+                    foreach (var (noteRun, noteRef) in staleEndnoteRefs)
+                    {
+                        if (noteRef.Id != null && endnoteIdToNewNum.TryGetValue((int)noteRef.Id.Value, out var mappedNewNum)
+                            && endnoteIdMap.TryGetValue(mappedNewNum, out var mappedEid))
+                            noteRef.Id = mappedEid;
+                        else
+                            noteRun.Remove();
+                    }
 
                     // 正文中的 [N] 替换为尾注引用（先把每个 [N] 整理为独立 run，尾注引用插在原位置）
                     NormalizeCitationRuns(liveParas, bodyParaCount, true, log);
