@@ -66,7 +66,7 @@ namespace AcademicPaperAssistant
         public static string ExtractPlainText(Paragraph para)
         {
             var sb = new StringBuilder();
-            foreach (var run in para.Elements<Run>())
+            foreach (var run in para.Descendants<Run>())
             {
                 if (run.Descendants<CommentReference>().Any()) continue;
                 foreach (var textEl in run.Elements<Text>())
@@ -113,12 +113,19 @@ namespace AcademicPaperAssistant
             var key = (numId.Value, ilvl.Value);
             if (!countMap.ContainsKey(key)) countMap[key] = 0;
             countMap[key]++;
+            foreach (var k in countMap.Keys.Where(k => k.Item1 == numId.Value && k.Item2 > ilvl.Value).ToList())
+                countMap[k] = 0;
 
             totalNumberedParas++;
             levelStats[ilvl.Value] = levelStats.GetValueOrDefault(ilvl.Value) + 1;
 
             // 解析编号文本
             string? prefix = ResolveNumberingText(numbering, numId.Value, ilvl.Value, countMap[key], paraIndex);
+            if (!string.IsNullOrEmpty(prefix))
+            {
+                for (int p = 0; p < ilvl.Value; p++)
+                    prefix = prefix.Replace($"%{p + 1}", FormatLevelCount(numbering, numId.Value, p, countMap.GetValueOrDefault((numId.Value, p))));
+            }
             if (!string.IsNullOrEmpty(prefix))
             {
                 result[paraIndex] = prefix;
@@ -197,7 +204,23 @@ namespace AcademicPaperAssistant
             if (ilvl == 0)
                 Log($"[WordNumbering]   解析: lvlText=\"{lvlText}\", numFmt={(numFmt?.ToString() ?? "null")}, startValue={startValue}, count={count}, actual={actual}, formatted=\"{formatted}\"");
 
-            return lvlText.Replace("%1", formatted);
+            return lvlText.Replace($"%{ilvl + 1}", formatted);
+        }
+
+        /// <summary>按指定层级的起始值与格式，格式化该层级的序号</summary>
+        private static string FormatLevelCount(Numbering numbering, int numId, int ilvl, int count)
+        {
+            var instance = numbering.Elements<NumberingInstance>()
+                .FirstOrDefault(n => n.NumberID?.Value == numId);
+            int? abstractNumId = instance?.AbstractNumId?.Val?.Value;
+            var level = numbering.Elements<AbstractNum>()
+                .FirstOrDefault(a => a.AbstractNumberId?.Value == abstractNumId)
+                ?.Elements<Level>().FirstOrDefault(l => l.LevelIndex?.Value == ilvl);
+            int startValue = instance?.Elements<LevelOverride>()
+                .FirstOrDefault(lo => lo.LevelIndex?.Value == ilvl)
+                ?.StartOverrideNumberingValue?.Val?.Value
+                ?? level?.StartNumberingValue?.Val?.Value ?? 1;
+            return FormatNumberValue(startValue + count - 1, level?.NumberingFormat?.Val?.Value);
         }
 
         /// <summary>将数值格式化为指定数字格式</summary>
