@@ -114,6 +114,8 @@ namespace AcademicPaperAssistant
 
                 uploadedFilePath = filePath;
                 uploadedFileName = Path.GetFileName(filePath);
+                paperContent = "";
+                StartReviewBtn.IsEnabled = false;
 
                 var fileInfo = new FileInfo(filePath);
                 var fileSizeKB = fileInfo.Length / 1024.0;
