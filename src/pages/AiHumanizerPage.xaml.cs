@@ -745,9 +745,9 @@ public partial class AiHumanizerPage : UserControl
                 {
                     pairItem.StatusText = "完成";
                 }
-                var idx2 = _pairItems.IndexOf(pairItem);
-                if (idx2 >= 0 && _parsedParagraphs != null && idx2 < _parsedParagraphs.Count)
-                    _parsedParagraphs[idx2].TranslatedText = result.HumanizedText;
+                var section = _sections.FirstOrDefault(s => s.Heading == pairItem.SectionName);
+                if (section != null && !pairItem.IsSectionHeader)
+                    SyncSectionParagraphs(section, SectionHumanizerService.MapSectionToParagraphs(result.HumanizedText, section.Paragraphs));
             }
             else
             {
@@ -766,9 +766,9 @@ public partial class AiHumanizerPage : UserControl
         if (pairItem == null) return;
         pairItem.TranslatedText = pairItem.OriginalText;
         pairItem.StatusText = "已恢复";
-        var idx2 = _pairItems.IndexOf(pairItem);
-        if (idx2 >= 0 && _parsedParagraphs != null && idx2 < _parsedParagraphs.Count)
-            _parsedParagraphs[idx2].TranslatedText = pairItem.OriginalText;
+        var section = _sections.FirstOrDefault(s => s.Heading == pairItem.SectionName);
+        if (section != null && !pairItem.IsSectionHeader)
+            SyncSectionParagraphs(section, section.Paragraphs.Select(_ => "").ToList());
     }
 
     // AiThresholdSlider valuechange：实时更新阈值显示
