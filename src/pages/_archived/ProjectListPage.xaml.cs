@@ -160,15 +160,22 @@ namespace AcademicPaperAssistant
                         return;
                     }
 
-                    var project = await ProjectManager.GetProjectByIdAsync(vm.Id);
-                    if (project != null)
+                    try
                     {
-                        project.Title = newTitle;
-                        project.LastUpdateTime = DateTime.Now;
-                        await ProjectManager.SaveProjectAsync(project);
-                        dialog.Close();
-                        LoadProjects();
-                        MessageBox.Show("重命名成功！", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+                        var project = await ProjectManager.GetProjectByIdAsync(vm.Id);
+                        if (project != null)
+                        {
+                            project.Title = newTitle;
+                            project.LastUpdateTime = DateTime.Now;
+                            await ProjectManager.SaveProjectAsync(project);
+                            dialog.Close();
+                            LoadProjects();
+                            MessageBox.Show("重命名成功！", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show($"重命名项目失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 };
 
