@@ -265,6 +265,8 @@ namespace AcademicPaperAssistant
                     break;
                 case "Outline":
                 case "Writing":
+                case "Completed":
+                default:
                     if (OutlineTemplateManager.CurrentProject != null)
                     {
                         // 同步标题
