@@ -140,6 +140,9 @@ namespace AcademicPaperAssistant
 
                 uploadedFilePath = filePath;
                 uploadedFileName = System.IO.Path.GetFileName(filePath);
+                paragraphs.Clear();
+                _enhancedAnalyses = null;
+                StartReviewBtn.IsEnabled = false;
 
                 var fileInfo = new FileInfo(filePath);
                 double fileSizeKB = fileInfo.Length / 1024.0;
@@ -311,6 +314,8 @@ namespace AcademicPaperAssistant
             var cancelToken = _reviewCancellationSource.Token;
 
             reviewResults.Clear();
+            ReviewResultsPanel.Children.Clear();
+            ReviewResultsPanel.Children.Add(EmptyHintPanel);
             EmptyHintPanel.Visibility = Visibility.Collapsed;
 
             UpdateFilterButtonStyles();
