@@ -76,6 +76,10 @@ public class WordFormatTests
             Assert.Equal(("宋体", "Times New Roman", "24"), RunFormat(paras[6]));
             Assert.Equal(("360", "480"), (paras[6].ParagraphProperties!.SpacingBetweenLines!.Line?.Value, paras[6].ParagraphProperties!.Indentation!.FirstLine?.Value));
             Assert.Equal(W.JustificationValues.Center, paras[1].ParagraphProperties!.Justification!.Val!.Value);
+            // 末节（正文）由 body 级分节属性定义，也有页码页脚
+            using var doc = WordprocessingDocument.Open(output, false);
+            var footerRef = doc.MainDocumentPart!.Document.Body!.Elements<W.SectionProperties>().Last().Elements<W.FooterReference>().First();
+            Assert.IsType<FooterPart>(doc.MainDocumentPart.GetPartById(footerRef.Id!.Value!));
         }
         finally
         {

@@ -237,8 +237,8 @@ namespace AcademicPaperAssistant.Services
             if (hasMargins || pl.HeaderDistance > 0 || pl.FooterDistance > 0 || pl.GutterWidth > 0)
             {
                 SetPageMargins(sectPr,
-                    (float)pl.MarginTop, (float)pl.MarginBottom,
-                    (float)pl.MarginLeft, (float)pl.MarginRight,
+                    pl.MarginTop > 0 ? (float)pl.MarginTop : null, pl.MarginBottom > 0 ? (float)pl.MarginBottom : null,
+                    pl.MarginLeft > 0 ? (float)pl.MarginLeft : null, pl.MarginRight > 0 ? (float)pl.MarginRight : null,
                     pl.GutterWidth > 0 ? (float)pl.GutterWidth : null);
                 SetHeaderFooterDistance(sectPr,
                     pl.HeaderDistance > 0 ? (float)pl.HeaderDistance : null,
@@ -492,6 +492,7 @@ namespace AcademicPaperAssistant.Services
 
             if (isTop)
             {
+                RemoveHeaderReferences(mainPart, secProps, HeaderFooterValues.Default);
                 var headerPart = mainPart.AddNewPart<HeaderPart>();
                 var header = new Header();
                 header.AppendChild(pageNumPara);
@@ -506,6 +507,7 @@ namespace AcademicPaperAssistant.Services
             }
             else
             {
+                RemoveFooterReferences(mainPart, secProps, HeaderFooterValues.Default);
                 var footerPart = mainPart.AddNewPart<FooterPart>();
                 var footer = new Footer();
                 footer.AppendChild(pageNumPara);
@@ -664,8 +666,11 @@ namespace AcademicPaperAssistant.Services
                 mainPart.DeletePart(footerPart);
 
             // 清除现有引用
-            sectPr.RemoveAllChildren<HeaderReference>();
-            sectPr.RemoveAllChildren<FooterReference>();
+            foreach (var anySectPr in body.Descendants<SectionProperties>().ToList())
+            {
+                anySectPr.RemoveAllChildren<HeaderReference>();
+                anySectPr.RemoveAllChildren<FooterReference>();
+            }
 
             // 页码位置
             string posStr = hfSpec.PageNumberPosition ?? "bottom-center";
@@ -788,12 +793,15 @@ namespace AcademicPaperAssistant.Services
             // ===== 扫描所有段落中的 SectionProperties =====
             // 顺序：第1节（封面）→ 第2节（前言）→ 第3节起（正文）
             int sectionCount = 0;
+            int prevBreak = -1;
             var paragraphs = body.Elements<Paragraph>().ToList();
 
-            for (int i = 0; i < paragraphs.Count; i++)
+            for (int i = 0; i <= paragraphs.Count; i++)
             {
-                var para = paragraphs[i];
-                var paraSectPr = para.ParagraphProperties?.GetFirstChild<SectionProperties>();
+                var para = i < paragraphs.Count ? paragraphs[i] : null;
+                var paraSectPr = para != null
+                    ? para.ParagraphProperties?.GetFirstChild<SectionProperties>()
+                    : body.Elements<SectionProperties>().LastOrDefault();
 
                 // 如果没有 SectionProperties，不是章节分隔符，跳过
                 if (paraSectPr == null) continue;
@@ -803,18 +811,22 @@ namespace AcademicPaperAssistant.Services
                 paraSectPr.RemoveAllChildren<FooterReference>();
 
                 sectionCount++;
+                // 文档末节（正文）的章节标题从上一个分节符之后找起
+                bool isLastSection = para == null;
+                int titleFrom = isLastSection ? prevBreak : i;
+                prevBreak = i;
 
-                if (sectionCount == 1)
+                if (sectionCount == 1 && !isLastSection)
                 {
-                    // 第1节 = 封面：无页眉页码
+                    // 第1节 = 封面：无页眉页码（唯一的一节是正文）
                     continue;
                 }
 
                 // ===== 前言与正文：按章节设置页眉和页码格式 =====
-                bool isFrontMatter = (sectionCount == 2);
+                bool isFrontMatter = (sectionCount == 2 && !isLastSection);
                 string chapterTitle = isFrontMatter
                     ? ""
-                    : FindNextChapterTitle(paragraphs, i);
+                    : FindNextChapterTitle(paragraphs, titleFrom);
 
                 // ===== 页眉（正文节） =====
                 if (hasHeader && !isFrontMatter)
@@ -1070,7 +1082,9 @@ namespace AcademicPaperAssistant.Services
                 var paraText = string.Concat(para.Descendants<Text>().Select(t => t.Text)).Trim();
                 var hasContent = para.Descendants<Drawing>().Any();
 
-                if (string.IsNullOrEmpty(paraText) && !hasContent)
+                if (string.IsNullOrEmpty(paraText) && !hasContent
+                    && pPr?.GetFirstChild<SectionProperties>() == null
+                    && !(para.Parent is TableCell && para.Parent.Elements<Paragraph>().Count() == 1))
                 {
                     var lastPara = body
                         .Descendants<Paragraph>()
@@ -1295,6 +1309,8 @@ namespace AcademicPaperAssistant.Services
         {
             var result = new List<Paragraph>();
             var curRuns = new List<Run>();
+            if (para.ChildElements.Any(c => c is not Run && c is not ParagraphProperties && c.Descendants<Run>().Any()))
+                return new List<Paragraph> { para };
 
             foreach (var child in para.ChildElements)
             {
@@ -1365,6 +1381,8 @@ namespace AcademicPaperAssistant.Services
                 }
                 else
                 {
+                    if (curElements.Count == 0 && result.Count > 0 && run.RunProperties != null && child is not RunProperties)
+                        curElements.Add(run.RunProperties.CloneNode(deep: true));
                     curElements.Add(child.CloneNode(deep: true));
                 }
             }
