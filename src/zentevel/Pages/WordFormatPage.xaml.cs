@@ -430,6 +430,7 @@ namespace AcademicPaperAssistant
 
                 TemplateDropText.Text = "✅ " + Path.GetFileName(originalPath);
                 ShowTemplateStatus("AI 解析完成", true);
+                _formatDescriptionMarkdown = string.Empty;
                 PopulateRuleGrid(spec);
                 PopulateMarkdownTab(spec);
                 Step1Badge.Style = (Style)FindResource("StepBadgeDone");
@@ -760,7 +761,8 @@ namespace AcademicPaperAssistant
 
         private void PopulateMarkdownTab(PaperFormatSpecification spec)
         {
-            _formatDescriptionMarkdown = SpecificationParseService.GenerateSpecMarkdown(spec);
+            if (string.IsNullOrEmpty(_formatDescriptionMarkdown))
+                _formatDescriptionMarkdown = SpecificationParseService.GenerateSpecMarkdown(spec);
             _isEditingMarkdown = false;
             MdEditBox.Text = _formatDescriptionMarkdown;
             MdEditBox.Visibility = Visibility.Collapsed;
@@ -1399,7 +1401,7 @@ namespace AcademicPaperAssistant
                 }
                 else if (level == 3 && lastLevel2 != null && lastLevelNum >= 2)
                 {
-                    var parent = FindParentByLevel(lastLevel2!, 2);
+                    var parent = lastLevel2;
                     if (parent != null)
                     {
                         parent.Items.Add(item);
@@ -1409,7 +1411,7 @@ namespace AcademicPaperAssistant
                 }
                 else if (level == 4 && lastLevel3 != null && lastLevelNum >= 3)
                 {
-                    var parent = FindParentByLevel(lastLevel3!, 3);
+                    var parent = lastLevel3;
                     if (parent != null)
                     {
                         parent.Items.Add(item);
