@@ -1,4 +1,5 @@
 using System.Text.Json;
+using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.Features;
 using AcademicPaperAssistant.Services.Prompt;
 using DocumentFormat.OpenXml.Packaging;
@@ -136,6 +137,18 @@ public class HumanizerTests
 
         foreach (var name in new[] { "light", "medium", "strong" }.SelectMany(i => new[] { $"humanize_{i}_academic", $"humanize_{i}_colloquial" }).Append("humanize_merge"))
             Assert.True(TemplateManager.ValidateTemplate(name, out var error), error);
+        // 改写请求失败：MCP 结果为失败并带上错误
+        AiProviderFactory.Register(new CustomOpenAiProvider(Standin.Url + "/missing/v1", "", "local-model"), isDefault: true);
+        try
+        {
+            var failed = await new AiHumanizerService().ExecuteAsync(AiText, "medium", "academic");
+            Assert.False(failed.Success);
+            Assert.Contains("处理失败", failed.Message);
+        }
+        finally
+        {
+            Standin.UseLlm();
+        }
     }
 }
 

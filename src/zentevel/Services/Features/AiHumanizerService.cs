@@ -40,6 +40,9 @@ public class AiHumanizerService : IFeatureService
 
             var result = await HumanizeSingleParagraphAsync(text, humanizeIntensity, humanizeStyle);
 
+            if (!result.Success)
+                return ServiceResult.Fail($"处理失败: {result.ErrorMessage}");
+
             return ServiceResult.Ok("去AI化完成",
                 new
                 {
