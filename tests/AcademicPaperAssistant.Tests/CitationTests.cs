@@ -74,6 +74,19 @@ public class CitationTests
     }
 
     [Fact]
+    public void Parser_ExpandsGroupedMarksToEachListedReference()
+    {
+        var path = Path.Combine(Standin.NewDir(), "paper.docx");
+        using (var doc = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new W.Document(new W.Body(new[] { "深度学习已广泛用于图像识别[1,2]。", "参考文献", Real, NearTitle }
+                .Select(text => new W.Paragraph(new W.Run(new W.Text(text))))));
+
+        var marks = WordCitationParser.Parse(path).InTextMarks;
+
+        Assert.Equal(new[] { (1, "[1,2]"), (2, "[1,2]") }, marks.Select(m => (m.RefNumber, m.MarkerText)).Order());
+    }
+
+    [Fact]
     public async Task Analyzer_SuggestsFixesAndMissingCitations()
     {
         var path = Path.Combine(Standin.NewDir(), "paper.docx");

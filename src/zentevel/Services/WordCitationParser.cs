@@ -251,6 +251,24 @@ namespace AcademicPaperAssistant
                             searchFrom = found + marker.Length;
                         }
                     }
+
+                    // 方括号内的多编号/范围引用，如 [2,3] [1-3]
+                    foreach (Match m in _numMarkRe.Matches(para))
+                    {
+                        if (!m.Value.StartsWith('[') && !m.Value.StartsWith('【')) continue;
+                        foreach (int num in ExtractNumbers(m.Value))
+                        {
+                            if (!knownRefNums.Contains(num)) continue;
+                            marks.Add(new InTextCitationMark
+                            {
+                                ParagraphIndex = paraIdx,
+                                ParagraphText  = para.Length > 200 ? para[..200] + "…" : para,
+                                MarkerText     = m.Value,
+                                RefNumber      = num,
+                                Context        = ExtractContext(para, m.Index, 60)
+                            });
+                        }
+                    }
                 }
                 else
                 {
@@ -279,6 +297,8 @@ namespace AcademicPaperAssistant
                         }
                     }
 
+                }
+
                     // 作者-年份引用
                     foreach (Match m in _authorYearRe.Matches(para))
                     {
@@ -291,7 +311,6 @@ namespace AcademicPaperAssistant
                             Context        = ExtractContext(para, m.Index, 60)
                         });
                     }
-                }
             }
 
             // 去重（同段落+同标记+同参考编号）
