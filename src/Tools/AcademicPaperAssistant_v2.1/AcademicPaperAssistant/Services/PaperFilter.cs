@@ -235,13 +235,22 @@ public class PaperParser
 
         // 构建段落编号前缀映射（用于识别章节标题）
         var prefixMap = WordNumberingHelper.BuildNumberingPrefixMap(body, document);
+        // 编号前缀映射的序号也计入表格单元格中的段落
+        var prefixIndex = new Dictionary<Paragraph, int>();
+        int scanIndex = 0;
+        foreach (var element in body.ChildElements)
+        {
+            if (element is Paragraph p) prefixIndex[p] = scanIndex++;
+            else if (element is Table table)
+                scanIndex += table.Elements<TableRow>().SelectMany(r => r.Elements<TableCell>()).SelectMany(c => c.Elements<Paragraph>()).Count();
+        }
         int wordDocParaIndex = 0;
         int filteredIndex = 0;
         int pageNumber = 1;
 
         foreach (var para in body.Elements<Paragraph>())
         {
-            var fullText = WordNumberingHelper.GetFullText(para, prefixMap, wordDocParaIndex);
+            var fullText = WordNumberingHelper.GetFullText(para, prefixMap, prefixIndex[para]);
             var originalStyle = para.ParagraphProperties?.ParagraphStyleId?.Val?.Value ?? "Normal";
 
             // 检测分页符（论文页码）
