@@ -501,7 +501,7 @@ function renderFormula(formula, format) {
   newOut.style.cssText = 'font-size:1.6em;line-height:1.8;max-width:100%;text-align:center;';
   container.insertBefore(newOut, container.firstChild);
 
-  newOut.innerHTML = (format === 'latex') ? '\\[' + formula + '\\]' : formula;
+  if (format === 'latex') newOut.textContent = '\\[' + formula + '\\]'; else newOut.innerHTML = formula;
 
   if (window.MathJax && window.MathJax.typesetPromise) {
     MathJax.typesetPromise([newOut]).catch(function(e) {
