@@ -434,8 +434,15 @@ public partial class CitationSearchPage : UserControl
         };
         if (dlg.ShowDialog() == true)
         {
-            System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
-            StatusText.Text = $"已导出到：{dlg.FileName}";
+            try
+            {
+                System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+                StatusText.Text = $"已导出到：{dlg.FileName}";
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"导出失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 
