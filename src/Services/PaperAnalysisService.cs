@@ -93,7 +93,7 @@ namespace AcademicPaperAssistant.Services
                 }
 
                 // 在明确的目录区域内跳过所有段落（不仅仅是目录条目）
-                if (r is EnhancedParagraphAnalysis eap && eap.SectionContext == PaperSectionContext.TableOfContents)
+                if (r.SectionContext == PaperSectionContext.TableOfContents)
                 {
                     r.MappedRuleName = "目录区域(跳过)";
                     r.Source = MappingSource.Heuristic;
@@ -235,8 +235,7 @@ namespace AcademicPaperAssistant.Services
             {
                 progress?.Report(new FormatProgress { Message = $"AI 二次校正中（{remaining.Count} 个非正文段落）...", Percent = 90 });
 
-                int tokens2 = await AiMatchAllAsync(results.Cast<ParagraphAnalysis>().ToList(), remaining, styleMap, "body_text", progress, ct);
-                totalTokens += tokens2;
+                totalTokens += await AiMatchAllAsync(results.Cast<ParagraphAnalysis>().ToList(), remaining, styleMap, "body_text", progress, ct);
             }
 
             progress?.Report(new FormatProgress { Message = "段落分析完成", Percent = 100 });
@@ -288,7 +287,7 @@ namespace AcademicPaperAssistant.Services
             PaperSectionContext currentContext = PaperSectionContext.Cover;
             int globalIndex = 0;
 
-            // ═══ Step 0a: 识别目录 TOC 区域（通过 Word TOC 字段）═══
+            // ═══ 识别目录 TOC 区域（通过 Word TOC 字段）═══
             // 目录条目的特征是带有 Word 字段（TOC），而非章节正文开头的特征
             var tocFieldParaIndices = new HashSet<int>();
             int paraIdxScan = 0;
@@ -302,9 +301,9 @@ namespace AcademicPaperAssistant.Services
                         .Count();
                     continue;
                 }
-                if (e is not Paragraph pzzz) continue;
+                if (e is not Paragraph scanPara) continue;
                 // 段落级字段
-                foreach (var fldChar in pzzz.Descendants<DocumentFormat.OpenXml.Wordprocessing.FieldChar>())
+                foreach (var fldChar in scanPara.Descendants<DocumentFormat.OpenXml.Wordprocessing.FieldChar>())
                 {
                     if (fldChar.FieldCharType?.Value == DocumentFormat.OpenXml.Wordprocessing.FieldCharValues.Begin)
                     {
@@ -330,7 +329,7 @@ namespace AcademicPaperAssistant.Services
 
                     analysis.SectionContext = currentContext;
 
-                    // ═══ Step 1: 章节边界检测（只做关键词匹配，不做全局递归搜索）═══
+                    // ═══ 章节边界检测（只做关键词匹配，不做全局递归搜索）═══
                     if (currentContext != PaperSectionContext.TableOfContents)
                     {
                         var sectionBoundary = DetectSectionBoundary(analysis.Text, analysis.WordStyleHint);
@@ -373,7 +372,7 @@ namespace AcademicPaperAssistant.Services
                         || currentContext == PaperSectionContext.AbstractEnglish
                         || currentContext == PaperSectionContext.TableOfContents)
                     {
-                        // Phase 0 增强：检测"第N章"等正文章首标记
+                        // 检测"第N章"等正文章首标记
                         if (IsFirstBodyChapter(analysis.Text)
                             && !(currentContext == PaperSectionContext.TableOfContents
                                  && (analysis.IsTocEntry
@@ -391,12 +390,12 @@ namespace AcademicPaperAssistant.Services
                     {
                         if (globalIndex > 10 && globalIndex < 200)
                         {
-                            string textLines = analysis.Text.Trim();
-                            bool hasTocMarker = textLines.Contains("目录") || textLines.Contains("目  录")
-                                || textLines.Contains("Contents") || textLines.Contains("TABLE OF CONTENTS");
-                            bool hasTocDots = textLines.Length > 10
-                                && (textLines.Contains("......")
-                                    || System.Text.RegularExpressions.Regex.IsMatch(textLines, @"\.{3,}\s*\d+$"));
+                            string trimmedText = analysis.Text.Trim();
+                            bool hasTocMarker = trimmedText.Contains("目录") || trimmedText.Contains("目  录")
+                                || trimmedText.Contains("Contents") || trimmedText.Contains("TABLE OF CONTENTS");
+                            bool hasTocDots = trimmedText.Length > 10
+                                && (trimmedText.Contains("......")
+                                    || System.Text.RegularExpressions.Regex.IsMatch(trimmedText, @"\.{3,}\s*\d+$"));
                             bool isTocFieldParagraph = tocFieldParaIndices.Contains(globalIndex);
 
                             if (hasTocMarker || hasTocDots || isTocFieldParagraph)
@@ -415,7 +414,7 @@ namespace AcademicPaperAssistant.Services
                         (currentContext == PaperSectionContext.AbstractEnglish
                          || currentContext == PaperSectionContext.AbstractChinese))
                     {
-                        // 也要检测正文章首标记（和 Step 1 一样）
+                        // 也要检测正文章首标记（和上面的章节边界检测一样）
                         if (IsFirstBodyChapter(analysis.Text))
                         {
                             currentContext = PaperSectionContext.Body;
@@ -575,8 +574,7 @@ namespace AcademicPaperAssistant.Services
                 var match = System.Text.RegularExpressions.Regex.Match(styleId, @"(\d+)", System.Text.RegularExpressions.RegexOptions.RightToLeft);
                 if (match.Success)
                 {
-                    string num = match.Groups[1].Value;
-                    return "Heading" + num;  // 标题1 → Heading1
+                    return "Heading" + match.Groups[1].Value;  // 标题1 → Heading1
                 }
                 return null;
             }
@@ -830,14 +828,13 @@ namespace AcademicPaperAssistant.Services
                 // 后面为空或跟的是数字/数学符号/公式 → 这不是章标题，是公式编号串
                 // 如 "1 (1-7)+(1-7)-(1-7)×(1-7)/..."
                 // 如 "2 1×(1-7) 30" → 实际是乘法表达式
-                bool followedByDigit =
+                bool isFormulaNumber =
                     string.IsNullOrEmpty(afterNum) ||
                     Regex.IsMatch(afterNum, @"^[\d\.\-+]+") ||
                     Regex.IsMatch(afterNum, @"^[a-zA-Z]{2,}[\s\.]") ||
                     Regex.IsMatch(afterNum, @"^[\(\)\d\s\.\-+×÷%‰]+$");
 
-                bool isContent = followedByDigit;
-                if (!isContent)
+                if (!isFormulaNumber)
                 {
                     // 不是公式/表达式，且后面含中文 → 章标题
                     bool hasChineseAfter = Regex.IsMatch(afterNum, @"[一-鿿]");
@@ -1003,8 +1000,7 @@ namespace AcademicPaperAssistant.Services
 
             if (captionParts.Count > 0)
             {
-                var full = string.Join("", captionParts).Trim();
-                return full;
+                return string.Join("", captionParts).Trim();
             }
             return null;
         }
@@ -1170,8 +1166,8 @@ namespace AcademicPaperAssistant.Services
                     if (key != null) return key;
                 }
                 // 1.1 → Heading2（只有2级编号没有3级）
-                var key2 = FindStyleKey(styleMap, "heading2");
-                if (key2 != null) return key2;
+                var heading2Key = FindStyleKey(styleMap, "heading2");
+                if (heading2Key != null) return heading2Key;
             }
 
             // "（一）" 格式 → Heading2
@@ -1342,7 +1338,7 @@ namespace AcademicPaperAssistant.Services
             if (string.IsNullOrEmpty(apiKey)) return 0;
 
             // Build rules description for prompt.
-            string styleKeys = string.Join("\n", styleMap.Select(kv => $"{kv.Key}:{kv.Value.DisplayName}"));
+            string rulesDesc = string.Join("\n", styleMap.Select(kv => $"{kv.Key}:{kv.Value.DisplayName}"));
 
             // Default body_text attribution.
             string defaultKeyDisplay;
@@ -1383,7 +1379,7 @@ namespace AcademicPaperAssistant.Services
 
             var promptVars = new Dictionary<string, string>
             {
-                ["rulesDesc"] = styleKeys,
+                ["rulesDesc"] = rulesDesc,
                 ["defaultDisplayName"] = defaultKeyDisplay,
                 ["defaultKey"] = defaultKey,
                 ["paragraphsDesc"] = paraList.ToString()
@@ -1495,9 +1491,8 @@ namespace AcademicPaperAssistant.Services
 
             foreach (var (window, segIdx) in tasks)
             {
-                var windowTask = ProcessWindowAsync(window, segIdx, results, rulesDesc, defaultKeyDisplay, defaultKey,
-                    unmatchedSet, styleMap, semaphore, ct);
-                processTasks.Add(windowTask);
+                processTasks.Add(ProcessWindowAsync(window, segIdx, results, rulesDesc, defaultKeyDisplay, defaultKey,
+                    unmatchedSet, styleMap, semaphore, ct));
             }
 
             var allResults = await Task.WhenAll(processTasks);
