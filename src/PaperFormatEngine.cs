@@ -382,31 +382,31 @@ namespace AcademicPaperAssistant.Services
         /// </summary>
         private static void ApplySectionBreaksByContext(List<Paragraph> paragraphs, Dictionary<Paragraph, ParagraphAnalysis> paraMap)
         {
-            int? abstractEnd = null;
+            int? bodyStart = null;
             int? tocStart = null;
-            int? ackStart = null;
+            int? abstractCnStart = null;
 
             for (int i = 0; i < paragraphs.Count; i++)
             {
                 if (!paraMap.TryGetValue(paragraphs[i], out var a)) continue;
                 if (a is not EnhancedParagraphAnalysis ea) continue;
 
-                if (abstractEnd == null && ea.SectionContext == PaperSectionContext.Body)
-                    abstractEnd = i;
+                if (bodyStart == null && ea.SectionContext == PaperSectionContext.Body)
+                    bodyStart = i;
                 if (tocStart == null && ea.SectionContext == PaperSectionContext.TableOfContents)
                     tocStart = i;
-                if (ackStart == null && ea.SectionContext == PaperSectionContext.AbstractChinese)
-                    ackStart = i;
+                if (abstractCnStart == null && ea.SectionContext == PaperSectionContext.AbstractChinese)
+                    abstractCnStart = i;
             }
 
-            if (abstractEnd is > 0)
+            if (bodyStart is > 0)
             {
-                var para = paragraphs[abstractEnd.Value - 1];
+                var para = paragraphs[bodyStart.Value - 1];
                 AddSectionBreakNextPage(para);
-                var sep = para.ParagraphProperties?.GetFirstChild<SectionProperties>();
-                if (sep != null)
+                var sectPr = para.ParagraphProperties?.GetFirstChild<SectionProperties>();
+                if (sectPr != null)
                 {
-                    var pgNum = sep.GetFirstChild<PageNumberType>() ?? sep.AppendChild(new PageNumberType());
+                    var pgNum = sectPr.GetFirstChild<PageNumberType>() ?? sectPr.AppendChild(new PageNumberType());
                     pgNum.Start = 1;
                     pgNum.Format = NumberFormatValues.Decimal;
                 }
@@ -415,16 +415,16 @@ namespace AcademicPaperAssistant.Services
             if (tocStart is > 0)
                 AddSectionBreakNextPage(paragraphs[tocStart.Value - 1]);
 
-            if (ackStart is > 0)
-                AddSectionBreakNextPage(paragraphs[ackStart.Value - 1]);
+            if (abstractCnStart is > 0)
+                AddSectionBreakNextPage(paragraphs[abstractCnStart.Value - 1]);
 
-            int bodyCount = 0;
-            for (int i = abstractEnd ?? 0; i < paragraphs.Count; i++)
+            int heading1Count = 0;
+            for (int i = bodyStart ?? 0; i < paragraphs.Count; i++)
             {
                 if (!paraMap.TryGetValue(paragraphs[i], out var a)) continue;
                 if (a.MappedStyleKey != "heading1") continue;
-                bodyCount++;
-                if (bodyCount > 1 && i > 0)
+                heading1Count++;
+                if (heading1Count > 1 && i > 0)
                     AddSectionBreakNextPage(paragraphs[i - 1]);
             }
         }
@@ -843,15 +843,15 @@ namespace AcademicPaperAssistant.Services
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
 
             // 本地包装：统一使用 HasAnyImage
-            bool IsBlankPara(Paragraph ct) =>
-                string.IsNullOrEmpty(string.Concat(ct.Descendants<Text>().Select(t => t.Text)).Trim())
-                && !HasAnyImage(ct)
-                && !ct.Descendants<DocumentFormat.OpenXml.Math.OfficeMath>().Any()
-                && !ct.Descendants<Break>().Any(b => b.Type?.Value == BreakValues.Page);
+            bool IsBlankPara(Paragraph para) =>
+                string.IsNullOrEmpty(string.Concat(para.Descendants<Text>().Select(t => t.Text)).Trim())
+                && !HasAnyImage(para)
+                && !para.Descendants<DocumentFormat.OpenXml.Math.OfficeMath>().Any()
+                && !para.Descendants<Break>().Any(b => b.Type?.Value == BreakValues.Page);
 
-            var pageBreakRuns = body.ChildElements.ToList();
+            var bodyElements = body.ChildElements.ToList();
             var toRemove = new HashSet<Paragraph>();
-            foreach (var el in pageBreakRuns)
+            foreach (var el in bodyElements)
             {
                 if (el is Paragraph p)
                 {
@@ -885,11 +885,11 @@ namespace AcademicPaperAssistant.Services
                     break;
                 }
                 // 空行之后是标题类段落时特殊处理
-                var analysis = GetAnalysis(allParas[j], ref analysisLookup, ref styleMap);
-                if (ShouldPreserveAfterBlankParagraph(analysis))
+                var nextStyle = GetMappedStyle(allParas[j], ref analysisLookup, ref styleMap);
+                if (ShouldPreserveAfterBlankParagraph(nextStyle))
                 {
                     // 标题已有段前间距：空行全部移除；否则保留 1 个空行
-                    if (analysis!.SpacingBefore > 0)
+                    if (nextStyle!.SpacingBefore > 0)
                     {
                         for (int k = i; k < j; k++) finalToRemove.Add(allParas[k]);
                     }
@@ -976,8 +976,8 @@ namespace AcademicPaperAssistant.Services
 
         public static void ApplyTableStyle(Body body, PaperFormatSpecification spec)
         {
-            var ttf = spec.FigureTable;
-            string tableStyle = ttf?.TableStyle ?? "";
+            var figureTable = spec.FigureTable;
+            string tableStyle = figureTable?.TableStyle ?? "";
             var tables = body.Descendants<Table>().ToList();
             if (tables.Count == 0) return;
 
@@ -1286,7 +1286,7 @@ namespace AcademicPaperAssistant.Services
             return !p.Descendants<Break>().Any(r => r.Type?.Value == BreakValues.Page);
         }
 
-        private static ResolvedParagraphStyle? GetAnalysis(Paragraph p, ref Dictionary<string, ParagraphAnalysis> lookup, ref Dictionary<string, ResolvedParagraphStyle> map)
+        private static ResolvedParagraphStyle? GetMappedStyle(Paragraph p, ref Dictionary<string, ParagraphAnalysis> lookup, ref Dictionary<string, ResolvedParagraphStyle> map)
         {
             string text = string.Concat(p.Descendants<Text>().Select(x => x.Text)).Trim();
             if (string.IsNullOrEmpty(text)) return null;
