@@ -96,7 +96,7 @@ public partial class IntelligentCitationPage : UserControl
         TabMissingBtn.FontWeight = FontWeights.Normal;
         RefPanel.Visibility = Wpf.Visibility.Visible;
         MissingScrollViewer.Visibility = Wpf.Visibility.Collapsed;
-        if (RefPanel.Parent is ScrollViewer sv1) sv1.Visibility = Wpf.Visibility.Visible;
+        if (RefPanel.Parent is ScrollViewer refScrollViewer) refScrollViewer.Visibility = Wpf.Visibility.Visible;
         if (_report != null) RenderReport(_report);
     }
 
@@ -105,7 +105,7 @@ public partial class IntelligentCitationPage : UserControl
         _currentTab = "Missing";
         TabRefBtn.FontWeight = FontWeights.Normal;
         TabMissingBtn.FontWeight = FontWeights.SemiBold;
-        if (RefPanel.Parent is ScrollViewer sv2) sv2.Visibility = Wpf.Visibility.Collapsed;
+        if (RefPanel.Parent is ScrollViewer refScrollViewer) refScrollViewer.Visibility = Wpf.Visibility.Collapsed;
         MissingScrollViewer.Visibility = Wpf.Visibility.Visible;
     }
 

@@ -57,24 +57,24 @@ namespace AcademicPaperAssistant
                 log.AppendLine($"keptOldNums: [{string.Join(",", keptOldNums)}]");
                 log.AppendLine($"acceptedMissing: {acceptedMissing.Count}条");
 
-                // 建旧编号 → 段落映射（用于确定 IsFixOnly 去重）
-                var paraToOldNum = analysis.InTextMarks
+                // 建旧编号 → 段落映射（用于确定 isMissing 去重）
+                var fixInserts = analysis.InTextMarks
                     .Where(m => !string.IsNullOrEmpty(m.ExistingRefNum))
                     .Select(m => (paraIdx: m.ParagraphIndex,
-                                  isFixOnly: false,
+                                  isMissing: false,
                                   oldNum: int.Parse(m.ExistingRefNum!),
                                   missing: (MissingCitationSuggestion?)null))
                     .Where(x => !removedOldNums.Contains(x.oldNum)) // 删除的条目不分配新编号
                     .ToList();
                 var missingInserts = acceptedMissing
                     .Select(m => (paraIdx: m.ParagraphIndex,
-                                  isFixOnly: true,
+                                  isMissing: true,
                                   oldNum: 0,
                                   missing: (MissingCitationSuggestion?)m))
                     .ToList();
-                var allInserts = paraToOldNum.Concat(missingInserts).OrderBy(x => x.paraIdx).ToList();
+                var allInserts = fixInserts.Concat(missingInserts).OrderBy(x => x.paraIdx).ToList();
 
-                // 【Phase 1】在原始 DOM 上一次性完成编号分配
+                // 在原始 DOM 上一次性完成编号分配
 
                 // ---- 计算导出前的新编号分配（在移除段落之前）----
                 var oldToNew = new Dictionary<int, int>();
@@ -83,13 +83,13 @@ namespace AcademicPaperAssistant
 
                 foreach (var p in allInserts)
                 {
-                    if (!p.isFixOnly) // 修正类
+                    if (!p.isMissing) // 修正类
                     {
                         if (!oldToNew.ContainsKey(p.oldNum))
                             oldToNew[p.oldNum] = ++newIdCounter;
                         continue;
                     }
-                    // $ 补充类的编号由升序顺序确定。
+                    // 补充类的编号由升序顺序确定。
                     if (!missingToNew.ContainsKey(p.missing!))
                         missingToNew[p.missing!] = ++newIdCounter;
                 }
@@ -107,7 +107,7 @@ namespace AcademicPaperAssistant
                 var textToNewNum = new Dictionary<string, int>(StringComparer.Ordinal);
                 int dedupCounter = 0;
                 var dedupOldToNew = new Dictionary<int, int>();
-                foreach (var fixInsert in allInserts.Where(x => !x.isFixOnly))
+                foreach (var fixInsert in allInserts.Where(x => !x.isMissing))
                 {
                     int oldNum = fixInsert.oldNum;
                     if (dedupOldToNew.ContainsKey(oldNum)) continue;
@@ -127,7 +127,7 @@ namespace AcademicPaperAssistant
                 }
 
                 var dedupMissingToNew = new Dictionary<MissingCitationSuggestion, int>();
-                foreach (var missingInsert in allInserts.Where(x => x.isFixOnly))
+                foreach (var missingInsert in allInserts.Where(x => x.isMissing))
                 {
                     if (!dedupMissingToNew.ContainsKey(missingInsert.missing!))
                         dedupMissingToNew[missingInsert.missing!] = ++dedupCounter;
@@ -374,7 +374,7 @@ namespace AcademicPaperAssistant
                         }
                     }
 
-                    // $ 尾注补充
+                    // 尾注补充
                     foreach (var missing in acceptedMissing)
                     {
                         if (!missingToNew.TryGetValue(missing, out var refNum)

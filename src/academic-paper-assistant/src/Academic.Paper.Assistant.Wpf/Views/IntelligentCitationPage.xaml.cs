@@ -17,24 +17,24 @@ namespace AcademicPaperAssistant
         private struct LogScope { public System.Text.StringBuilder log; }
         private sealed class EndnoteRunFactory
         {
-            public int localEid;
+            public int endnoteId;
             public Run CreateEndnoteRun()
             {
                 var run = new Run();
                 run.AppendChild(new RunProperties(new VerticalTextAlignment { Val = VerticalPositionValues.Superscript }));
-                run.AppendChild(new EndnoteReference { Id = (IntegerValue)(long)localEid });
+                run.AppendChild(new EndnoteReference { Id = endnoteId });
                 return run;
             }
         }
         private sealed class NumberRunFactory
         {
-            public int localNum; public bool applySuperLocal;
+            public int number; public bool superscript;
             public Run CreateNumberRun()
             {
                 var run = new Run();
-                if (applySuperLocal)
+                if (superscript)
                     run.AppendChild(new RunProperties(new VerticalTextAlignment { Val = VerticalPositionValues.Superscript }));
-                run.AppendChild(new Text($"[{localNum}]") { Space = SpaceProcessingModeValues.Preserve });
+                run.AppendChild(new Text($"[{number}]") { Space = SpaceProcessingModeValues.Preserve });
                 return run;
             }
         }
@@ -49,8 +49,8 @@ namespace AcademicPaperAssistant
                 if (m.Value.Contains('.')) return m.Value;
                 var nums = Regex.Matches(m.Groups[1].Value, @"\d+").Select(n => int.Parse(n.Value)).Where(n => n > 0).ToList();
                 if (nums.Count == 0) return m.Value;
-                var keep = nums.Where(bpt ??= new Func<int, bool>(IsKept))
-                               .Select(bpu ??= new Func<int, int>(MapToNew)).Where(n => n > 0)
+                var keep = nums.Where(isKeptPredicate ??= new Func<int, bool>(IsKept))
+                               .Select(mapToNewSelector ??= new Func<int, int>(MapToNew)).Where(n => n > 0)
                                .Distinct().OrderBy(n => n).ToList();
                 if (keep.Count == 0) return string.Empty;
                 return $"{m.Value[0]}{string.Join(",", keep)}{m.Value[^1]}";
@@ -61,18 +61,18 @@ namespace AcademicPaperAssistant
             }
             public int MapToNew(int n)
             {
-                return oldToNew.TryGetValue(n, out var nn) ? nn : n;
+                return oldToNew.TryGetValue(n, out var newNum) ? newNum : n;
             }
             public void InsertReferenceEntries(Paragraph insertAfterPara)
             {
                 foreach (var kv in newNumToText.OrderBy(x => x.Key))
                 {
-                    var np = new Paragraph();
-                    var run = np.AppendChild(new Run());
+                    var newPara = new Paragraph();
+                    var run = newPara.AppendChild(new Run());
                     var t = new Text(kv.Value) { Space = SpaceProcessingModeValues.Preserve };
                     run.AppendChild(t);
-                    if (insertAfterPara != null) { insertAfterPara.InsertAfterSelf(np); insertAfterPara = np; }
-                    else body.AppendChild(np);
+                    if (insertAfterPara != null) { insertAfterPara.InsertAfterSelf(newPara); insertAfterPara = newPara; }
+                    else body.AppendChild(newPara);
                 }
             }
             public void AppendReferenceSection()
@@ -83,10 +83,10 @@ namespace AcademicPaperAssistant
                 titleRun.AppendChild(new Text("参考文献") { Space = SpaceProcessingModeValues.Preserve });
                 InsertReferenceEntries(null);
             }
-            public void ClearOldReferenceEntries(int startPi, bool includeTitle, ref LogScope a)
+            public void ClearOldReferenceEntries(int refStart, bool includeTitle, ref LogScope logScope)
             {
-                int refEntryStart = includeTitle ? startPi : startPi + 1;
-                var log = a.log;
+                int refEntryStart = includeTitle ? refStart : refStart + 1;
+                var log = logScope.log;
                 int deleted = 0;
                 var refNumStarter = new Regex(@"^[\[\(（【]?\d{1,3}[\]\)）】\.\s,，]", RegexOptions.Compiled);
                 var sectionHeadingRx = new Regex(@"^(致\s*谢|Acknowledgements?|附\s*录|Appendix|附\s*件|作者\s*(简介|信息)|声明|原创性|Declaration|版权|Copyright|攻读|发表\s*论文|研究成果|个人\s*简历|Resume|Biography)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -126,14 +126,14 @@ namespace AcademicPaperAssistant
         {
             public HashSet<int> removedOldNums; public Dictionary<int, int> oldToNew; public Dictionary<int, string> newNumToText;
             public Body body; public List<Paragraph> liveParas;
-            public Func<int, bool>? bpt; public Func<int, int>? bpu;
+            public Func<int, bool>? isKeptPredicate; public Func<int, int>? mapToNewSelector;
         }
 
         // ── 导出用的静态入口（方法体由上面的嵌套辅助类完成）
-        private static Run CreateEndnoteReferenceRun(int endnoteId) => new EndnoteRunFactory { localEid = endnoteId }.CreateEndnoteRun();
+        private static Run CreateEndnoteReferenceRun(int endnoteId) => new EndnoteRunFactory { endnoteId = endnoteId }.CreateEndnoteRun();
 
         private static Run CreateCitationRun(int number, bool superscript)
-            => new NumberRunFactory { localNum = number, applySuperLocal = superscript }.CreateNumberRun();
+            => new NumberRunFactory { number = number, superscript = superscript }.CreateNumberRun();
 
         private static string RenumberCitation(RegexMatch m, Dictionary<int, int> oldToNew, HashSet<int> removedOldNums)
             => new RenumberScope { oldToNew = oldToNew, removedOldNums = removedOldNums }.RenumberCitation(m);
@@ -168,7 +168,7 @@ namespace AcademicPaperAssistant
                 var nums = Regex.Matches(m.Groups[1].Value, @"\d+").Select(n => { int.TryParse(n.Value, out var v); return v; }).Where(n => n > 0).ToList();
                 if (nums.Count == 0) return m.Value;
                 foreach (var n in nums.Where(n => !mapScope.renumber.removedOldNums.Contains(n))
-                        .Select(n => mapScope.renumber.oldToNew.TryGetValue(n, out var nn) ? nn : n).Where(n => n > 0)
+                        .Select(n => mapScope.renumber.oldToNew.TryGetValue(n, out var newNum) ? newNum : n).Where(n => n > 0)
                         .Distinct().OrderBy(n => n))
                 {
                     if (mapScope.endnoteIdMap.TryGetValue(n, out var eid)) insertIds.Add(eid);

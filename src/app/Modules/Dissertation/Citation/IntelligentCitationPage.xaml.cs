@@ -94,16 +94,16 @@ namespace AcademicPaperAssistant
                     BorderThickness = new Thickness(1.5),
                     BorderBrush = new SolidColorBrush(Color.FromRgb(229, 231, 235))
                 };
-                var rs = new StackPanel();
-                rs.Children.Add(new TextBlock { Text = r.Title, FontSize = 12,
+                var refStack = new StackPanel();
+                refStack.Children.Add(new TextBlock { Text = r.Title, FontSize = 12,
                     Foreground = new SolidColorBrush(Color.FromRgb(30, 58, 138)), TextWrapping = TextWrapping.Wrap });
                 var meta = new System.Text.StringBuilder();
                 if (r.Authors.Count > 0) meta.Append(string.Join("; ", r.Authors.Take(3)));
                 if (!string.IsNullOrEmpty(r.Year)) meta.Append($" ({r.Year})");
                 if (!string.IsNullOrEmpty(r.Journal)) meta.Append($" · {r.Journal}");
-                if (meta.Length > 0) rs.Children.Add(new TextBlock { Text = meta.ToString(), FontSize = 10,
+                if (meta.Length > 0) refStack.Children.Add(new TextBlock { Text = meta.ToString(), FontSize = 10,
                     Foreground = new SolidColorBrush(Color.FromRgb(107, 114, 128)) });
-                refBorder.Child = rs;
+                refBorder.Child = refStack;
                 refBorders.Add(refBorder);
                 sp.Children.Add(refBorder);
                 refBorder.MouseLeftButtonUp += (s2, e2) =>
@@ -133,8 +133,8 @@ namespace AcademicPaperAssistant
                     BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6),
                     Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 2, 0, 6)
                 };
-                var mrp = new StackPanel();
-                mrp.Children.Add(new TextBlock { Text = "输入格式示例：作者名. 文章标题[J]. 期刊名, 年份: 页码.",
+                var manualRefStack = new StackPanel();
+                manualRefStack.Children.Add(new TextBlock { Text = "输入格式示例：作者名. 文章标题[J]. 期刊名, 年份: 页码.",
                     FontSize = 10, Foreground = new SolidColorBrush(Color.FromRgb(161, 138, 0)),
                     Margin = new Thickness(0, 0, 0, 4), FontStyle = FontStyles.Italic });
                 manualRefBox = new System.Windows.Controls.TextBox
@@ -151,8 +151,8 @@ namespace AcademicPaperAssistant
                     ms.IsCustom = true;
                     acceptBtn!.IsEnabled = !string.IsNullOrWhiteSpace(manualRefBox?.Text);
                 };
-                mrp.Children.Add(manualRefBox);
-                manualRow.Child = mrp;
+                manualRefStack.Children.Add(manualRefBox);
+                manualRow.Child = manualRefStack;
                 sp.Children.Add(manualRow);
             }
 
