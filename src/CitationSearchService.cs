@@ -437,9 +437,9 @@ public class CitationSearchService
             using var doc = JsonDocument.Parse(response);
             if (!doc.RootElement.TryGetProperty("result", out var res) ||
                 !res.TryGetProperty("hits", out var hits) ||
-                !hits.TryGetProperty("hit", out var hink)) return results;
+                !hits.TryGetProperty("hit", out var hitArray)) return results;
 
-            foreach (var item in hink.EnumerateArray())
+            foreach (var item in hitArray.EnumerateArray())
             {
                 if (!item.TryGetProperty("info", out var info)) continue;
 

@@ -257,8 +257,8 @@ namespace AcademicPaperAssistant
                 var c = new CitationResult { Source = "CrossRef", Doi = doi };
                 if (m.TryGetProperty("title", out var t) && t.GetArrayLength() > 0)
                     c.Title = t[0].GetString() ?? "";
-                if (m.TryGetProperty("container-title", out var ct2) && ct2.GetArrayLength() > 0)
-                    c.Journal = ct2[0].GetString() ?? "";
+                if (m.TryGetProperty("container-title", out var containerTitle) && containerTitle.GetArrayLength() > 0)
+                    c.Journal = containerTitle[0].GetString() ?? "";
                 if (m.TryGetProperty("published", out var pub) && pub.TryGetProperty("date-parts", out var dp))
                 {
                     var part = dp.EnumerateArray().FirstOrDefault();

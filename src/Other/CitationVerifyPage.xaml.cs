@@ -305,21 +305,21 @@ namespace AcademicPaperAssistant
                     Padding = new Thickness(10, 7, 10, 7),
                     Margin = new Thickness(0, 5, 0, 0)
                 };
-                var mp = new StackPanel();
-                mp.Children.Add(new TextBlock
+                var mismatchStack = new StackPanel();
+                mismatchStack.Children.Add(new TextBlock
                 {
                     Text = "⚠ 字段不一致：", FontSize = 11, FontWeight = FontWeights.SemiBold,
                     Foreground = new SolidColorBrush(Color.FromRgb(146, 64, 14)),
                     Margin = new Thickness(0, 0, 0, 3)
                 });
                 foreach (var m in vr.Mismatches)
-                    mp.Children.Add(new TextBlock
+                    mismatchStack.Children.Add(new TextBlock
                     {
                         Text = "  • " + m, FontSize = 11,
                         Foreground = new SolidColorBrush(Color.FromRgb(180, 83, 9)),
                         TextWrapping = TextWrapping.Wrap
                     });
-                mismatchBox.Child = mp;
+                mismatchBox.Child = mismatchStack;
                 panel.Children.Add(mismatchBox);
             }
 
@@ -339,15 +339,15 @@ namespace AcademicPaperAssistant
                     Padding      = new Thickness(10, 8, 10, 8),
                     Margin       = new Thickness(0, 5, 0, 0)
                 };
-                var np = new StackPanel();
-                np.Children.Add(new TextBlock
+                var noteStack = new StackPanel();
+                noteStack.Children.Add(new TextBlock
                 {
                     Text       = $"{icon} 说明",
                     FontSize   = 11, FontWeight = FontWeights.SemiBold,
                     Foreground = new SolidColorBrush(fgCol),
                     Margin     = new Thickness(0, 0, 0, 3)
                 });
-                np.Children.Add(new TextBlock
+                noteStack.Children.Add(new TextBlock
                 {
                     Text         = vr.NotFoundReason,
                     FontSize     = 11,
@@ -355,7 +355,7 @@ namespace AcademicPaperAssistant
                     TextWrapping = TextWrapping.Wrap,
                     LineHeight   = 18
                 });
-                noteBox.Child = np;
+                noteBox.Child = noteStack;
                 panel.Children.Add(noteBox);
             }
 

@@ -234,8 +234,8 @@ public class CitationVerifyService
             var r = new CitationResult { Source = "CrossRef", Doi = doi };
             if (msg.TryGetProperty("title", out var t) && t.GetArrayLength() > 0)
                 r.Title = t[0].GetString() ?? "";
-            if (msg.TryGetProperty("container-title", out var ct2) && ct2.GetArrayLength() > 0)
-                r.Journal = ct2[0].GetString() ?? "";
+            if (msg.TryGetProperty("container-title", out var containerTitle) && containerTitle.GetArrayLength() > 0)
+                r.Journal = containerTitle[0].GetString() ?? "";
             if (msg.TryGetProperty("published", out var pub) && pub.TryGetProperty("date-parts", out var dp))
             {
                 var first = dp.EnumerateArray().FirstOrDefault();

@@ -43,10 +43,10 @@ namespace AcademicPaperAssistant
 
             // ── 构建尾注 ID → 显示编号 映射 ─────────────────────────────
             var endnoteIdToRefNum = new Dictionary<int, int>();
-            var endnotesPart_ = doc.MainDocumentPart?.EndnotesPart;
-            if (endnotesPart_?.Endnotes is not null)
+            var endnotesPart = doc.MainDocumentPart?.EndnotesPart;
+            if (endnotesPart?.Endnotes is not null)
             {
-                foreach (Endnote en in endnotesPart_.Endnotes.Elements<Endnote>())
+                foreach (Endnote en in endnotesPart.Endnotes.Elements<Endnote>())
                 {
                     long enId = en.Id?.Value ?? -1;
                     if (enId <= 1) continue; // -1 分隔符, 0 连续分隔符
