@@ -237,7 +237,7 @@ internal static class MathOmmlConverter
         return sb.ToString();
     }
 
-    private static string XmlE(string s)
+    private static string XmlEscape(string s)
     {
         if (string.IsNullOrEmpty(s)) return s;
         // 先解码已有的 XML 实体（防止双重转义）
@@ -345,7 +345,7 @@ internal static class MathOmmlConverter
     private static void ConvertNaryNode(XmlNode node, StringBuilder sb, string eContent)
     {
         var opText = node.ChildNodes[0]?.InnerText?.Trim() ?? "";
-        var chrVal = !string.IsNullOrEmpty(opText) ? $"<m:chr m:val=\"{XmlE(opText)}\"/>" : "";
+        var chrVal = !string.IsNullOrEmpty(opText) ? $"<m:chr m:val=\"{XmlEscape(opText)}\"/>" : "";
 
         if (node.LocalName == "munderover" && node.ChildNodes.Count >= 3)
         {
@@ -477,7 +477,7 @@ internal static class MathOmmlConverter
                     var opUnder = node.ChildNodes[0]?.InnerText?.Trim() ?? "";
                     if (IsNaryOperator(opUnder))
                     {
-                        var chr = "<m:chr m:val=\"" + XmlE(opUnder) + "\"/>";
+                        var chr = "<m:chr m:val=\"" + XmlEscape(opUnder) + "\"/>";
                         sb.Append($"<m:nary><m:naryPr>{chr}<m:limLoc m:val=\"undOvr\"/><m:supHide m:val=\"1\"/><m:ctrlPr/></m:naryPr>");
                         sb.Append("<m:sub>");
                         ConvertMathMLNode(node.ChildNodes[1], sb);
@@ -505,7 +505,7 @@ internal static class MathOmmlConverter
                     if (IsNaryOperator(opOver))
                     {
                         // 大型运算符上方：用 nary
-                        var chr = "<m:chr m:val=\"" + XmlE(opOver) + "\"/>";
+                        var chr = "<m:chr m:val=\"" + XmlEscape(opOver) + "\"/>";
                         sb.Append($"<m:nary><m:naryPr>{chr}<m:limLoc m:val=\"undOvr\"/><m:subHide m:val=\"1\"/><m:ctrlPr/></m:naryPr>");
                         sb.Append("<m:sub/>");
                         sb.Append("<m:sup>");
@@ -517,7 +517,7 @@ internal static class MathOmmlConverter
                     {
                         // 重音（重音字符或重音属性）
                         var under = node.ChildNodes[1]?.InnerText?.Trim() ?? "";
-                        var chrVal = !string.IsNullOrEmpty(under) ? "<m:chr m:val=\"" + XmlE(under) + "\"/>" : "";
+                        var chrVal = !string.IsNullOrEmpty(under) ? "<m:chr m:val=\"" + XmlEscape(under) + "\"/>" : "";
                         sb.Append($"<m:acc><m:accPr>{chrVal}<m:ctrlPr/></m:accPr>");
                         sb.Append("<m:e>");
                         ConvertMathMLNode(node.ChildNodes[0], sb);
@@ -544,7 +544,7 @@ internal static class MathOmmlConverter
                 {
                     // 以第一个子节点的文本作为 n-ary 运算符字符
                     var baseText = node.ChildNodes[0]?.InnerText?.Trim() ?? "";
-                    var chrVal = !string.IsNullOrEmpty(baseText) ? "<m:chr m:val=\"" + XmlE(baseText) + "\"/>" : "";
+                    var chrVal = !string.IsNullOrEmpty(baseText) ? "<m:chr m:val=\"" + XmlEscape(baseText) + "\"/>" : "";
                     sb.Append($"<m:nary><m:naryPr>{chrVal}<m:limLoc m:val=\"undOvr\"/><m:ctrlPr/></m:naryPr>");
                     sb.Append("<m:sub>");
                     ConvertMathMLNode(node.ChildNodes[1], sb);
@@ -562,15 +562,15 @@ internal static class MathOmmlConverter
                 var close = node.Attributes?["close"]?.Value ?? ")";
                 var separators = node.Attributes?["separators"]?.Value ?? ",";
                 if (!string.IsNullOrEmpty(open))
-                    sb.Append("<m:r><m:t>" + XmlE(open) + "</m:t></m:r>");
+                    sb.Append("<m:r><m:t>" + XmlEscape(open) + "</m:t></m:r>");
                 for (int idx = 0; idx < node.ChildNodes.Count; idx++)
                 {
                     if (idx > 0 && !string.IsNullOrEmpty(separators))
-                        sb.Append("<m:r><m:t>" + XmlE(separators[0].ToString()) + "</m:t></m:r>");
+                        sb.Append("<m:r><m:t>" + XmlEscape(separators[0].ToString()) + "</m:t></m:r>");
                     ConvertMathMLNode(node.ChildNodes[idx], sb);
                 }
                 if (!string.IsNullOrEmpty(close))
-                    sb.Append("<m:r><m:t>" + XmlE(close) + "</m:t></m:r>");
+                    sb.Append("<m:r><m:t>" + XmlEscape(close) + "</m:t></m:r>");
                 break;
 
             case "mtable":
@@ -601,15 +601,15 @@ internal static class MathOmmlConverter
             case "ms":
                 var text = node.InnerText ?? "";
                 if (!string.IsNullOrEmpty(text))
-                    sb.Append("<m:r><m:t>" + XmlE(text) + "</m:t></m:r>");
+                    sb.Append("<m:r><m:t>" + XmlEscape(text) + "</m:t></m:r>");
                 break;
 
             case "mo":
                 var op = node.InnerText ?? "";
                 if (op == "‖" || op == "∥" || op.Trim() == "||")
-                    sb.Append("<m:r><m:t>" + XmlE(op) + "</m:t></m:r>");
+                    sb.Append("<m:r><m:t>" + XmlEscape(op) + "</m:t></m:r>");
                 else if (!string.IsNullOrEmpty(op))
-                    sb.Append("<m:r><m:t>" + XmlE(op) + "</m:t></m:r>");
+                    sb.Append("<m:r><m:t>" + XmlEscape(op) + "</m:t></m:r>");
                 break;
 
             case "mspace":
@@ -630,7 +630,7 @@ internal static class MathOmmlConverter
             case "#text":
                 var textContent = node.Value?.Trim() ?? "";
                 if (!string.IsNullOrEmpty(textContent))
-                    sb.Append("<m:r><m:t>" + XmlE(textContent) + "</m:t></m:r>");
+                    sb.Append("<m:r><m:t>" + XmlEscape(textContent) + "</m:t></m:r>");
                 break;
 
             default:

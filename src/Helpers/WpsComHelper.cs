@@ -123,12 +123,12 @@ namespace AcademicPaperAssistant.Helpers
                 catch { wantedClsid = Guid.Empty; }
 
                 if (GetRunningObjectTable(0, out IRunningObjectTable rot) != 0) return null;
-                if (rot.EnumRunning(out IEnumMoniker ume) != 0) return null;
+                if (rot.EnumRunning(out IEnumMoniker monikerEnum) != 0) return null;
 
                 CreateBindCtx(0, out IBindCtx bindCtx);
 
                 var monikers = new IMoniker[1];
-                while (ume.Next(1, monikers, out int fetched) == 0 && fetched > 0)
+                while (monikerEnum.Next(1, monikers, out int fetched) == 0 && fetched > 0)
                 {
                     try
                     {

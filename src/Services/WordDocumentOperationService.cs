@@ -195,7 +195,7 @@ namespace AcademicPaperAssistant.Services
             var margin = secProps.GetFirstChild<PageMargin>()
                 ?? secProps.AppendChild(new PageMargin());
 
-            if (topMm.HasValue) margin.Top = (Int32Value)(int)(topMm.Value * MmToTwips);
+            if (topMm.HasValue) margin.Top = (int)(topMm.Value * MmToTwips);
             if (bottomMm.HasValue) margin.Bottom = (int)(bottomMm.Value * MmToTwips);
             if (leftMm.HasValue) margin.Left = (uint)(leftMm.Value * MmToTwips);
             if (rightMm.HasValue) margin.Right = (uint)(rightMm.Value * MmToTwips);
@@ -339,20 +339,20 @@ namespace AcademicPaperAssistant.Services
             // 其他页眉
             RemoveHeaderReferences(mainPart, secProps, HeaderFooterValues.Default);
 
-            var allHeaderPart = mainPart.AddNewPart<HeaderPart>();
-            var allHeader = new Header(
+            var otherHeaderPart = mainPart.AddNewPart<HeaderPart>();
+            var otherHeader = new Header(
                 new Paragraph(
                     new ParagraphProperties(new Justification { Val = alignVal }),
                     new Run(new Text(otherPagesText) { Space = SpaceProcessingModeValues.Preserve })
                 )
             );
-            allHeaderPart.Header = allHeader;
-            allHeader.Save(allHeaderPart);
+            otherHeaderPart.Header = otherHeader;
+            otherHeader.Save(otherHeaderPart);
 
             secProps.AppendChild(new HeaderReference
             {
                 Type = HeaderFooterValues.Default,
-                Id = mainPart.GetIdOfPart(allHeaderPart)
+                Id = mainPart.GetIdOfPart(otherHeaderPart)
             });
         }
 
@@ -1080,9 +1080,9 @@ namespace AcademicPaperAssistant.Services
 
                 // 3) 空段落（无文本、无图片）移除，保留最后一个段落
                 var paraText = string.Concat(para.Descendants<Text>().Select(t => t.Text)).Trim();
-                var hasContent = para.Descendants<Drawing>().Any();
+                var hasDrawing = para.Descendants<Drawing>().Any();
 
-                if (string.IsNullOrEmpty(paraText) && !hasContent
+                if (string.IsNullOrEmpty(paraText) && !hasDrawing
                     && pPr?.GetFirstChild<SectionProperties>() == null
                     && !(para.Parent is TableCell && para.Parent.Elements<Paragraph>().Count() == 1))
                 {

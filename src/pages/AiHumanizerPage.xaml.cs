@@ -189,7 +189,7 @@ public partial class AiHumanizerPage : UserControl
             _parsedParagraphs = await Task.Run(() =>
                 AiHumanizerService.ExtractParagraphsOnly(filePath));
 
-            // V3: 用 SectionHumanizerService 提取完整章节结构
+            // 用 SectionHumanizerService 提取完整章节结构
             ProgressTitle.Text = "正在提取章节结构...";
             _sections = await SectionHumanizerService.ExtractSectionsAsync(filePath, _parsedParagraphs);
 
@@ -206,14 +206,14 @@ public partial class AiHumanizerPage : UserControl
             int pIdx = 1;
             foreach (var sec in _sections)
             {
-                bool isProtected = sec.IsBodyContent;
-                var headingText = isProtected ? $"§ {sec.Heading}" : $"🔒 {sec.Heading}（保护）";
-                var aiStr = isProtected && sec.AiScore >= 0 ? $" AI:{sec.AiScore}/100" : "";
+                bool isBodyContent = sec.IsBodyContent;
+                var headingText = isBodyContent ? $"§ {sec.Heading}" : $"🔒 {sec.Heading}（保护）";
+                var aiStr = isBodyContent && sec.AiScore >= 0 ? $" AI:{sec.AiScore}/100" : "";
                 _parseItems.Add(new ParsedParagraphItem
                 {
                     Index = pIdx, StyleDisplay = sec.HeadingLevel > 0 ? $"H{sec.HeadingLevel}" : "—",
                     PreviewText = headingText, WordCount = $"{sec.Paragraphs.Count}段 · {sec.FullText.Length}字{aiStr}",
-                    RowBackground = isProtected ? new SolidColorBrush(Color.FromRgb(227, 242, 253)) : new SolidColorBrush(Color.FromRgb(255, 243, 224))
+                    RowBackground = isBodyContent ? new SolidColorBrush(Color.FromRgb(227, 242, 253)) : new SolidColorBrush(Color.FromRgb(255, 243, 224))
                 });
                 pIdx++;
 
@@ -289,7 +289,7 @@ public partial class AiHumanizerPage : UserControl
         var style = GetSelectedStyle();
         var aiThreshold = (int)AiThresholdSlider.Value;
 
-        // V3: 先识别节结构
+        // 先识别节结构
         ProgressTitle.Text = "正在分析论文章节结构...";
         _sections = await Task.Run(() => SectionHumanizerService.ExtractSectionsAsync(_currentFilePath, _parsedParagraphs));
 
@@ -297,7 +297,7 @@ public partial class AiHumanizerPage : UserControl
         var bodySections = _sections.Where(s => s.IsBodyContent).ToList();
         var nonBodySections = _sections.Where(s => !s.IsBodyContent).ToList();
 
-        // V3 Step 2: 逐节评估AI指数（全文分析，不分段）
+        // 逐节评估AI指数（全文分析，不分段）
         ProgressTitle.Text = "正在评估各小节 AI 指数...";
         await Task.Run(() => SectionHumanizerService.AnalyzeSections(bodySections));
 
@@ -408,12 +408,12 @@ public partial class AiHumanizerPage : UserControl
                     {
                         pairItem.TranslatedText = result.HumanizedText;
 
-                        // V3 Step 4: 改写后反向索引
+                        // 改写后反向索引
                         var mappedTexts = SectionHumanizerService.MapSectionToParagraphs(
                             result.HumanizedText, sec.Paragraphs);
                         SyncSectionParagraphs(sec, mappedTexts);
 
-                        // V3 Step 5: 单节重新评分
+                        // 单节重新评分
                         var reanalysis = await Task.Run(() =>
                             AiPatternAnalyzer.Analyze(result.HumanizedText));
                         sec.AiScore = reanalysis.Score;
@@ -543,7 +543,7 @@ public partial class AiHumanizerPage : UserControl
         }
     }
 
-    /// <summary>V3: 对单个节进行改写 — 使用SectionHumanizerService统一流程</summary>
+    /// <summary>对单个节进行改写 — 使用SectionHumanizerService统一流程</summary>
     private async void SingleSectionRewrite_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button btn) return;
@@ -577,12 +577,12 @@ public partial class AiHumanizerPage : UserControl
                 {
                     item.TranslatedText = result.HumanizedText;
 
-                    // V3 Step 4: 同步改写结果到 _parsedParagraphs（保持导出一致性）
+                    // 同步改写结果到 _parsedParagraphs（保持导出一致性）
                     var mappedTexts = SectionHumanizerService.MapSectionToParagraphs(
                         result.HumanizedText, section.Paragraphs);
                     SyncSectionParagraphs(section, mappedTexts);
 
-                    // V3 Step 5: 重新评分
+                    // 重新评分
                     var reanalysis = await Task.Run(() =>
                         AiPatternAnalyzer.Analyze(result.HumanizedText));
                     section.AiScore = reanalysis.Score;
@@ -607,7 +607,7 @@ public partial class AiHumanizerPage : UserControl
         }
     }
 
-    /// <summary>V3: 恢复单个节的原文</summary>
+    /// <summary>恢复单个节的原文</summary>
     private void SingleSectionRestore_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button b) return;
@@ -922,7 +922,7 @@ public partial class AiHumanizerPage : UserControl
         }
         finally
         {
-            if (sender is Button b3) b3.IsEnabled = true;
+            if (sender is Button mergeButton) mergeButton.IsEnabled = true;
         }
     }
 

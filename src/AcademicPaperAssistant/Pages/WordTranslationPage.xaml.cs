@@ -262,19 +262,19 @@ namespace AcademicPaperAssistant
 						ct.ThrowIfCancellationRequested();
 						pair.StatusText = "翻译中";
 
-						var result2 = await Task.Run(() =>
+						var translation = await Task.Run(() =>
 							WordTranslationService.TranslateSingleParagraphAsync(pair.OriginalText, targetLang, ct), ct);
 
-						if (result2.Success)
+						if (translation.Success)
 						{
-							pair.TranslatedText = result2.TranslatedText;
+							pair.TranslatedText = translation.TranslatedText;
 							pair.StatusText = "完成";
-							_parsedParagraphs[indexMap[pi]].TranslatedText = result2.TranslatedText;
+							_parsedParagraphs[indexMap[pi]].TranslatedText = translation.TranslatedText;
 						}
 						else
 						{
 							pair.StatusText = "失败";
-							pair.TranslatedText = $"[翻译失败: {result2.ErrorMessage}]";
+							pair.TranslatedText = $"[翻译失败: {translation.ErrorMessage}]";
 							Interlocked.Increment(ref failed);
 						}
 					}

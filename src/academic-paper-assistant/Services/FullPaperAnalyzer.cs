@@ -210,15 +210,15 @@ namespace AcademicPaperAssistant.Services
             _log($"生成文本长度: {generatedText.Length} 字符");
 
             // 统计标题数量，验证是否正确传递
-            var headingCount = analyzedParagraphs.Where(p => p.IsHeading).ToList();
-            _log($"【标题统计】共 {headingCount.Count} 个标题");
-            _log($"  - 一级标题: {headingCount.Count(h => h.HeadingLevel == 1)} 个");
-            _log($"  - 二级标题: {headingCount.Count(h => h.HeadingLevel == 2)} 个");
-            _log($"  - 三级标题: {headingCount.Count(h => h.HeadingLevel >= 3)} 个");
-            _log($"  - 特殊标题: {headingCount.Count(h => h.IsSpecialHeading)} 个");
+            var headings = analyzedParagraphs.Where(p => p.IsHeading).ToList();
+            _log($"【标题统计】共 {headings.Count} 个标题");
+            _log($"  - 一级标题: {headings.Count(h => h.HeadingLevel == 1)} 个");
+            _log($"  - 二级标题: {headings.Count(h => h.HeadingLevel == 2)} 个");
+            _log($"  - 三级标题: {headings.Count(h => h.HeadingLevel >= 3)} 个");
+            _log($"  - 特殊标题: {headings.Count(h => h.IsSpecialHeading)} 个");
             
             // 输出一级标题列表
-            var level1Headings = headingCount.Where(h => h.HeadingLevel == 1).ToList();
+            var level1Headings = headings.Where(h => h.HeadingLevel == 1).ToList();
             if (level1Headings.Count > 0)
             {
                 _log($"【一级标题列表】");

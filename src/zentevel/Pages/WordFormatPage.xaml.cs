@@ -560,15 +560,15 @@ namespace AcademicPaperAssistant
             SyncRuleGridToSpec();
 
             // 前置积分检查（非 User-Key 用户）
-            var feApiSettings = ApiSettings.Load();
-            if (!feApiSettings.IsUserKey && LoginHelper.IsUserLoggedIn())
+            var apiSettings = ApiSettings.Load();
+            if (!apiSettings.IsUserKey && LoginHelper.IsUserLoggedIn())
             {
                 int estTokens = EstimateFormatTokens();
                 SetStatus($"积分预评估中... 预估消耗 {estTokens} tokens");
                 try
                 {
-                    var feSelectedModel = ApiSettings.Load().GetSelectedModel(null);
-                    var preResult = await PointsService.PreCheckPointsAsync(estTokens, feSelectedModel);
+                    var selectedModel = ApiSettings.Load().GetSelectedModel(null);
+                    var preResult = await PointsService.PreCheckPointsAsync(estTokens, selectedModel);
                     if (!preResult.IsEnough)
                     {
                         MessageBox.Show($"积分不足！\n\n预估消耗: {preResult.PointsNeeded} 积分\n当前余额: {preResult.CurrentPoints} 积分\n\n请充值后再使用。",
@@ -824,7 +824,7 @@ namespace AcademicPaperAssistant
             for (int i = 0; i < lines.Length; i++)
             {
                 string raw = lines[i];
-                string lv = raw.TrimStart();
+                string trimmed = raw.TrimStart();
 
                 if (string.IsNullOrWhiteSpace(raw))
                 {
@@ -833,12 +833,12 @@ namespace AcademicPaperAssistant
                     continue;
                 }
 
-                if (lv.StartsWith("|") && lv.Replace("-", "").Replace("|", "").Replace(" ", "").Length == 0)
+                if (trimmed.StartsWith("|") && trimmed.Replace("-", "").Replace("|", "").Replace(" ", "").Length == 0)
                     continue;
 
-                if (lv.StartsWith("|") && lv.EndsWith("|"))
+                if (trimmed.StartsWith("|") && trimmed.EndsWith("|"))
                 {
-                    var cells = lv.Trim('|').Split('|');
+                    var cells = trimmed.Trim('|').Split('|');
                     if (!inTable)
                     {
                         sb.AppendLine("<table><thead><tr>");
@@ -862,19 +862,19 @@ namespace AcademicPaperAssistant
                     inTable = false;
                 }
 
-                if (lv.StartsWith("### ")) { if (inList) { sb.AppendLine("</ul>"); inList = false; } sb.AppendLine($"<h3>{InlineFormat(lv.Substring(4))}</h3>"); continue; }
-                if (lv.StartsWith("## "))  { if (inList) { sb.AppendLine("</ul>"); inList = false; } sb.AppendLine($"<h2>{InlineFormat(lv.Substring(3))}</h2>"); continue; }
-                if (lv.StartsWith("# "))   { if (inList) { sb.AppendLine("</ul>"); inList = false; } sb.AppendLine($"<h1>{InlineFormat(lv.Substring(2))}</h1>"); continue; }
+                if (trimmed.StartsWith("### ")) { if (inList) { sb.AppendLine("</ul>"); inList = false; } sb.AppendLine($"<h3>{InlineFormat(trimmed.Substring(4))}</h3>"); continue; }
+                if (trimmed.StartsWith("## "))  { if (inList) { sb.AppendLine("</ul>"); inList = false; } sb.AppendLine($"<h2>{InlineFormat(trimmed.Substring(3))}</h2>"); continue; }
+                if (trimmed.StartsWith("# "))   { if (inList) { sb.AppendLine("</ul>"); inList = false; } sb.AppendLine($"<h1>{InlineFormat(trimmed.Substring(2))}</h1>"); continue; }
 
-                if (lv.StartsWith("- "))
+                if (trimmed.StartsWith("- "))
                 {
                     if (!inList) { sb.AppendLine("<ul>"); inList = true; }
-                    sb.AppendLine($"<li>{InlineFormat(lv.Substring(2))}</li>");
+                    sb.AppendLine($"<li>{InlineFormat(trimmed.Substring(2))}</li>");
                     continue;
                 }
 
                 if (inList) { sb.AppendLine("</ul>"); inList = false; }
-                sb.AppendLine($"<p>{InlineFormat(lv)}</p>");
+                sb.AppendLine($"<p>{InlineFormat(trimmed)}</p>");
             }
 
             if (inList) sb.AppendLine("</ul>");
@@ -994,12 +994,12 @@ namespace AcademicPaperAssistant
                     _ => "未匹配"
                 };
                 string preview = GenerateTextPreview(a.Text, ctx);
-                string ruleNm = a.MappedRuleName ?? "(未匹配)";
+                string ruleName = a.MappedRuleName ?? "(未匹配)";
 
                 // 判断是否为表格单元格（附录或特征判定）
                 bool isTableCell = a.IsInsideTable
-                                  || ruleNm.Contains("表格")
-                                  || ruleNm.Contains("表头")
+                                  || ruleName.Contains("表格")
+                                  || ruleName.Contains("表头")
                                   || (ctx == "附录" && (a.Text.Contains("mg") || a.Text.Contains("μg")
                                       || a.Text.Contains("COD") || a.Text.Contains("NH") || a.Text.Contains("TP") || a.Text.Contains("TN")));
 
@@ -1036,7 +1036,7 @@ namespace AcademicPaperAssistant
                     TextPreview = preview,
                     FullText = a.Text,
                     SectionContext = ctx,
-                    MappedRuleName = ruleNm,
+                    MappedRuleName = ruleName,
                     SourceDesc = sourceDesc,
                     IsUnmatched = isUnmatched,
                     IsMergedCell = false,

@@ -237,12 +237,12 @@ public class WordTranslationService : IFeatureService
             var body = doc.MainDocumentPart?.Document?.Body;
             if (body == null) return;
 
-            var paragraphs2 = body.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().ToList();
+            var docParagraphs = body.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().ToList();
             
             int paragraphIndex = 0;
-            for (int i = 0; i < paragraphs2.Count; i++)
+            for (int i = 0; i < docParagraphs.Count; i++)
             {
-                var para = paragraphs2[i];
+                var para = docParagraphs[i];
                 
                 if (paragraphIndex >= paragraphs.Count) break;
                 

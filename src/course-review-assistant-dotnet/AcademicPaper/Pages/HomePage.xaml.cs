@@ -72,7 +72,7 @@ namespace AcademicPaperAssistant
         /// </summary>
         private void UpdateLoginStatusUI(bool isLoggedIn)
         {
-            // 第一版：登录功能已移到主窗口右上角，首页不再显示 UserStatusPanel
+            // 登录功能已移到主窗口右上角，首页不再显示 UserStatusPanel
             var mainWindow = Window.GetWindow(this) as MainWindow;
         }
         
@@ -81,7 +81,7 @@ namespace AcademicPaperAssistant
         /// </summary>
         private void UpdatePointsDisplay(int points)
         {
-            // 第一版：积分功能已移到主窗口右上角
+            // 积分功能已移到主窗口右上角
             var mainWindow = Window.GetWindow(this) as MainWindow;
         }
         
@@ -190,7 +190,7 @@ namespace AcademicPaperAssistant
             FeatureNavigationService.NavigateTo("academic_review");
         }
         
-        // V2.0: MD转Word功能卡片事件
+        // MD转Word功能卡片事件
         private void MarkdownDetail_Click(object sender, MouseButtonEventArgs e)
         {
             FeatureNavigationService.NavigateTo("markdown_to_word");
@@ -201,13 +201,13 @@ namespace AcademicPaperAssistant
             FeatureNavigationService.NavigateTo("markdown_to_word");
         }
         
-        // V2.0: 线上制图功能卡片事件
+        // 线上制图功能卡片事件
         private void DiagramDetail_Click(object sender, MouseButtonEventArgs e)
         {
             FeatureNavigationService.NavigateTo("diagram_generation");
         }
         
-        // V2.0: 本地智能制图功能卡片事件
+        // 本地智能制图功能卡片事件
         private void LocalChartDetail_Click(object sender, MouseButtonEventArgs e)
         {
             FeatureNavigationService.NavigateTo("local_chart_generation");
@@ -218,7 +218,7 @@ namespace AcademicPaperAssistant
             FeatureNavigationService.NavigateTo("local_chart_generation");
         }
         
-        // V2.0: 公式生成功能卡片事件
+        // 公式生成功能卡片事件
         private void MathFormulaCard_Click(object sender, MouseButtonEventArgs e)
         {
             FeatureNavigationService.NavigateTo("math_formula");
@@ -229,7 +229,7 @@ namespace AcademicPaperAssistant
             FeatureNavigationService.NavigateTo("math_formula");
         }
         
-        // V2.0: 表格识别转换功能卡片事件
+        // 表格识别转换功能卡片事件
         private void TableConverterCard_Click(object sender, MouseButtonEventArgs e)
         {
             FeatureNavigationService.NavigateTo("table_convert");

@@ -102,7 +102,7 @@ namespace AcademicPaperAssistant.Services.MCP.Resources
             {
                 ServerRunning = server.Status == MCP.ServerStatus.Running,
                 ServerUrl = server.ServerUrl,
-                Port = 8765,
+                Port = MCP.McpConstants.DefaultPort,
                 Version = UpdateService.CurrentVersion,
                 Uptime = server.RunningTime.ToString(@"hh\:mm\:ss"),
                 ToolsCount = McpPointsMiddleware.GetAllTools().Count
