@@ -605,14 +605,12 @@ namespace AcademicPaperAssistant.Services
                 foreach (var c in children) c.Remove();
                 para.AppendChild(pPr);
 
-                var tabRun1 = new Run(new TabChar());
-                para.AppendChild(tabRun1);
+                para.AppendChild(new Run(new TabChar()));
 
                 foreach (var m in mathElements)
                     para.AppendChild(m.CloneNode(true));
 
-                var tabRun2 = new Run(new TabChar());
-                para.AppendChild(tabRun2);
+                para.AppendChild(new Run(new TabChar()));
 
                 foreach (var tr in tagRuns)
                     para.AppendChild(tr.CloneNode(true));

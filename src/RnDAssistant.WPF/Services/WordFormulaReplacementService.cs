@@ -709,8 +709,7 @@ public class WordFormulaReplacementService
         }
 
         // 如果 OMML 解析失败，创建占位 Run（保留 LaTeX 原文，至少内容不丢失）
-        var placeholder = new W.Run(new W.Text(latexFallback) { Space = SpaceProcessingModeValues.Preserve });
-        return placeholder;
+        return new W.Run(new W.Text(latexFallback) { Space = SpaceProcessingModeValues.Preserve });
     }
 
     /// <summary>

@@ -81,8 +81,7 @@ public class MathFormulaService : IFeatureService
         var markdownService = MarkdownRenderService.Instance;
         try
         {
-            var omml = await markdownService.RenderLatexToOmmlAsync(latex);
-            return omml;
+            return await markdownService.RenderLatexToOmmlAsync(latex);
         }
         catch
         {
