@@ -65,8 +65,7 @@ public partial class IntelligentCitationPage : UserControl
         var newRun = para.AppendChild(new TextRun());
         if (props != null)
         {
-            var rp = new RunProperties();
-            newRun.AppendChild(rp);
+            newRun.AppendChild(new RunProperties());
         }
         newRun.AppendChild(new Text(newText) { Space = SpaceProcessingModeValues.Preserve });
     }
@@ -267,8 +266,7 @@ public partial class IntelligentCitationPage : UserControl
         // 4. 模式 after_author：在目标文本之后直接插入
         if (insertPosition == "after_author" && targetEnd >= 0)
         {
-            int insertOffset = targetEnd;
-            return InsertMarkAtOffset(bodyPara, fullText, runOffsets, insertOffset, createMarkRun);
+            return InsertMarkAtOffset(bodyPara, fullText, runOffsets, targetEnd, createMarkRun);
         }
 
         // 5. 其它模式（默认）：在目标文本之后插入
