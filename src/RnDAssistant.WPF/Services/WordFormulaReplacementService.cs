@@ -808,15 +808,13 @@ public class WordFormulaReplacementService
             para.AppendChild(pPr);
 
             // 第 1 个 Tab：将公式推到中心制表位位置（让公式居中）
-            var tabRun1 = new W.Run(new W.TabChar());
-            para.AppendChild(tabRun1);
+            para.AppendChild(new W.Run(new W.TabChar()));
 
             // 公式对象
             para.AppendChild(ommlElement);
 
             // 第 2 个 Tab：将标号推到右对齐制表位位置（让标号右对齐）
-            var tabRun2 = new W.Run(new W.TabChar());
-            para.AppendChild(tabRun2);
+            para.AppendChild(new W.Run(new W.TabChar()));
 
             // 标号 Run（位置锁定在右对齐制表位处）
             var tagRun = new W.Run(new W.Text($"({tagValue})") { Space = SpaceProcessingModeValues.Preserve });

@@ -380,10 +380,10 @@ public class AiHumanizerService : IFeatureService
                     textRuns[ri].Remove();
 
                 // 清空第一个文字 Run 的旧文字节点，只写新文字
-                var t0 = firstText.Elements<Text>().ToList();
-                foreach (var t in t0.Skip(1)) t.Remove();
-                if (t0.Count > 0)
-                    t0[0].Text = newText;
+                var oldTexts = firstText.Elements<Text>().ToList();
+                foreach (var t in oldTexts.Skip(1)) t.Remove();
+                if (oldTexts.Count > 0)
+                    oldTexts[0].Text = newText;
                 else
                 {
                     var txt = new Text(newText) { Space = SpaceProcessingModeValues.Preserve };
