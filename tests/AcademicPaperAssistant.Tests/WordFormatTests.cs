@@ -140,7 +140,7 @@ public class WordFormatTests
         var custom = Path.Combine(Path.GetDirectoryName(src)!, "custom.docx");
 
         var withTemplate = await ToolRegistry.CallAsync("word_format",
-            new() { ["templatePath"] = template, ["sourcePath"] = src, ["outputPath"] = custom });
+            new() { ["sourcePath"] = src, ["outputPath"] = custom, ["templatePath"] = template });   // 命名参数不按位置顺序
         var withDefault = await ToolRegistry.CallAsync("word_format",
             new() { ["templatePath"] = "", ["sourcePath"] = src, ["outputPath"] = "" });
 

@@ -63,7 +63,10 @@ namespace AcademicPaperAssistant.Services.MCP.Tools
                 return new ToolCallResult { Success = false, Message = $"未找到服务: {_featureId}" };
             }
 
-            var args = parameters.Values.ToArray();
+            // 服务按位置取参数：按工具 schema 的顺序排列，中间缺省的位置传 null，末尾缺省的交给服务默认值
+            var schema = McpConstants.ToolParameterSchemas.GetValueOrDefault(_featureId);
+            var args = schema == null ? parameters.Values.ToArray()
+                : schema.Take(schema.FindLastIndex(s => parameters.ContainsKey(s.Name)) + 1).Select(s => parameters.GetValueOrDefault(s.Name)).ToArray();
             var result = await service.ExecuteAsync(args);
             
             return new ToolCallResult
