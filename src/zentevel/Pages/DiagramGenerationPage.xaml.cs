@@ -353,7 +353,7 @@ private const string REMOTE_SERVICE_URL = "http://203.0.113.10:6002/zh";
                 string url = ServiceUrl;
                 if (!string.IsNullOrEmpty(_userToken))
                 {
-                    url = $"{ServiceUrl}?token={_userToken}";
+                    url = $"{ServiceUrl}?token={Uri.EscapeDataString(_userToken)}";
                 }
                 
                 DiagramWebView.Source = new Uri(url);
