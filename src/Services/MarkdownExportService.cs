@@ -82,7 +82,7 @@ namespace AcademicPaperAssistant.Services
             await ExportAsync(markdown, outputPath, new ExportSettings(), mermaidWebView, progressCallback);
         }
 
-        public async Task ExportAsync(string markdown, string outputPath, ExportSettings settings, WebView2 mermaidWebView = null, Action<string, double> progressCallback = null)
+        public async Task ExportAsync(string markdown, string outputPath, ExportSettings settings, WebView2 mermaidWebView = null, Action<string, double> progressCallback = null, bool formulasAsText = false)
         {
             if (string.IsNullOrWhiteSpace(markdown))
                 throw new ArgumentNullException(nameof(markdown));
@@ -97,7 +97,8 @@ namespace AcademicPaperAssistant.Services
             if (!_isInitialized) await InitializeAsync();
 
             progressCallback?.Invoke("正在等待公式渲染引擎...", 5);
-            if (!await WaitForReadyAsync())
+            // formulasAsText：不等公式引擎，公式以纯文本导出
+            if (!formulasAsText && !await WaitForReadyAsync())
                 throw new InvalidOperationException("公式渲染引擎初始化超时");
 
             WebView2 webView = mermaidWebView ?? _mermaidWebView;
@@ -106,7 +107,7 @@ namespace AcademicPaperAssistant.Services
             try
             {
                 progressCallback?.Invoke("正在预渲染公式...", 10);
-                Dictionary<string, string> ommlCache = await PreRenderFormulasAsync(processedMarkdown, progressCallback);
+                Dictionary<string, string> ommlCache = formulasAsText ? new Dictionary<string, string>() : await PreRenderFormulasAsync(processedMarkdown, progressCallback);
 
                 if (webView != null)
                 {

@@ -376,8 +376,9 @@ namespace AcademicPaperAssistant
             }
         }
 
-        private async Task ExportToWordAsync()
+        private async Task ExportToWordAsync(string? formulasAsTextPath = null)
         {
+            string? savePath = formulasAsTextPath;
             try
             {
                 if (_exportService == null)
@@ -395,10 +396,10 @@ namespace AcademicPaperAssistant
                     Title = "保存 Word 文档"
                 };
 
-                if (saveFileDialog.ShowDialog() != true)
+                if (savePath == null && saveFileDialog.ShowDialog() != true)
                     return;
 
-                string savePath = saveFileDialog.FileName;
+                savePath ??= saveFileDialog.FileName;
                 string markdown = MarkdownEditor.Text;
 
                 ShowProgress("正在准备导出...", 0);
@@ -412,7 +413,8 @@ namespace AcademicPaperAssistant
                     (message, progress) =>
                     {
                         UpdateProgress(message, progress);
-                    });
+                    },
+                    formulasAsText: formulasAsTextPath != null);
 
                 string fileName = Path.GetFileName(savePath);
                 int contentLength = MarkdownEditor.Text?.Length ?? 0;
@@ -438,6 +440,7 @@ namespace AcademicPaperAssistant
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Warning) != MessageBoxResult.Yes)
                     return;
+                await ExportToWordAsync(savePath);
             }
             catch (Exception ex)
             {
