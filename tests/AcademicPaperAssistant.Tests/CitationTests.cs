@@ -21,6 +21,9 @@ public class CitationTests
         Assert.Equal(new[] { "Graph Attention Networks", Gcn }, merged.Select(r => r.Title).Order());
         // 合并保留的记录带有其他来源给出的期刊（OpenAlex 的记录没有期刊）
         Assert.All(merged, r => Assert.Equal("International Conference on Learning Representations", r.Journal));
+        // 按服务报出的源名（带空格）指定数据源
+        var named = await CitationSearchService.MultiSourceSearchAsync("graph networks", 5, new[] { "Semantic Scholar" });
+        Assert.Equal(2, named.Count(r => r.Source == "Semantic Scholar"));
 
         // 每个源按自己的格式解析（arXiv 无 DOI，给出链接；CORE 用平台配置的 Key）
         Func<string, int, Task<List<CitationResult>>>[] sources =
