@@ -58,6 +58,9 @@ public class ReviewTests
         var full = WholePaperReviewService.BuildFullPaperText(paras, ctx).Replace("\r\n", "\n");
         Assert.Contains("--- AbstractChinese ---\n[P1] 【标题】摘要", full);
         Assert.Contains("--- Body ---\n[P3] 【标题】1 绪论\n[P4] " + Body1, full);
+        // 结构摘要：无编号的标题按样式定级
+        var analyzer = new ParagraphAnalyzer();
+        Assert.Contains("【1级标题】摘要", analyzer.BuildPaperStructureSummary(analyzer.AnalyzeAllParagraphs(paras)));
 
         await Standin.QueueReplyAsync("```json\n{\"issues\":[" +
             "{\"severity\":\"critical\",\"comment\":\"缺少研究问题\",\"suggestion\":\"补充研究目标\",\"sectionName\":\"绪论\",\"paragraphIndices\":[4]}," +

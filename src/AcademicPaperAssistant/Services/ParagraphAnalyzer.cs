@@ -241,6 +241,9 @@ namespace AcademicPaperAssistant.Services
             if (info.IsHeading)
             {
                 info.HeadingLevel = GetHeadingLevel(para.Text);
+                // 无编号的标题：级别取自样式（Heading2 / 标题 2 → 2），否则按一级
+                if (info.HeadingLevel == 0)
+                    info.HeadingLevel = int.TryParse(Regex.Match(para.StyleId ?? "", @"^(?:heading|标题)?\s*([1-9])$", RegexOptions.IgnoreCase).Groups[1].Value, out var styleLevel) ? styleLevel : 1;
             }
 
             // 2. 基于内容推断段落类型
