@@ -521,7 +521,7 @@ namespace AcademicPaperAssistant
             return registered;
         }
 
-        private static async Task<bool> RegisterPlatformProviders()
+        internal static async Task<bool> RegisterPlatformProviders()
         {
             bool registered = false;
 

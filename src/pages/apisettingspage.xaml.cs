@@ -338,7 +338,7 @@ public partial class ApiSettingsPage : UserControl
 
     #region 保存
 
-    private void Save_Click(object sender, RoutedEventArgs e)
+    private async void Save_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -373,7 +373,7 @@ public partial class ApiSettingsPage : UserControl
             _settings.Save();
 
             // 立即应用 Provider 设置到运行时
-            ApplyProviderSettings();
+            await ApplyProviderSettings();
 
             ShowStatus("success", "设置已保存。Provider 配置已即时生效。");
 
@@ -393,7 +393,7 @@ public partial class ApiSettingsPage : UserControl
     /// <summary>
     /// 即时应用 Provider 配置到运行时 AI 提供者
     /// </summary>
-    private void ApplyProviderSettings()
+    private async Task ApplyProviderSettings()
     {
         try
         {
@@ -419,7 +419,13 @@ public partial class ApiSettingsPage : UserControl
                         CustomApiUrlBox.Text, key, CustomModelBox.Text),
                         isDefault: true);
             }
-            // 平台 Key 模式：此处不修改 Provider
+            else
+            {
+                // 平台 Key 模式：与启动时相同，改用平台下发的 Key
+                AiProviderFactory.Clear();
+                if (await App.RegisterPlatformProviders() && AiProviderFactory.IsRegistered(_settings.DefaultProvider))
+                    AiProviderFactory.SetDefault(_settings.DefaultProvider);
+            }
         }
         catch (Exception)
         {
