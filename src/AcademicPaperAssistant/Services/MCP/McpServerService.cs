@@ -227,7 +227,7 @@ namespace AcademicPaperAssistant.Services.MCP
         }
 
         /// <summary>
-        /// 调用工具：参数按工具 schema 顺序排列（FeatureServiceExecutor 按位置传给服务），经积分中间件执行
+        /// 调用工具：取 schema 中给出的参数（FeatureServiceExecutor 按 schema 顺序传给服务），经积分中间件执行
         /// </summary>
         private async Task<object> CallToolAsync(string name, JsonElement arguments)
         {
@@ -240,11 +240,8 @@ namespace AcademicPaperAssistant.Services.MCP
             }
             else
             {
-                // 只排到最后一个给出的参数，中间缺省的位置传 null，末尾缺省的交给服务默认值
-                var last = schema.FindLastIndex(s => Member(arguments, s.Name).ValueKind != JsonValueKind.Undefined);
-                var parameters = new Dictionary<string, object>();
-                for (var i = 0; i <= last; i++)
-                    parameters[schema[i].Name] = ToValue(Member(arguments, schema[i].Name))!;
+                var parameters = schema.Where(s => Member(arguments, s.Name).ValueKind != JsonValueKind.Undefined)
+                    .ToDictionary(s => s.Name, s => ToValue(Member(arguments, s.Name))!);
 
                 ToolCallResult? toolResult = null;
                 try
